@@ -106,7 +106,7 @@ public sealed class HiveOcSettingsDialog : LightForm {
         if (i < 0) throw new ArgumentException("未知参数");
         fields[i].Text = value;
     }
-    public void Fill(bool reset) {
+    public void Fill(bool reset = true) {
         // "0" restores the default or unlocks, and for the fan it means auto. Disabled boxes stay
         // blank, so BuildCommands skips them.
         foreach (var box in fields) box.Text = reset && box.Enabled ? "0" : "";

@@ -98,7 +98,7 @@ namespace Bravato.Overclock {
             // Every overridden card must still be in the rig's inventory, even when All is false.
             foreach(var x in Cards.Keys) if(!list.Contains(x,StringComparer.OrdinalIgnoreCase)) throw new ArgumentException("显卡已不存在，请刷新："+x);
             var plans=new Dictionary<string,Dictionary<string,int>>();
-            foreach(var pci in All?list:Cards.Keys){
+            foreach(var pci in All?(IEnumerable<string>)list:Cards.Keys){
                 var v=new Dictionary<string,int>(Defaults); Dictionary<string,int> o;
                 if(Cards.TryGetValue(pci,out o)) foreach(var x in o) v[x.Key]=x.Value;
                 if(v.Count>0) plans[pci]=v;
