@@ -116,7 +116,7 @@ public sealed class HiveOcSettingsDialog : LightForm {
     /// Windows-unit cards take memory offsets in 0.5 MHz steps, stored as a doubled integer. For
     /// example, "1000.5" becomes 2001 and the range -5000 to 5000 becomes -10000 to 10000.
     /// </summary>
-    static int WindowsMemoryInput(string text) {
+    internal static int WindowsMemoryInput(string text) {
         decimal v;
         if (!decimal.TryParse(text, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint,
             CultureInfo.InvariantCulture, out v) || v < -5000 || v > 5000

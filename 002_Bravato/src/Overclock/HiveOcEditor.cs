@@ -56,6 +56,10 @@ public void EnableModes(int selectedWorkers){modeSwitch=true;single.Visible=true
 /// </summary>
 public void ShowAllMode(bool value){if(!modeSwitch||busy||allMode==value)return;var restore=status.Text==ModeHint;allMode=value;list.AutoScrollPosition=Point.Empty;UpdateMode();RebuildRows();Busy(busy);if(restore)Status(ModeHint);if(ModeChanged!=null)ModeChanged(allMode);}
 void UpdateMode(){single.Selected=!allMode;all.Selected=allMode;applyMachine.Visible=modeSwitch;applyMachine.AccessibleName=allMode?"应用全部显卡超频参数":"提交全部单卡超频设置";copyCard.Visible=modeSwitch&&!allMode;ArrangeActions();legend.Text=allMode?"MHz / W / %；下方为当前方案；每次应用下发全部非空项，留空不下发。":modeSwitch?"MHz / W / %；框内灰字为方案，下方为实际读数；下发填写项，留空不下发。":"频率 MHz；功耗 W。参数灰字为超频方案，黑字为实际读数。";header.Invalidate();}
+/// <summary>
+/// Adds the "取消超频" action, which restores every card's defaults; nothing is sent in preview.
+/// </summary>
+public Action ResetOverclock{set{AddAction("取消超频",delegate{if(busy)return;if(Preview){Status("离线预览：未修改显卡参数。");return;}try{value();}catch(Exception ex){Busy(false);Status(ex.Message);}});}}
 public void AddAction(string text,Action action){var b=new LightButton{Text=text,Size=UiDpi.Size(76,26)};b.Click+=delegate{action();};extraActions.Add(b);toolbar.Controls.Add(b);ArrangeActions();}
 public void EnableClose(Action action){close.Visible=true;close.Click+=delegate{action();};}
 public void Status(string text){text=UserText.Delivery(text);status.Text=text;tips.SetToolTip(status,text);}
