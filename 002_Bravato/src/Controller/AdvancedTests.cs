@@ -403,6 +403,7 @@ namespace Bravato.Controller {
                 Check("self-update rejects data overwrite and zip traversal", Reject(() => SelfUpdate.Prepare(evilZip, root, null)));
                 Check("mail refuses plaintext authentication", Reject(() => MailSender.Send(new Dictionary<string, object> {{"smtp_security", "none"}, {"mail_user", "nobody@example.invalid"}, {"mail_password", Secrets.Protect("test")}}, "test", "test")));
 
+                FleetOverviewTests.Run(Check); WorkerNameTests.Run(Check); OsMaintenanceReceiptTests.Run(Check); PortalConnectionTests.Run(Check, settings); PortalHostTelemetryTests.Run(Check, settings);
                 string artefacts = Path.Combine(Path.GetDirectoryName(output), "evidence-v02"); Directory.CreateDirectory(artefacts);
                 using (WorkerSettingsDialog dialog = new WorkerSettingsDialog(worker, null)) Program.Render(dialog, Path.Combine(artefacts, "worker-settings.png"));
                 using (BatchParameterDialog batch = new BatchParameterDialog(null, false, null)) Program.Render(batch, Path.Combine(artefacts, "batch-parameter.png"));

@@ -74,7 +74,7 @@ namespace Bravato.Controller
             "mmiCancelGroup", "mmiGroupMgr", "N5", "N6", "N33", "mmiReboot", "N15", "N1", "N10", "mmiSelectAll",
             "mmiInvertSelect", "mmiUnselectAll", "N27", "N36", "N110", "N61", "N121", "N241", "N29", "N7",
             "mmiDontShowOpenApp", "mmiDontShowStartMiner",
-            "mmiDontShowStopMiner", "mmiDontShowReboot", "N24", "N22", "N23", "N21", "mmiDelAllRepairLog", "N57"
+            "mmiDontShowStopMiner", "mmiDontShowReboot", "N24", "N22", "N23", "N21", "mmiDelAllRepairLog", "N57", "N13", "N31"
         });
         /// <summary>
         /// Cancelled when the form closes. Being readonly, it is never renewed once cancelled.

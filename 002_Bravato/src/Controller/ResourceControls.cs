@@ -68,7 +68,7 @@ public sealed class CheckListEdit : UserControl {
         edit.KeyDown += (s, e) => { if (e.KeyData == Keys.F4 || e.KeyData == (Keys.Alt | Keys.Down)) { Open(); e.Handled = e.SuppressKeyPress = true; } };
     }
     public int[] Selected {
-        get { return (KeepCheckOrder ? order : order.OrderBy(i => i)).ToArray(); }
+        get { return (KeepCheckOrder ? order : (IEnumerable<int>)order.OrderBy(i => i)).ToArray(); }
         set { order.Clear(); order.AddRange((value ?? new int[0]).Where(i => i >= 0 && i < items.Length).Distinct()); Display(); }
     }
     public string[] SelectedText { get { return Selected.Select(i => items[i]).ToArray(); } }
