@@ -22,7 +22,7 @@ namespace Bravato.Controller
             var chart = new RateChart { Dock = DockStyle.Fill };
             // The chart keeps the latest 180 samples.
             var samples = history.Samples(w.Id);
-            foreach (object sample in samples.Cast<object>().Skip(Math.Max(0, samples.Count - 180))) chart.Add(J.D(J.Map(sample), "speed"));
+            foreach (var sample in samples.Skip(Math.Max(0, samples.Count - 180))) chart.Add(sample.Item2);
             var gpus = new GpuGrid { Dock = DockStyle.Bottom, Unit = J.S(w.Data, "unit", "H/s") };
             gpus.Rows.AddRange(J.List(J.Get(w.Data, "gpu")).Select(J.Map));
             gpus.Height = UiDpi.Px(30) + gpus.Rows.Count * 22;

@@ -6,47 +6,41 @@ using System.Windows.Forms;
 namespace Bravato.Controller
 {
     /// <summary>
-    /// 单机设置: one rig's settings as last reported. OK builds a "set" command holding only the
-    /// fields that were changed; the overclock button opens the editor without closing.
+    /// 单机设置: one rig's settings as last reported. Each parameter whose Control is on the form
+    /// is shown when the rig's platform takes it, with a label named "lbl" plus the control name
+    /// without its prefix; the fan level (cbFanSpeed) is an OS setting. OK builds a "set" command
+    /// holding only the fields that were changed; the overclock button opens the editor without
+    /// closing.
     /// </summary>
     public sealed class WorkerSettingsDialog : ResourceDialog
     {
-        /// <summary>
-        /// Control name and parameter key. Each edit or combo has a label named "lbl" plus the
-        /// control name without its prefix.
-        /// </summary>
-        static readonly string[][] Fields = {
-            new[] { "edtWorker", "worker" }, new[] { "edtRebootInterval", "reboot_interval2" }, new[] { "edtRebootSpeed", "reboot_speed" },
-            new[] { "cbAutoDetectServer", "auto_detect_server" }, new[] { "edtServer", "server" }, new[] { "edtQkUserName", "qk_user" },
-            new[] { "cbUseComputerName", "usecomputer" }, new[] { "cbAutoRun", "autorun" }, new[] { "cbAutoStart", "autostart" },
-            new[] { "edtWaitTime", "wait" }, new[] { "edtAdvParams", "adv_params" }, new[] { "cbFanSpeed", "fan_speed" } };
         public Dictionary<string, object> Command;
 
         public WorkerSettingsDialog(Worker w, Action<IWin32Window> overclock) : base("frmBatchSetEx")
         {
             bool linux = OsCompatibility.IsLinux(w);
             Text += " - " + w.Name;
-            var shown = new List<Tuple<Control, Parameter, string>>();
-            foreach (string[] field in Fields)
+            var fields = new List<Tuple<Control, string, string>>();
+            Parameter[] supported = OsCompatibility.Parameters(linux);
+            foreach (Parameter p in Commands.Parameters.Where(x => View.Named.ContainsKey(x.Control)).Concat(new Parameter[] { null }))
             {
-                Control control = View.Named[field[0]];
-                // Fields the rig's platform does not take are hidden; the fan speed is an OS setting.
-                Parameter p = OsCompatibility.Parameters(linux).FirstOrDefault(x => x.Key == field[1] && (x.Key != "fan_speed" || linux));
-                control.Visible = p != null;
-                Control label; if (View.Named.TryGetValue("lbl" + field[0].Substring(field[0].StartsWith("edt") ? 3 : 2), out label)) label.Visible = p != null;
-                if (p == null) continue;
-                string value = J.S(w.Data, p.Status);
-                if (control is CheckBox) { ((CheckBox)control).Checked = J.B(w.Data, p.Status); value = Value(control); }
-                else if (control is ComboBox) ((ComboBox)control).SelectedIndex = Math.Max(-1, Math.Min(((ComboBox)control).Items.Count - 1, J.I(w.Data, p.Status, -1)));
-                else control.Text = value;
-                shown.Add(Tuple.Create(control, p, Value(control)));
+                string name = p == null ? "cbFanSpeed" : p.Control; Control control = View.Named[name];
+                bool shown = p == null ? linux : supported.Any(x => x.Key == p.Key);
+                control.Visible = shown;
+                Control label; if (View.Named.TryGetValue("lbl" + name.Substring(name.StartsWith("cb") ? 2 : 3), out label)) label.Visible = shown;
+                if (!shown) continue;
+                if (control is CheckBox) ((CheckBox)control).Checked = J.B(w.Data, p.Status);
+                else if (control is ComboBox) ((ComboBox)control).SelectedIndex = Math.Max(-1, Math.Min(((ComboBox)control).Items.Count - 1, J.I(w.Data, "set_fan", -1)));
+                else control.Text = J.S(w.Data, p.Status);
+                fields.Add(Tuple.Create(control, p == null ? "fan_speed" : p.Key, Value(control)));
             }
             View.Get<Button>("btnHiveOverclock").Click += (s, e) => { if (overclock != null) overclock(this); };
             Ok("BitBtn1", () =>
             {
                 var command = new Dictionary<string, object> { { "cmd", "set" } };
-                foreach (var field in shown.Where(f => Value(f.Item1) != f.Item3))
-                    command[field.Item2.Key] = OsCompatibility.Parse(field.Item2, Value(field.Item1).Trim(), linux);
+                foreach (var field in fields.Where(f => Value(f.Item1) != f.Item3))
+                    command[field.Item2] = field.Item2 == "fan_speed" ? (object)((ComboBox)field.Item1).SelectedIndex
+                        : OsCompatibility.Parse(supported.First(x => x.Key == field.Item2), Value(field.Item1).Trim(), linux);
                 Command = command;
             });
         }
@@ -77,16 +71,16 @@ namespace Bravato.Controller
             editor.Click += (s, e) => { if (overclock != null) overclock(this); };
             Action choose = () =>
             {
-                var choice = tree.SelectedItem as ParameterChoice;
-                Parameter p = choice == null ? null : Commands.Parameters.FirstOrDefault(x => x.Key == choice.Key);
-                editor.Visible = choice != null && choice.Key == "hive_oc";
-                // Group headings and the overclock entry leave nothing to apply here.
-                apply.Enabled = value.Visible = View.Named["Label2"].Visible = p != null;
+                var choice = tree.SelectedItem as ParameterChoice; string key = choice == null ? "" : choice.Key;
+                Parameter p = Commands.Parameters.FirstOrDefault(x => x.Key == key);
+                editor.Visible = key == "hive_oc";
+                // Group headings and the overclock entry leave nothing to apply here. The fan
+                // speed is an OS level: 0 automatic, 1–5 for 60–100%.
+                apply.Enabled = value.Visible = View.Named["Label2"].Visible = p != null || key == "fan_speed";
                 value.Items.Clear(); value.Text = "";
-                bool list = p != null && (p.Kind == "bool" || p.Key == "fan_speed");
-                value.DropDownStyle = list ? ComboBoxStyle.DropDownList : ComboBoxStyle.DropDown;
+                value.DropDownStyle = key == "fan_speed" || p != null && p.Kind == "bool" ? ComboBoxStyle.DropDownList : ComboBoxStyle.DropDown;
                 if (p != null && p.Kind == "bool") value.Items.AddRange(new object[] { "否", "是" });
-                if (p != null && p.Key == "fan_speed") value.Items.AddRange(new object[] { "自动", "60%", "70%", "80%", "90%", "100%" });
+                if (key == "fan_speed") value.Items.AddRange(new object[] { "自动", "60%", "70%", "80%", "90%", "100%" });
                 value.SelectedIndex = -1;
                 View.TextOf("lblHint", choice == null ? "" : choice.Hint);
             };
@@ -94,11 +88,10 @@ namespace Bravato.Controller
             Ok("Button1", () =>
             {
                 var choice = (ParameterChoice)tree.SelectedItem;
-                Parameter p = Commands.Parameters.First(x => x.Key == choice.Key);
                 if (value.DropDownStyle == ComboBoxStyle.DropDownList && value.SelectedIndex < 0) throw new ArgumentException("请选择设置值");
-                // The fan speed is sent as its level, 0 for automatic.
-                string text = p.Key == "fan_speed" ? value.SelectedIndex.ToString() : value.Text.Trim();
-                Command = new Dictionary<string, object> { { "cmd", "set" }, { p.Key, linux ? OsCompatibility.Parse(p, text, true) : NativeParameters.Value(choice, text) } };
+                string text = value.Text.Trim();
+                Command = new Dictionary<string, object> { { "cmd", "set" }, { choice.Key, choice.Key == "fan_speed" ? (object)value.SelectedIndex
+                    : linux ? OsCompatibility.Parse(OsCompatibility.Parameters(true).First(x => x.Key == choice.Key), text, true) : NativeParameters.Value(choice, text) } };
             });
         }
     }

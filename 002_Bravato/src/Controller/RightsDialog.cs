@@ -65,8 +65,7 @@ namespace Bravato.Controller
         {
             using (var d = new ResourceDialog("frmAddUser"))
             {
-                // The first account is the administrator and is logged in at once, so the
-                // console can go on managing users.
+                // The first account is the administrator; saving it logs it in.
                 bool first = !access.HasUsers;
                 d.Ok("btnOK", () =>
                 {
@@ -74,7 +73,6 @@ namespace Bravato.Controller
                     if (id == "" || password == "") throw new ArgumentException("请填写编号和密码");
                     if (access.Users().Any(u => J.S(u, "id", "") == id)) throw new ArgumentException("编号已存在");
                     access.SaveUser(id, d.View.TextOf("edtUserName").Trim(), password, first ? new[] { "admin" } : new string[0]);
-                    if (first) access.Login(id, password, DateTime.UtcNow);
                 });
                 if (d.ShowDialog(this) == DialogResult.OK) Reload(d.View.TextOf("edtUserId").Trim());
             }
