@@ -19,16 +19,17 @@ namespace Bravato.Controller {
             int i = Array.IndexOf(args, key); return i < 0 || i + 1 >= args.Length ? fallback : args[i + 1];
         }
         /// <summary>
-        /// Saves a PNG of the control. A form that is not shown yet is shown off screen first, so its
-        /// layout and handles exist, and hidden again afterwards.
+        /// Saves a PNG of the control's client area as shown on screen. A form that is not shown yet
+        /// is shown at the screen's corner first and hidden again afterwards.
         /// </summary>
         public static void Render(Control control, string path) {
             var form = control as Form; bool hidden = form != null && !form.Visible;
-            if (hidden) { form.StartPosition = FormStartPosition.Manual; form.Location = new Point(-10000, -10000); form.Show(); }
-            control.CreateControl(); Application.DoEvents();
+            if (hidden) { form.StartPosition = FormStartPosition.Manual; form.Location = Point.Empty; form.Show(); }
+            if (form != null) form.Activate();
+            Application.DoEvents(); control.Refresh(); Application.DoEvents();
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
-            using (var bitmap = new Bitmap(Math.Max(1, control.Width), Math.Max(1, control.Height))) {
-                control.DrawToBitmap(bitmap, new Rectangle(0, 0, bitmap.Width, bitmap.Height));
+            using (var bitmap = new Bitmap(Math.Max(1, control.ClientSize.Width), Math.Max(1, control.ClientSize.Height))) {
+                using (var g = Graphics.FromImage(bitmap)) g.CopyFromScreen(control.PointToScreen(Point.Empty), Point.Empty, bitmap.Size);
                 bitmap.Save(path, ImageFormat.Png);
             }
             if (hidden) form.Hide();
