@@ -114,7 +114,7 @@ namespace Bravato.Client {
         private readonly Action<string> connection; private readonly Action<string,int> log;
         private readonly SemaphoreSlim slots = new SemaphoreSlim(4); private System.Threading.Tasks.Task loop; private string journal;
         internal ClientPortalAgent(Settings s, Engine engine, Action<string> state, Action<string,int> report) {
-            settings = s; connection = state; log = report; bridge = new ClientPortalBridge(s, engine, delegate { lock(gate) return string.Join("\n", logs.ToArray()); });
+            settings = s; connection = state; log = report; bridge = new ClientPortalBridge(s, new Catalog(s), refresh => { if (refresh) HiveNvidia.Invalidate(); return Network.Status(s, engine); }, command => { Exception failure = null; return engine.Submit(command, e => failure = e).ContinueWith(t => failure ?? (t.IsFaulted ? t.Exception.GetBaseException() : null)); }, delegate { lock(gate) return string.Join("\n", logs.ToArray()); });
         }
         /// <summary>
         /// Only the latest 100 log lines are kept for the bridge.

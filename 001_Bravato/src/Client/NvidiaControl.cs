@@ -153,6 +153,48 @@ public sealed class NvidiaControl {
   foreach(var backup in backups){var prior=old.FirstOrDefault(x=>J.S(x,"pci","")==J.S(backup,"pci",""));
    if(prior==null)old.Add(backup);else foreach(var key in backup.Keys)if(!prior.ContainsKey(key))prior[key]=backup[key];}
   J.Atomic(path,J.Write(old),true);}
+ /// <summary>
+ /// Applies a FromSettings profile to every card, or card by card through adv_oc2 when oc_adv is
+ /// set. Every value is checked against the card's driver ranges first, and dryRun stops there with
+ /// the number of cards checked. Otherwise the state before is kept as the baseline, each card is
+ /// written and read back, and a failing card rolls all of them back. Power 0 is the driver
+ /// default, temp 0 leaves the limit alone and fan 0 is automatic.
+ /// </summary>
+ public int Apply(Dictionary<string,object> profile,bool dryRun){ValidateValues(profile);
+  lock(DriverGate){var gpus=Devices();if(gpus.Length==0)throw new InvalidOperationException("未发现 NVIDIA 显卡");
+   bool each=J.B(profile,"oc_adv",false);var cards=J.List(J.Get(profile,"adv_oc2")).Select(J.Map).ToArray();
+   if(each)ValidateCards(cards,gpus.Select(Key).ToArray());
+   var steps=new List<OcStep>();var backups=new List<Dictionary<string,object>>();
+   foreach(var gpu in gpus){var p=each?cards.First(x=>J.S(x,"pci","").Equals(Key(gpu),StringComparison.OrdinalIgnoreCase)):profile;ValidateValues(p);
+    int core=J.I(p,"core",0),mem=J.I(p,"mem",0),power=J.I(p,"power",0),temp=J.I(p,"temp",0),fan=J.I(p,"fan",0);
+    var clocks=GPUApi.GetPerformanceStates20(gpu.Handle);
+    foreach(var domain in new[]{PublicClockDomain.Graphics,PublicClockDomain.Memory}){var clock=clocks.Clocks[PerformanceStateId.P0_3DPerformance].FirstOrDefault(x=>x.DomainId==domain);
+     if(clock==null||!clock.IsEditable)throw new GpuFeatureUnsupportedException(gpu.FullName+" 不支持频率偏移");
+     Range(gpu.FullName+(domain==PublicClockDomain.Graphics?" 核心偏移 MHz":" 显存偏移 MHz"),domain==PublicClockDomain.Graphics?core:mem,clock.FrequencyDeltaInkHz.DeltaRange.Minimum/1000.0,clock.FrequencyDeltaInkHz.DeltaRange.Maximum/1000.0);}
+    var limits=GPUApi.ClientPowerPoliciesGetInfo(gpu.Handle).PowerPolicyInfoEntries.First();
+    if(power>0)Range(gpu.FullName+" 功耗 %",power,limits.MinimumPowerInPCM/1000.0,limits.MaximumPowerInPCM/1000.0);
+    uint target=power==0?limits.DefaultPowerInPCM:checked((uint)power*1000);
+    if(temp>0){var policy=GPUApi.GetThermalPoliciesInfo(gpu.Handle).ThermalPoliciesInfoEntries.First();Range(gpu.FullName+" 温度上限",temp,policy.MinimumTemperature,policy.MaximumTemperature);}
+    var coolers=gpu.CoolerInformation.Coolers.ToArray();
+    if(fan>0&&coolers.Length==0)throw new GpuFeatureUnsupportedException(gpu.FullName+" 不支持风扇设置");
+    if(fan>0)foreach(var cooler in coolers)Range("风扇",fan,cooler.DefaultMinimumLevel,cooler.DefaultMaximumLevel);
+    if(dryRun)continue;
+    var backup=new Dictionary<string,object>{{"pci",Key(gpu)},{"name",gpu.FullName},{"clocks",Bytes(clocks)},{"power",Bytes(GPUApi.ClientPowerPoliciesGetStatus(gpu.Handle))},
+     {"fans",coolers.Select(x=>(Dictionary<string,object>)new Dictionary<string,object>{{"id",x.CoolerId},{"level",x.CurrentLevel},{"policy",(int)x.CurrentPolicy}}).ToArray()}};
+    if(temp>0)backup["thermal"]=Bytes(GPUApi.GetThermalPoliciesStatus(gpu.Handle));
+    backups.Add(backup);
+    steps.Add(new OcStep{Name=gpu.FullName,Apply=delegate(){GPUApi.SetPerformanceStates20(gpu.Handle,Clocks(core,mem));
+      GPUApi.ClientPowerPoliciesSetStatus(gpu.Handle,new PrivatePowerPoliciesStatusV1(new[]{new PrivatePowerPoliciesStatusV1.PowerPolicyStatusEntry(target)}));
+      if(temp>0)GPUApi.SetThermalPoliciesStatus(gpu.Handle,new PrivateThermalPoliciesStatusV2(GPUApi.GetThermalPoliciesStatus(gpu.Handle).ThermalPoliciesStatusEntries.Select(x=>new PrivateThermalPoliciesStatusV2.ThermalPoliciesStatusEntry(x.PerformanceStateId,x.Controller,temp)).ToArray()));
+      foreach(var cooler in coolers){if(fan==0)gpu.CoolerInformation.RestoreCoolerSettingsToDefault(new[]{cooler.CoolerId});else gpu.CoolerInformation.SetCoolerSettings(cooler.CoolerId,CoolerPolicy.Manual,fan);}},
+     Restore=delegate(){Restore(gpu,backup);},
+     Verify=delegate(){var now=GPUApi.GetPerformanceStates20(gpu.Handle).Clocks[PerformanceStateId.P0_3DPerformance];
+      return now.Any(x=>x.DomainId==PublicClockDomain.Graphics&&x.FrequencyDeltaInkHz.DeltaValue==core*1000)&&now.Any(x=>x.DomainId==PublicClockDomain.Memory&&x.FrequencyDeltaInkHz.DeltaValue==mem*1000)&&
+       GPUApi.ClientPowerPoliciesGetStatus(gpu.Handle).PowerPolicyStatusEntries.First().PowerTargetInPCM==target&&
+       (temp==0||GPUApi.GetThermalPoliciesStatus(gpu.Handle).ThermalPoliciesStatusEntries.All(x=>x.TargetTemperature==temp))&&(coolers.Length==0||FanMatches(gpu,fan));}});
+   }
+   if(dryRun)return gpus.Length;
+   SaveBaseline(backups);OcTransaction.Execute(steps);RefreshInventory();return steps.Count;}}
  /// <summary>Sets every cooler to a fixed percentage, or back to automatic at 0, and verifies the driver's fan state.</summary>
  public int ApplyFan(int percent){if(percent<0||percent>100)throw new ArgumentException("风扇须为 0–100，0 为自动");
   lock(DriverGate){var gpus=Devices();if(gpus.Length==0)throw new InvalidOperationException("未发现 NVIDIA 显卡");

@@ -171,7 +171,7 @@ namespace Bravato.Client {
             hints.SetToolTip(label, text);
             return label;
         }
-        public LinkLabel Choice(string text, int x, int y, Action choose, object data) {
+        public LinkLabel Choice(string text, int x, int y, Action choose, object data = null) {
             LinkLabel label = new LinkLabel {
                 Text = text, Font = Font, AutoSize = false, AutoEllipsis = true, TextAlign = ContentAlignment.MiddleLeft,
                 Padding = new Padding(5, 0, 5, 0),
