@@ -8,7 +8,7 @@ namespace Bravato.Client {
 /// </summary>
 public static class OriginalInputDialog {
     public static string Ask(IWin32Window owner, string title, string prompt, string value) {
-        using (var form = new LightForm { Text = title, ClientSize = new Size(320, 112), StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, ShowInTaskbar = false }) {
+        using (var form = new Form { Text = title, ClientSize = new Size(320, 112), StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, ShowInTaskbar = false }) {
             var text = new LightTextBox { Text = value, Bounds = new Rectangle(12, 36, 296, 24) };
             var ok = new LightButton { Text = "确定", Bounds = new Rectangle(146, 74, 76, 26), DialogResult = DialogResult.OK };
             var cancel = new LightButton { Text = "取消", Bounds = new Rectangle(232, 74, 76, 26), DialogResult = DialogResult.Cancel };
