@@ -97,7 +97,7 @@ namespace Bravato.Client
                 IPAddress address;
                 if(!TransferIO.Hex(J.S(command,"transfer_key",""),64)||
                    !TransferIO.Hex(J.S(command,"sha256",""),64)||size<0||
-                   J.I(command,"",0)<1||J.I(command,"",0)>65535)
+                   J.I(command,"httpport",0)<1||J.I(command,"httpport",0)>65535)
                     throw new ArgumentException("群控文件地址无效");
                 if(!IPAddress.TryParse(J.S(command,"_controller_address",""),out address)||
                     address.AddressFamily != AddressFamily.InterNetwork)
@@ -207,7 +207,7 @@ namespace Bravato.Client
                 try{File.SetAttributes(partFolder,File.GetAttributes(partFolder)|FileAttributes.Hidden);}
                 catch(IOException){}catch(UnauthorizedAccessException){}
                 string url=J.S(command,"file_source","")=="controller"?
-                    "http://"+J.S(command,"_controller_address","")+":"+J.I(command,"",0)+
+                    "http://"+J.S(command,"_controller_address","")+":"+J.I(command,"httpport",0)+
                     "/transfers/"+J.S(command,"transfer_key",""):J.S(command,"file_url","");
                 State(job,"downloading","正在接收文件");
                 TransferIO.Download(url,part,Number(J.Get(command,"file_size"),-1),expected,token,

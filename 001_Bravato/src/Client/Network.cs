@@ -55,7 +55,7 @@ namespace Bravato.Client
         private void Mark(IPEndPoint from){ReceivedAt=DateTime.UtcNow;Connection="已连接 "+from;Changed();}
         public void Handle(byte[] b,IPEndPoint from)
         {
-            if(b.Length<160&&b.Length>=12&&Encoding.ASCII.GetString(b,0,12)=="BRAVATO-FILE/1?"){if(Bravato.Downloads.LanPackages.Local(from.Address)&&fileReplies.Wait(0))Task.Run(()=>{try{var x=Bravato.Downloads.LanPackages.Reply(settings.Root,b,from,J.I(settings.Snapshot(),"http_port",9166));if(x!=null)SendRaw(x,from);}catch{}finally{fileReplies.Release();}});return;}
+            if(b.Length<160&&b.Length>=15&&Encoding.ASCII.GetString(b,0,15)=="BRAVATO-FILE/1?"){if(Bravato.Downloads.LanPackages.Local(from.Address)&&fileReplies.Wait(0))Task.Run(()=>{try{var x=Bravato.Downloads.LanPackages.Reply(settings.Root,b,from,J.I(settings.Snapshot(),"http_port",9166));if(x!=null)SendRaw(x,from);}catch{}finally{fileReplies.Release();}});return;}
             var d=settings.Snapshot();if(J.B(d,"portal_enabled",false))return;
             bool rel=Same(from,relay),same=Same(from,lan);
             if(rel&&b.Length==15&&b[0]==50){peer=new IPEndPoint(new IPAddress(new[]{b[3],b[4],b[5],b[6]}),b[7]|b[8]<<8);observed=new IPEndPoint(new IPAddress(new[]{b[9],b[10],b[11],b[12]}),b[13]|b[14]<<8);Mark(from);Report();return;}

@@ -107,6 +107,7 @@ namespace Bravato.Client {
                 try { catalog.MigrateLegacyCores(CancellationToken.None); } catch (Exception ex) { log("旧核心迁移未完成："+ex.Message,3); }
                 network.Start(); http.Start();
                 if (resume || s.ResumeMigration) engine.Submit(new Dictionary<string,object>{{"cmd","start"}});
+                else if (J.B(s.Snapshot(),"autostart") && J.S(s.Task(),"corename") != "") engine.Submit(new Dictionary<string,object>{{"cmd","start"},{"wait",J.I(s.Snapshot(),"wait",15)}});
                 // A --seconds value that cannot be parsed leaves limit at 0, so the loop ends
                 // right away.
                 int limit; int.TryParse(Arg(args, "--seconds", "3600"), out limit);

@@ -80,8 +80,8 @@ public static string ChildPath(string root,string entry){
 // A colon is rejected so drive-relative names and stream suffixes cannot pass.
 if(string.IsNullOrWhiteSpace(entry)||Path.IsPathRooted(entry)||entry.Contains(":"))throw new InvalidDataException("文件路径不合法："+entry);
 // The trailing separator stops root C:\core from accepting C:\core2\x.
-var rootPath=Path.GetFullPath(root).TrimEnd('\\')+"\\";
-var path=Path.GetFullPath(Path.Combine(rootPath,entry.Replace('/','\\')));
+var rootPath=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;
+var path=Path.GetFullPath(Path.Combine(rootPath,entry.Replace('/',Path.DirectorySeparatorChar).Replace('\\',Path.DirectorySeparatorChar)));
 // Checked after GetFullPath, so ".." segments are already resolved.
 if(!path.StartsWith(rootPath,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("文件超出核心目录："+entry);
 return path;}

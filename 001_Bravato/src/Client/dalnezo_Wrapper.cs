@@ -57,7 +57,7 @@ namespace Bravato.Client {
   /// <summary>
   /// Appending the separator keeps a sibling such as "exts2" from matching a root of "exts".
   /// </summary>
-  public bool Contains(string path) { return !string.IsNullOrEmpty(path) && Path.GetFullPath(path).StartsWith(Root.TrimEnd('\\')+@"\",StringComparison.OrdinalIgnoreCase); }
+  public bool Contains(string path) { return !string.IsNullOrEmpty(path) && Path.GetFullPath(path).StartsWith(Root.TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase); }
   static string[] Files(string directory) {
    NoLinks(directory);
    var result=new List<string>(); var stack=new Stack<string>(); stack.Push(directory);
