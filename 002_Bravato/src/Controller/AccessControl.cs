@@ -189,6 +189,22 @@ namespace Bravato.Controller
             // and nothing is written.
             var users = Users().Where(x => J.S(x,"id","")!=id).ToList(); EnsureAdmin(users); settings.Update(d => d["users"] = users.ToArray());
         }
+        /// <summary>
+        /// Adds or edits a user; an empty password keeps the old one. The rights are stored with
+        /// rights_schema 2 and the older rights they cover as legacy_restrictions. The first user
+        /// created is logged in, so the one who sets up access keeps it.
+        /// </summary>
+        public void SaveUser(string id, string name, string password, string[] rights)
+        {
+            if (!Can("actRightMgr")) throw new UnauthorizedAccessException("没有权限管理权限");
+            id = (id ?? "").Trim(); if (id == "" || id.Length > 64 || id.Any(char.IsControl)) throw new ArgumentException("用户编号无效");
+            bool first = !HasUsers; var users = Users(); var user = users.FirstOrDefault(x => J.S(x, "id", "") == id);
+            if (user == null) { if (string.IsNullOrEmpty(password)) throw new ArgumentException("请填写密码"); users.Add(user = new Dictionary<string, object> { { "id", id } }); }
+            user["name"] = name ?? ""; user["rights"] = rights.Distinct().ToArray(); user["rights_schema"] = 2; user["legacy_restrictions"] = rights.Select(LegacyRight).Distinct().ToArray();
+            if (!string.IsNullOrEmpty(password)) SetPassword(user, password);
+            EnsureAdmin(users); settings.Update(d => d["users"] = users.ToArray());
+            if (first) current = id;
+        }
         public bool PromptLogin(IWin32Window owner)
         {
             if (!HasUsers) return true;

@@ -42,6 +42,11 @@ public static class ClientInformation {
 	/// are no GPU names and the count is 0.
 	/// </summary>
 	public static Dictionary<string, string> Report(Dictionary<string, object> status) { var r = new Dictionary<string, string>(); foreach (var key in keys) { object v; if (status.TryGetValue(key, out v) && v != null) { var text = Convert.ToString(v, CultureInfo.InvariantCulture); r[key] = text.Length > 512 ? text.Substring(0, 512) : text; } } if (J.S(status, "gpu_names") == "" && J.I(status, "gpu_count") == 0) r.Remove("gpu_count"); return r; }
+	/// <summary>
+	/// The portal's record of one local rig; age_seconds and data stay out of the sync policy's
+	/// meta hash, so only a change of name, group, note, route or online state resends it whole.
+	/// </summary>
+	public static Dictionary<string, object> Worker(Settings settings, Worker worker) { var now = DateTime.UtcNow; return new Dictionary<string, object> { { "id", worker.Id }, { "name", worker.Name }, { "group", worker.Group }, { "note", worker.Note }, { "route", worker.Route }, { "online", worker.Online(now, J.I(settings.Snapshot(), "offline_seconds", 300)) }, { "age_seconds", Math.Max(0, (int)(now - worker.Seen).TotalSeconds) }, { "data", new Dictionary<string, object> { { "status", worker.Data } } } }; }
 }
 public sealed class ClientInformationReporter {
 	private readonly Settings settings; private readonly Fleet fleet; private string acknowledged = ""; private DateTime next = DateTime.MinValue, retry = DateTime.MinValue; private int failures;

@@ -131,14 +131,14 @@ namespace Bravato.Controller {
 				progressTimer.Tick += timerTick;
 				progressTimer.Start();
 				try {
-					OcApplyResult[] result = LastApplyResults = await network.ApplyOverclockAsync(commands, cancellation.Token, progress);
+					OcApplyResult[] result = LastApplyResults = await network.ApplyOverclocksAsync(commands, cancellation.Token, progress);
 					if (!IsDisposed && !Disposing && !cancellation.IsCancellationRequested) {
 						foreach (OcApplyResult item in result) Editor.SetDeviceResult(item.Id, item.Message);
 						// All edits are accepted only when every command got a result and every
 						// one succeeded with scope "all". Otherwise only successful "single"
 						// devices are accepted below, and failed edits stay pending.
-						if (result.Length == commands.Count && result.All(r => r.Success && S(commands[r.Id], "_oc_scope", "") == "all")) Editor.AcceptAllEdits();
-						Editor.AcceptEdits(result.Where(r => r.Success && S(commands[r.Id], "_oc_scope", "") == "single").Select(r => r.Id));
+						if (result.Length == commands.Count && result.All(r => r.Success && J.S(commands[r.Id], "_oc_scope", "") == "all")) Editor.AcceptAllEdits();
+						Editor.AcceptEdits(result.Where(r => r.Success && J.S(commands[r.Id], "_oc_scope", "") == "single").Select(r => r.Id));
 						RenderCards();
 						completed = result.Length;
 						message = "成功 " + result.Count(r => r.Success) + " 台，失败或未确认 " + result.Count(r => !r.Success) + " 台";
@@ -215,21 +215,21 @@ namespace Bravato.Controller {
 				// Errors are kept until the next refresh or apply, so the last good readings stay
 				// on screen with a note.
 				if (errors.TryGetValue(worker.Id, out err)) problems.Add(worker.Name + "：" + err + "（保留上次读数）");
-				if (I(worker.Data, "oc_schema") != 2) { problems.Add(worker.Name + "：需升级客户端后设置六项超频"); continue; }
-				if (S(worker.Data, "oc_error") != "") { problems.Add(worker.Name + "：" + S(worker.Data, "oc_error")); continue; }
-				object[] gpus = List(Get(worker.Data, "oc_gpus"));
+				if (J.I(worker.Data, "oc_schema") != 2) { problems.Add(worker.Name + "：需升级客户端后设置六项超频"); continue; }
+				if (J.S(worker.Data, "oc_error") != "") { problems.Add(worker.Name + "：" + J.S(worker.Data, "oc_error")); continue; }
+				object[] gpus = List(J.Get(worker.Data, "oc_gpus"));
 				if (gpus.Length == 0) { problems.Add(worker.Name + "：" + (OsCompatibility.IsLinux(worker) ? "请刷新读取显卡明细" : "未读取到显卡")); continue; }
 				foreach (object item in gpus) {
 					// This is a copy, so the keys added below never go into the map that Map
 					// returned.
 					Dictionary<string, object> gpu = new Dictionary<string, object>(Map(item));
-					if (B(worker.Data, "stats_valid")) {
+					if (J.B(worker.Data, "stats_valid")) {
 						// The defaults -1 and -2 differ, so entries without an index never match
 						// each other.
-						Dictionary<string, object> stats = List(Get(worker.Data, "gpu")).Select(Map).FirstOrDefault(g => I(g, "i", -1) == I(gpu, "i", -2));
+						Dictionary<string, object> stats = List(J.Get(worker.Data, "gpu")).Select(Map).FirstOrDefault(g => J.I(g, "i", -1) == J.I(gpu, "i", -2));
 						// Live stats fill in temperature, fan and power only where the card data
 						// lacks them.
-						if (stats != null) foreach (string[] pair in new[] { new[] { "t", "temperature" }, new[] { "f", "fan_current" }, new[] { "p", "power_draw_w" } }) if (Get(stats, pair[0]) != null && !gpu.ContainsKey(pair[1])) gpu[pair[1]] = stats[pair[0]];
+						if (stats != null) foreach (string[] pair in new[] { new[] { "t", "temperature" }, new[] { "f", "fan_current" }, new[] { "p", "power_draw_w" } }) if (J.Get(stats, pair[0]) != null && !gpu.ContainsKey(pair[1])) gpu[pair[1]] = stats[pair[0]];
 					}
 					if (OsCompatibility.IsLinux(worker)) {
 						foreach (string key in new[] { "core_offset", "memory_offset", "fan" }) gpu[key + "_supported"] = gpu.ContainsKey(key);
@@ -239,7 +239,7 @@ namespace Bravato.Controller {
 						foreach (OcField field in OcProfile.Fields)
 							if (!gpu.ContainsKey(field.Key + "_plan") && !gpu.ContainsKey(field.Key + "_saved") && gpu.ContainsKey(field.Key)) gpu[field.Key + "_plan"] = gpu[field.Key];
 					}
-					cards.Add(new OcCard { WorkerId = worker.Id, WorkerName = worker.Name, Index = I(gpu, "i"), Name = S(gpu, "name"), Pci = S(gpu, "pci"), Info = gpu });
+					cards.Add(new OcCard { WorkerId = worker.Id, WorkerName = worker.Name, Index = J.I(gpu, "i"), Name = J.S(gpu, "name"), Pci = J.S(gpu, "pci"), Info = gpu });
 				}
 			}
 			Editor.SetCards(cards);

@@ -639,7 +639,7 @@ namespace Bravato.Controller
                     await Task.Run(() => network.Dispatch(new[] { item.Item1 }, item.Item2, CancellationToken.None, null, "自动恢复"));
                 }
             } catch (OperationCanceledException) { }
-            catch (Exception x) { logs.Add("", "自动恢复", UserText.Error(x)); }
+            catch (Exception x) { logs.Add("", "自动恢复", UserText.Error(x), 3); }
             finally { monitoring = false; }
         }
 
@@ -1308,7 +1308,7 @@ namespace Bravato.Controller
                 if (!offline) {
                     // A failed refresh is logged, and the cached pool list is shown.
                     try { await Task.Run(catalog.Refresh); }
-                    catch (Exception x) { logs.Add("", "群控", "矿池清单更新失败，使用缓存：" + UserText.Error(x)); }
+                    catch (Exception x) { logs.Add("", "群控", "矿池清单更新失败，使用缓存：" + UserText.Error(x), 3); }
                 }
                 if (!IsDisposed) using (var d = new PoolDialog(settings, catalog)) d.ShowDialog(this);
             } finally { loadingPools = false; }
@@ -1322,7 +1322,7 @@ namespace Bravato.Controller
                 // Each catalog refreshes only when older than five minutes. A failure on one is
                 // logged and does not stop the other.
                 foreach (Catalog client in clients) try { client.RefreshIfStale(TimeSpan.FromMinutes(5)); }
-                catch (Exception x) { logs.Add("", "群控", (client.Linux ? "Linux" : "Windows") + " 在线清单更新失败，保留缓存：" + UserText.Error(x)); }
+                catch (Exception x) { logs.Add("", "群控", (client.Linux ? "Linux" : "Windows") + " 在线清单更新失败，保留缓存：" + UserText.Error(x), 3); }
             }); } finally { refreshingCatalogs = false; }
         }
 

@@ -35,7 +35,7 @@ namespace Bravato.Controller {
       // of zero or less makes this block run on every one-second tick.
       nextRelay = now.AddSeconds(Math.Min(15, J.I(current, "refresh_interval")));
      }
-     operations.Check(now);
+     operations.Check(now); fleet.CheckCommandTimeouts(now);
     } catch (Exception ex) { if (!token.IsCancellationRequested && (DateTime.UtcNow - nextLog).TotalMinutes >= 1) { nextLog = DateTime.UtcNow; logs.Add("", "群控", "通信心跳：" + ex.Message, 3); } }
     if (token.WaitHandle.WaitOne(1000)) break;
    }
@@ -64,7 +64,7 @@ namespace Bravato.Controller {
       if (relay == null || !relay.Equals(from) || BitConverter.ToInt32(bytes, 16) != settings.RelayAccount) { Interlocked.Increment(ref Rejected); continue; }
       // Copying the delegate first keeps a concurrent unsubscribe from nulling it between the
       // check and the call.
-      var handler = aau; if (handler != null) handler(bytes); continue;
+      var handler = ScreenPacket; if (handler != null) handler(bytes); continue;
      }
      // Two-byte datagrams and nine-byte datagrams starting with 49 never reach Wire.Decode. Only
      // the 0x0F 0xF0 pair gets an answer.
@@ -74,7 +74,7 @@ namespace Bravato.Controller {
      }
      // Tagged short datagrams are tried as package requests first. When ControllerReply returns
      // null they fall through to normal decoding.
-     if (bytes.Length > 16 && bytes.Length <= 80 && bytes[0] == 0x51) {
+     if (bytes.Length > 16 && bytes.Length <= 80 && bytes[0] == (byte)'B') {
       var fileReply = LanPackages.ControllerReply(bytes, from, J.I(settings.Snapshot(), "http_port", 9167));
       if (fileReply != null) { SendBytes(fileReply, from); continue; }
      }
@@ -169,7 +169,7 @@ namespace Bravato.Controller {
    ns.Write(h, 0, h.Length); if (!headOnly) ns.Write(body, 0, body.Length);
   }
   public List<Dictionary<string, object>> Dispatch(IEnumerable<string> ids, Dictionary<string, object> input) { return Dispatch(ids, input, CancellationToken.None, null, null); }
-  public List<Dictionary<string, object>> Dispatch(IEnumerable<string> ids, Dictionary<string, object> input, CancellationToken token, Action<long, long> progress, string actor = null) {
+  public List<Dictionary<string, object>> Dispatch(IEnumerable<string> ids, Dictionary<string, object> input, CancellationToken token, Action<long, long> progress = null, string actor = null) {
    if (J.S(input, "cmd") == "receive_file" || J.S(input, "cmd") == "cancel_file")
     return DispatchFiles(ids, input, actor, false);
    Commands.Validate(input);

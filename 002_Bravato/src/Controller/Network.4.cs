@@ -138,7 +138,7 @@ public sealed partial class Network:IDisposable {
         // connected=true 但时间仍是旧值，随后又被误判为连接陈旧。
         lock(portalGate) portalConnection.Succeeded(now);
         // Only the first success is logged.
-        if(!portalReportedConnected) { portalReportedConnected=true; logs.Add("",Operator,"网页群控已在线，账号 "+J.S(config,"user_name","")+"，ID "+settings.RelayAccount); }
+        if(!portalReportedConnected) { portalReportedConnected=true; logs.Add("",Operator,"网页群控已在线，账号 "+J.S(config,"user_name","")+"，ID "+settings.RelayAccount,2); }
         portalLoginResult.TrySetResult("");
     }
     internal void PortalSyncFailed(DateTime now){
@@ -172,6 +172,17 @@ public sealed partial class Network:IDisposable {
     }
     void PortalResult(string id,string state,string message,Dictionary<string,object> result,string journal) {
         lock(portalGate) { portalResults[id]=new Dictionary<string,object>{{"id",id},{"state",state},{"message",message},{"result",result}}; J.Atomic(journal,J.Write(portalResults.Values.ToArray())); }
+    }
+    /// <summary>
+    /// Runs one portal command and journals its outcome: running while it reports progress, then
+    /// success, unconfirmed or failed, so the next sync hands the result back to the portal.
+    /// </summary>
+    void PortalExecute(Dictionary<string,object> command,CancellationToken token,string journal) {
+        string id=J.S(command,"id","");
+        try {
+            var result=PortalExecute(command,token,delegate(string message){PortalResult(id,"running",message,new Dictionary<string,object>(),journal);},delegate(Dictionary<string,object> accepted){PortalResult(id,"running",J.S(accepted,"message",""),accepted,journal);});
+            PortalResult(id,J.B(result,"unconfirmed",false)?"unconfirmed":"success",J.S(result,"message","操作完成"),result,journal);
+        } catch(Exception ex) { PortalResult(id,ex is OperationCanceledException?"unconfirmed":"failed",UserText.Error(ex),new Dictionary<string,object>(),journal); }
     }
     static bool PortalNeedsSlot(Dictionary<string,object> command){
         Dictionary<string,object> body=J.Map(J.Get(command,"body"));

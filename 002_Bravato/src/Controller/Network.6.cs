@@ -66,6 +66,22 @@ namespace Bravato.Controller
             }
         }
 
+        /// <summary>
+        /// Linux and cloud rigs return overclock receipts only with their details, so a request
+        /// still pending is read back every 3 s for two minutes after it was sent.
+        /// </summary>
+        async Task OsReceipts(CancellationToken token)
+        {
+            while (!token.IsCancellationRequested)
+            {
+                foreach (var worker in fleet.Snapshot().Where(w => w.Command == "overclock_v2" && w.PendingOcId != "" && (OsCompatibility.IsLinux(w) || w.Route == "cloud") && (DateTime.UtcNow - w.OcLogAt).TotalMinutes < 2))
+                    try { RefreshOverclock(worker, token); }
+                    catch (OperationCanceledException) { return; }
+                    catch (Exception ex) { fleet.OcWaiting(worker.Id, worker.PendingOcId, "已发送，正在读取超频结果：" + UserText.Error(ex)); }
+                try { await Task.Delay(3000, token); } catch (OperationCanceledException) { return; }
+            }
+        }
+
         public async Task<OcApplyResult[]> ApplyOverclocksAsync(Dictionary<string, Dictionary<string, object>> commands, CancellationToken token, IProgress<OcApplyResult> progress)
         {
             var captured = commands.ToDictionary(p => p.Key, p => J.Clone(p.Value));

@@ -355,7 +355,7 @@ namespace Bravato.Controller
                 tasks.Add(Task.Factory.StartNew(() => Heartbeat(token), CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default));
                 tasks.Add(Task.Run(() => new CoreUpdates(settings, () => fleet.Snapshot().ToArray()).Run(token)));
                 tasks.Add(Task.Run(() => OsReceipts(token)));
-                tasks.Add(Task.Run(() => OsTelemetryPoll(token)));
+                tasks.Add(Task.Run(() => PollOsAsync(token)));
                 tasks.Add(Task.Factory.StartNew(() => PortalLoop(token), CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default));
                 Status = "监听 UDP " + J.I(s, "listen_port", 0) + " / 日志 " + J.I(s, "log_port", 0) + " / HTTP " + J.I(s, "http_port", 0);
                 logs.Add("", "群控", Status, 2, false, true, "");

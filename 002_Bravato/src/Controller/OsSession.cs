@@ -41,6 +41,7 @@ namespace Bravato.Controller {
             if (!J.B(status, "os", false) || J.S(status, "pcid", "") != identity) throw new OsIdentityException();
             return response;
         }
+        public Dictionary<string, object> Details() { return Status(CancellationToken.None); }
         public void ReturnToHive(CancellationToken token, bool reboot = true) {
             Status(token);
             Request("api/action", new Dictionary<string, object> { {"action", "deactivate" }, { "confirm", true }, { "reboot", reboot } }, token, response => ReadBody(response, 4096));

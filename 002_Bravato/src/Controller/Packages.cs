@@ -72,7 +72,7 @@ namespace Bravato.Controller {
             } catch(Exception) { token.ThrowIfCancellationRequested(); if(cancel.IsCancellationRequested) throw new IOException("下载超时，请检查网络后重试"); throw; }
             }
         }
-        public string Stage(string type,Dictionary<string,object> package,CancellationToken token,Action<long,long> progress) {
+        public string Stage(string type,Dictionary<string,object> package,CancellationToken token,Action<long,long> progress=null) {
             ValidatePackage(package);
             var locker=coreDownloads.GetOrAdd(Path.Combine(root,J.S(package,"hash","").ToLowerInvariant()),key=>new SemaphoreSlim(1));
             locker.Wait(token); try{return StageOnce(type,package,token,progress);}finally{locker.Release();}
@@ -101,7 +101,7 @@ namespace Bravato.Controller {
             if(!File.Exists(path) || File.ReadAllText(path)!=next) J.Atomic(path,next);
             return bak;
         }
-        public string StageCore(Dictionary<string,object> core,CancellationToken token,Action<long,long> progress) {
+        public string StageCore(Dictionary<string,object> core,CancellationToken token,Action<long,long> progress=null) {
             if(!Hash(J.S(core,"hash",""))) throw new InvalidDataException("内核摘要无效");
             return StageCoreOnce(core,token,progress);
         }

@@ -24,7 +24,7 @@ public void Ok(string name,Action action){var b=View.Get<Button>(name);if(b==nul
 /// <summary>
 /// Returns null when the dialog is cancelled.
 /// </summary>
-public static string Input(IWin32Window owner,string title,string hint,string value){using(var form=new ResourceDialog("frmInput")){form.Text=title;form.View.TextOf("lblHint",hint);form.View.TextOf("edtName",value);form.Ok("btnOK",()=>{});return form.ShowDialog(owner)==DialogResult.OK?form.View.TextOf("edtName"):null;}}
+public static string Input(IWin32Window owner,string title,string hint,string value=""){using(var form=new ResourceDialog("frmInput")){form.Text=title;form.View.TextOf("lblHint",hint);form.View.TextOf("edtName",value);form.Ok("btnOK",()=>{});return form.ShowDialog(owner)==DialogResult.OK?form.View.TextOf("edtName"):null;}}
 /// <summary>
 /// Names that are not found are ignored.
 /// </summary>
