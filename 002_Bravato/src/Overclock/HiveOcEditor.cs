@@ -34,9 +34,11 @@ root.Controls.Add(toolbar,0,0);
 header.Dock=DockStyle.Fill;header.Margin=Padding.Empty;header.BackColor=OcVisual.Header;
 // The header is drawn at the list's client width so its columns line up with rows when the
 // scrollbar is shown.
-header.Paint+=delegate(object s,PaintEventArgs e){if(allMode)OcAllRow.DrawHeader(e.Graphics,Font,Math.Max(1,list.ClientSize.Width));else if(modeSwitch)OcCardEditRow.DrawHeader(e.Graphics,Font,Math.Max(1,list.ClientSize.Width));else OcVisual.DrawHeader(e.Graphics,Font,Math.Max(1,list.ClientSize.Width));};
+header.Paint+=delegate(object s,PaintEventArgs e){if(allMode)OcAllRow.DrawHeader(e.Graphics,Font,Math.Max(1,list.DisplayRectangle.Width));else if(modeSwitch)OcCardEditRow.DrawHeader(e.Graphics,Font,Math.Max(1,list.DisplayRectangle.Width));else OcVisual.DrawHeader(e.Graphics,Font,Math.Max(1,list.DisplayRectangle.Width));};
 root.Controls.Add(header,0,1);
-list.Dock=DockStyle.Fill;list.Margin=Padding.Empty;list.AutoScroll=true;list.SizeChanged+=delegate{LayoutRows();};root.Controls.Add(list,0,2);var footer=new Panel{Dock=DockStyle.Fill,Margin=Padding.Empty};
+// Mono shows the scrollbar only after the first layout with a handle, so the rows are laid out
+// once more then.
+list.Dock=DockStyle.Fill;list.Margin=Padding.Empty;list.AutoScroll=true;list.SizeChanged+=delegate{LayoutRows();};list.HandleCreated+=delegate{list.BeginInvoke((Action)LayoutRows);};root.Controls.Add(list,0,2);var footer=new Panel{Dock=DockStyle.Fill,Margin=Padding.Empty};
 // The footer reserves space on the right for close, apply and the progress bar, but only for those
 // that are visible.
 status.Text="点击行末“设置”设置单卡，或使用“全部设置”。";status.AutoEllipsis=true;status.Bounds=UiDpi.Rect(0,1,620,17);footer.Controls.Add(status);legend.Text="频率 MHz；功耗 W。参数灰字为超频方案，黑字为实际读数。";legend.ForeColor=OcVisual.Muted;legend.Bounds=UiDpi.Rect(0,19,620,17);legend.AutoEllipsis=true;footer.Controls.Add(legend);close.Text="关闭";close.Size=UiDpi.Size(65,25);close.UseVisualStyleBackColor=true;close.Visible=false;footer.Controls.Add(close);footer.Controls.Add(refreshProgress);applyMachine.Size=UiDpi.Size(65,25);applyMachine.AccessibleName="提交全部单卡超频设置";applyMachine.Click+=delegate{try{ApplyEdits();}catch(Exception ex){Status(UserText.Error(ex));}};footer.Controls.Add(applyMachine);Action arrangeFooter=delegate{int right=Math.Max(0,footer.Width-(close.Visible?UiDpi.Px(78):0)-(applyMachine.Visible?UiDpi.Px(73):0));legend.Width=right;status.Width=Math.Max(0,right-(refreshProgress.Visible?UiDpi.Px(128):0));refreshProgress.Bounds=new Rectangle(right-UiDpi.Px(120),UiDpi.Px(3),UiDpi.Px(120),UiDpi.Px(12));close.Location=new Point(footer.Width-UiDpi.Px(65),UiDpi.Px(6));applyMachine.Location=new Point(footer.Width-(close.Visible?UiDpi.Px(143):UiDpi.Px(65)),UiDpi.Px(6));close.BringToFront();};
@@ -143,10 +145,11 @@ public void AcceptEdits(IEnumerable<string> workers){var ids=new HashSet<string>
 /// AutoScrollMinSize so the scrollbar decision is made before widths are chosen.
 /// </summary>
 void LayoutRows(){if(layingOut)return;layingOut=true;try{var height=list.Controls.Cast<Control>().Sum(c=>c.Height);var y=list.AutoScrollPosition.Y;list.SuspendLayout();foreach(Control c in list.Controls){c.Margin=Padding.Empty;c.SetBounds(0,y,1,c.Height);y+=c.Height;}list.AutoScrollMinSize=new Size(0,height);
-// The second pass sizes rows to the client width after the scrollbar settles. Y starts at
+// The second pass sizes rows to the width beside the scrollbar once it settles (Mono counts the
+// scrollbar inside ClientSize, so DisplayRectangle gives that width). Y starts at
 // AutoScrollPosition.Y, which is zero or negative, because child coordinates are relative to the
 // scrolled view.
-list.ResumeLayout(true);var width=Math.Max(1,list.ClientSize.Width-1);y=list.AutoScrollPosition.Y;foreach(Control c in list.Controls){c.SetBounds(0,y,width,c.Height);y+=c.Height;}header.Invalidate();}finally{layingOut=false;}}
+list.ResumeLayout(true);var width=Math.Max(1,list.DisplayRectangle.Width-1);y=list.AutoScrollPosition.Y;foreach(Control c in list.Controls){c.SetBounds(0,y,width,c.Height);y+=c.Height;}header.Invalidate();}finally{layingOut=false;}}
 /// <summary>
 /// A null card means every card. Targets are always copies.
 /// </summary>

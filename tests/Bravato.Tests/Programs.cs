@@ -1,0 +1,49 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+
+namespace Bravato.Tests {
+    /// <summary>
+    /// Runs the built programs as users run them (mono, their own output folder), with the stand-ins
+    /// of stubs/ first on PATH, a copy of the stand-in GPU file and a registry of the test's own.
+    /// </summary>
+    public sealed class Programs : IDisposable {
+        public static readonly string Root = Up(AppDomain.CurrentDomain.BaseDirectory);
+        public static string Client => Path.Combine(Root, "001_Bravato/bin/Debug/bravato.exe");
+        public static string NvTool => Path.Combine(Root, "001_Bravato/bin/Debug/tools/nvtool.exe");
+        public static string Controller => Path.Combine(Root, "002_Bravato/bin/Debug/bravato-controller.exe");
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "bravato-test-" + Guid.NewGuid().ToString("N"));
+        public string Gpus => Path.Combine(Dir, "gpus.json");
+        public string Calls => Path.Combine(Dir, "calls.log");
+        public Programs() {
+            Directory.CreateDirectory(Dir);
+            File.Copy(Path.Combine(Root, "stubs/nvapi-gpus.json"), Gpus);
+        }
+        static string Up(string dir) { while (!File.Exists(Path.Combine(dir, "Bravato.slnx"))) dir = Path.GetDirectoryName(dir.TrimEnd('/')); return dir; }
+        public string Path_(string name) => Path.Combine(Dir, name);
+        public Process Start(string exe, params string[] args) {
+            var info = new ProcessStartInfo("mono", "--debug \"" + exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\""))) {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Path.GetDirectoryName(exe) };
+            info.EnvironmentVariables["PATH"] = Path.Combine(Root, "stubs/bin") + ":" + Environment.GetEnvironmentVariable("PATH");
+            info.EnvironmentVariables["BRAVATO_NVAPI_GPUS"] = Gpus;
+            info.EnvironmentVariables["BRAVATO_STUB_LOG"] = Calls;
+            info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Dir, "registry");
+            return Process.Start(info);
+        }
+        /// <summary>Runs to the end and returns the exit code and what it printed.</summary>
+        public (int Code, string Output) Run(string exe, params string[] args) {
+            using (var p = Start(exe, args)) {
+                var output = new StringBuilder();
+                p.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+                p.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+                p.BeginOutputReadLine(); p.BeginErrorReadLine();
+                if (!p.WaitForExit(240000)) { p.Kill(); throw new TimeoutException(exe + " " + string.Join(" ", args)); }
+                p.WaitForExit();
+                return (p.ExitCode, output.ToString());
+            }
+        }
+        public void Dispose() { try { Directory.Delete(Dir, true); } catch { } }
+    }
+}
