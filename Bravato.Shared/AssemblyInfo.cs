@@ -1,3 +1,4 @@
 using System.Runtime.CompilerServices;
 [assembly: InternalsVisibleTo("bravato")]
 [assembly: InternalsVisibleTo("bravato-controller")]
+[assembly: InternalsVisibleTo("nvtool")]

@@ -2,7 +2,8 @@
 // only the members that HiveNvidia.cs, NvidiaControl.cs and startup-oc-safe.cs use. It is a device
 // stand-in: it presents the GPUs listed in the JSON file named by the environment variable
 // BRAVATO_NVAPI_GPUS (default: nvapi-gpus.json beside this DLL; no file, no GPUs) and keeps in that
-// file what is set on them, so every process sees the same cards. stubs/nvapi-gpus.json is a sample
+// file what is set on them, so every process sees the same cards; the NVML stand-in (stubs/nvml/nvml.c)
+// reads and writes the same file. stubs/nvapi-gpus.json is a sample
 // with two GPUs. Units as the callers read them: clock deltas in kHz, power in per cent mille,
 // temperatures in °C, fan levels in percent, fan policy 1 = manual. A GPU without a section
 // ("core", "mem", "power", "thermal", "fans") doesn't support it.
