@@ -303,6 +303,15 @@ namespace Bravato.Controller
             // the listening sockets open.
             if (!SetHandleInformation(s.Handle, 1, 0)) throw new Win32Exception(Marshal.GetLastWin32Error());
         }
+        /// <summary>
+        /// Off Windows a listener cannot be rebound while closed connections linger in TIME_WAIT
+        /// unless it reuses the address, which there still refuses a second listener.
+        /// </summary>
+        private static void Exclusive(TcpListener listener)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) listener.ExclusiveAddressUse = true;
+            else listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+        }
         public static IPEndPoint Resolve(string host, int port)
         {
             IPAddress[] all; IPAddress address;
@@ -333,11 +342,11 @@ namespace Bravato.Controller
                 udp.Client.ReceiveTimeout = 1000;
                 udp.Client.SendTimeout = 3000;
                 logServer = new TcpListener(bind, J.I(s, "log_port", 0));
-                logServer.ExclusiveAddressUse = true;
+                Exclusive(logServer);
                 logServer.Start(64);
                 NoInherit(logServer.Server);
                 httpServer = new TcpListener(bind, J.I(s, "http_port", 0));
-                httpServer.ExclusiveAddressUse = true;
+                Exclusive(httpServer);
                 httpServer.Start(64);
                 NoInherit(httpServer.Server);
                 if (J.B(s, "enable_kwqk", false)) tasks.Add(Task.Run(delegate
