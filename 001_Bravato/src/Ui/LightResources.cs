@@ -111,7 +111,8 @@ namespace Bravato.Ui
 
         public static void Attach(Control control)
         {
-            if (control == null || control.IsDisposed) return;
+            // Forms never scroll themselves; hooking a form's window under Mono shrinks its client area.
+            if (control == null || control.IsDisposed || control is Form) return;
             if (!(control is ScrollableControl) && !(control is ScrollBar) && !(control is TextBoxBase) &&
                 !(control is ListBox) && !(control is ListView) && !(control is TreeView)) return;
 
