@@ -54,6 +54,8 @@ namespace Bravato.Controller {
                 // Preview pages run offline, without the network or a login.
                 bool offline = Array.IndexOf(args, "--offline") >= 0 || page != "" || render != "";
                 var settings = new Settings(root); var fleet = new Fleet(settings); var logs = new LogBook(root); var catalog = new Catalog(settings, false);
+                // Fleet notices (a rig comes online, a switch goes unconfirmed) go to the log.
+                fleet.Notice = (id, text, kind) => logs.Add(id, (fleet.Find(id) ?? new Worker { Id = id }).Name, text, kind);
                 var access = new AccessControl(settings);
                 if (!offline && !access.PromptLogin(null)) return 0;
                 if (page != "" || render != "") fleet.Receive(new Dictionary<string, object> { { "cmd", "broadcast" }, { "pcid", "demo-0" }, { "worker", "demo-0" }, { "app_ver", "5.0.34" },
