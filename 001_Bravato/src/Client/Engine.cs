@@ -194,10 +194,11 @@ namespace Bravato.Client
         }
         void Configure(Dictionary<string,object> cmd)
         {
-            // The plan holds the settings to write; a computer name, a pagefile size and autorun also
-            // change the system, each before its setting is saved.
+            // The plan holds the settings to write; a computer name, system switches, a pagefile size
+            // and autorun also change the system, each before the settings are saved.
             var config=settings.Snapshot();var plan=ClientParameters.Plan(config,cmd);
             if(plan.ContainsKey("computer_name")){ComputerIdentity.Request(settings.Root,J.S(plan,"computer_name",""));plan.Remove("computer_name");}
+            foreach(var item in J.List(J.Get(plan,"system_menu")))OriginalSystemMenu.Request(settings.Root,Convert.ToString(item));plan.Remove("system_menu");
             if(plan.ContainsKey("dyn_vmem_size"))VirtualMemory.Request(settings.Root,J.S(config,"dyn_vmem_drive",Path.GetPathRoot(Environment.SystemDirectory)),J.I(plan,"dyn_vmem_size",0));
             if(plan.ContainsKey("autorun")&&J.B(plan,"autorun",false)!=J.B(config,"autorun",false))SystemActions.SetAutorun(J.B(plan,"autorun",false),settings.Root);
             settings.Update(d=>{foreach(var p in plan)d[p.Key]=p.Value;});
