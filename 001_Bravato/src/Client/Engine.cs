@@ -94,13 +94,15 @@ namespace Bravato.Client
             }
         }
         /// <summary>
-        /// A command that names a core carries its own task, which replaces the saved one once the
-        /// core is running; otherwise the saved task is started. wait delays the start in seconds.
+        /// A command that names a core carries its own task, which is saved once the core is
+        /// running; otherwise the saved task is started. wait delays the start in seconds.
         /// </summary>
         void Start(Dictionary<string,object> cmd,CancellationToken token)
         {
             int wait=J.I(cmd,"wait",0);if(wait>0){Log("将在 "+wait+" 秒后开始挖矿",1);if(token.WaitHandle.WaitOne(wait*1000))token.ThrowIfCancellationRequested();}
-            var next=settings.Task();bool given=J.S(cmd,"corename","")!="";if(given)foreach(var k in next.Keys.ToArray())if(cmd.ContainsKey(k))next[k]=cmd[k];
+            // The command's other keys stay in the task: core_request and the controller's address
+            // lead the core download back to the controller that sent it.
+            var next=settings.Task();bool given=J.S(cmd,"corename","")!="";foreach(var k in cmd.Keys)if(given||!next.ContainsKey(k))next[k]=cmd[k];
             Stop(false);
             lock(gate){task=next;pool=0;endpoints=BackupPool.Endpoints(next);}
             recovery.Reset();Boot(token);
