@@ -12,12 +12,19 @@ touch -d "2000-01-01 00:00:00" "$work/bravatocpu" "$work"/bravatocpu/*
 hash=$(md5sum "$work/core.7z" | cut -c1-32)
 rm -f "$bin"/data/*.bak && cp "$work/core.7z" "$bin/data/$hash.bak"
 cp "$src/../7za.exe" "$bin/tools/7za.exe" && chmod +x "$bin/tools/7za.exe"
-python3 - "$hash" "$bin/data/bravato.cores.db" <<'PY'
-import json, sys, zlib
-core = {"corename": "bravatocpu_1.0", "corever": 1, "hash": sys.argv[1], "url": sys.argv[1] + ".bak",
-        "coins": [{"name": "cpu", "exe": "{app}/exts/bravatocpu/bravato-cpu", "unit": "H/s",
-                   "cmd": "`{exe}` -o {server} -u {wallet}[workerdot]{worker} {add}"}]}
-data = bytearray(zlib.compress(json.dumps([core]).encode("utf-8")))
-for i in range(1, 65): data[i] ^= i
-open(sys.argv[2], "wb").write(data)
-PY
+# The catalog is a zlib stream (one stored deflate block) of the JSON list, bytes 1-64 XORed with
+# their index, as Wire.Catalog reads it.
+cat > "$work/pack.c" <<'C'
+#include <stdio.h>
+int main(void) {
+    static unsigned char json[65535], out[65600]; size_t n = fread(json, 1, sizeof json, stdin), k = 0;
+    unsigned a = 1, b = 0; for (size_t i = 0; i < n; i++) { a = (a + json[i]) % 65521; b = (b + a) % 65521; }
+    out[k++] = 0x78; out[k++] = 0x01; out[k++] = 1; out[k++] = n & 255; out[k++] = n >> 8; out[k++] = ~n & 255; out[k++] = (~n >> 8) & 255;
+    for (size_t i = 0; i < n; i++) out[k++] = json[i];
+    out[k++] = b >> 8; out[k++] = b & 255; out[k++] = a >> 8; out[k++] = a & 255;
+    for (int i = 1; i <= 64 && i < (int)k; i++) out[i] ^= i;
+    return fwrite(out, 1, k, stdout) != k;
+}
+C
+gcc -o "$work/pack" "$work/pack.c"
+printf '[{"corename":"bravatocpu_1.0","corever":1,"hash":"%s","url":"%s.bak","coins":[{"name":"cpu","exe":"{app}/exts/bravatocpu/bravato-cpu","unit":"H/s","cmd":"`{exe}` -o {server} -u {wallet}[workerdot]{worker} {add}"}]}]' "$hash" "$hash" | "$work/pack" > "$bin/data/bravato.cores.db"
