@@ -94,13 +94,15 @@ namespace Bravato.Client
             }
         }
         /// <summary>
-        /// A command that names a core carries its own task, which replaces the saved one once the
-        /// core is running; otherwise the saved task is started. wait delays the start in seconds.
+        /// A command that names a core carries its own task, which is saved once the core is
+        /// running; otherwise the saved task is started. wait delays the start in seconds.
         /// </summary>
         void Start(Dictionary<string,object> cmd,CancellationToken token)
         {
             int wait=J.I(cmd,"wait",0);if(wait>0){Log("将在 "+wait+" 秒后开始挖矿",1);if(token.WaitHandle.WaitOne(wait*1000))token.ThrowIfCancellationRequested();}
-            var next=settings.Task();bool given=J.S(cmd,"corename","")!="";if(given)foreach(var k in next.Keys.ToArray())if(cmd.ContainsKey(k))next[k]=cmd[k];
+            // The command's other keys stay in the task: core_request and the controller's address
+            // lead the core download back to the controller that sent it.
+            var next=settings.Task();bool given=J.S(cmd,"corename","")!="";foreach(var k in cmd.Keys)if(given||!next.ContainsKey(k))next[k]=cmd[k];
             Stop(false);
             lock(gate){task=next;pool=0;endpoints=BackupPool.Endpoints(next);}
             recovery.Reset();Boot(token);
@@ -194,7 +196,14 @@ namespace Bravato.Client
         }
         void Configure(Dictionary<string,object> cmd)
         {
-            ClientParameters.Plan(settings.Snapshot(),cmd);
+            // The plan holds the settings to write; a computer name, system switches, a pagefile size
+            // and autorun also change the system, each before the settings are saved.
+            var config=settings.Snapshot();var plan=ClientParameters.Plan(config,cmd);
+            if(plan.ContainsKey("computer_name")){ComputerIdentity.Request(settings.Root,J.S(plan,"computer_name",""));plan.Remove("computer_name");}
+            foreach(var item in J.List(J.Get(plan,"system_menu")))OriginalSystemMenu.Request(settings.Root,Convert.ToString(item));plan.Remove("system_menu");
+            if(plan.ContainsKey("dyn_vmem_size"))VirtualMemory.Request(settings.Root,J.S(config,"dyn_vmem_drive",Path.GetPathRoot(Environment.SystemDirectory)),J.I(plan,"dyn_vmem_size",0));
+            if(plan.ContainsKey("autorun")&&J.B(plan,"autorun",false)!=J.B(config,"autorun",false))SystemActions.SetAutorun(J.B(plan,"autorun",false),settings.Root);
+            settings.Update(d=>{foreach(var p in plan)d[p.Key]=p.Value;});
             SettingsReceipt.Complete(settings,cmd,true,SettingsReceipt.Success(cmd));Log(SettingsReceipt.Success(cmd),2);
         }
         void Install(Dictionary<string,object> cmd,CancellationToken token)
