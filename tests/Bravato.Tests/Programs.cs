@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 
 namespace Bravato.Tests {
     /// <summary>
@@ -43,6 +44,27 @@ namespace Bravato.Tests {
                 p.WaitForExit();
                 return (p.ExitCode, output.ToString());
             }
+        }
+        /// <summary>
+        /// Writes a rig's bravato.config: the Controller at 127.0.0.1, no discovery, the rig's own
+        /// ports, and whatever the test adds (a JSON object's members, without the braces).
+        /// </summary>
+        public string Rig(string name, int listenPort = 9168, int httpPort = 9166, string extra = "") {
+            string root = Path_(name); Directory.CreateDirectory(root);
+            File.WriteAllText(Path.Combine(root, "bravato.config"), "{\"worker\":\"" + name + "\",\"DefaultSvrIp\":\"127.0.0.1\",\"auto_detect_server\":false," +
+                "\"listen_port\":" + listenPort + ",\"http_port\":" + httpPort + ",\"cores_directory\":\"" + Path.Combine(root, "exts") + "\",\"desktop_directory\":\"" + Path.Combine(root, "desk") + "\"" + (extra == "" ? "" : "," + extra) + "}");
+            return root;
+        }
+        /// <summary>Starts a headless Client on a rig folder; a file named exit there stops it.</summary>
+        public Process Headless(string root, int seconds = 120) => Start(Client, "--headless", "--data", root, "--seconds", seconds.ToString());
+        public static void Stop(string root, Process process) {
+            File.WriteAllText(Path.Combine(root, "exit"), "");
+            if (!process.WaitForExit(30000)) process.Kill();
+        }
+        /// <summary>Polls until the condition holds, or fails the test with the message.</summary>
+        public static void WaitFor(Func<bool> condition, string message, int seconds = 60) {
+            var end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition()) { if (DateTime.UtcNow > end) throw new TimeoutException(message); Thread.Sleep(250); }
         }
         public void Dispose() { try { Directory.Delete(Dir, true); } catch { } }
     }
