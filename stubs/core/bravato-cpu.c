@@ -3,8 +3,10 @@
    the Windows-API stand-in. It mines nothing: each thread ("device") hashes an 80-byte header with
    FNV-1a on the CPU, and the measured rate goes to the host's callback table every second. It tries
    the pool given with -o over TCP and writes connect and failure lines to the miner log, which the
-   Client watches. Options: -o pool, -u user, --threads N. Built with -DSTANDALONE it is the core's
-   command-line program and prints the rate instead. */
+   Client watches. The devices are the stand-in GPUs of $BRAVATO_NVAPI_GPUS when there are any: one
+   thread each, named after them, with their temperature, fan and power reported from that file as a
+   core reports the GPUs it mines on. Options: -o pool, -u user, --threads N. Built with -DSTANDALONE
+   it is the core's command-line program and prints the rate instead. */
 #include <errno.h>
 #include <netdb.h>
 #include <stdarg.h>
@@ -21,6 +23,7 @@ typedef void (*IntFn)(void *, int);
 typedef void (*FloatFn)(void *, float);
 typedef void (*DoubleFn)(void *, double);
 typedef void (*GpuFloatFn)(void *, int, float);
+typedef void (*GpuIntFn)(void *, int, int);
 
 static volatile int running;
 static int threads = 1;
@@ -28,6 +31,8 @@ static double scale = 1;
 static char pool[256], user[256], logpath[1024];
 static void *host;
 static uint64_t counts[64];
+static char names[64][64];
+static int gpus;
 static pthread_t workers[64], reporter, connector;
 static pthread_mutex_t loglock = PTHREAD_MUTEX_INITIALIZER;
 
@@ -87,9 +92,25 @@ static void *work(void *arg) {
 
 #define SLOT(i) ((*(void ***)host)[i])
 
+static const char *value(const char *p, const char *key) { if (!(p = strstr(p, key))) return NULL; for (p += strlen(key); *p == ' ' || *p == ':'; p++); return p; }
+
+/* Reads the GPU file: the names, and each GPU's temperature, first fan's level and power in W. */
+static int read_gpus(int *t, int *f, int *w) {
+    static char text[65536]; const char *file = getenv("BRAVATO_NVAPI_GPUS"), *p = text, *v; FILE *in = file ? fopen(file, "r") : NULL; int n = 0;
+    if (!in) return 0;
+    text[fread(text, 1, sizeof text - 1, in)] = 0; fclose(in);
+    for (; n < 64 && (p = value(p, "\"name\"")) && *p == '"'; n++) {
+        sscanf(p + 1, "%63[^\"]", names[n]);
+        if ((v = value(p, "\"temperature\""))) t[n] = atoi(v);
+        if ((v = value(p, "\"level\""))) f[n] = atoi(v);
+        if ((v = value(p, "\"power_usage_mw\""))) w[n] = atoi(v) / 1000;
+    }
+    return n;
+}
+
 /* Every second: the rate of each thread over the last second, in the coin's unit. */
 static void *report(void *arg) {
-    uint64_t last[64] = {0}; struct timespec a, b; clock_gettime(CLOCK_MONOTONIC, &a); int ticks = 0;
+    uint64_t last[64] = {0}; struct timespec a, b; clock_gettime(CLOCK_MONOTONIC, &a); int ticks = 0, t[64], f[64], w[64];
     while (running) {
         sleep(1); clock_gettime(CLOCK_MONOTONIC, &b);
         double seconds = (b.tv_sec - a.tv_sec) + (b.tv_nsec - a.tv_nsec) / 1e9, total = 0; a = b;
@@ -98,6 +119,7 @@ static void *report(void *arg) {
             uint64_t now = __atomic_load_n(&counts[i], __ATOMIC_RELAXED); double rate = (now - last[i]) / seconds / scale; last[i] = now; total += rate;
             if (host) ((GpuFloatFn)SLOT(11))(host, i, (float)rate);
         }
+        if (host && gpus) for (int i = 0, n = read_gpus(t, f, w); i < n && i < threads; i++) { ((GpuIntFn)SLOT(12))(host, i, f[i]); ((GpuIntFn)SLOT(13))(host, i, t[i]); ((GpuIntFn)SLOT(14))(host, i, w[i]); }
         if (host) { ((DoubleFn)SLOT(9))(host, (double)time(NULL)); ((FloatFn)SLOT(10))(host, (float)total); }
         if (!host || ++ticks % 30 == 0) note("speed %.2f (%d threads)", total, threads);
     }
@@ -135,7 +157,8 @@ unsigned char dllStartMiner(unsigned char kind, unsigned char mode, const uint16
     utf8(command, line, sizeof line); utf8(log, logpath, sizeof logpath); utf8(unit, units, sizeof units);
     scale = units[0] == 'K' ? 1e3 : units[0] == 'M' ? 1e6 : units[0] == 'G' ? 1e9 : units[0] == 'T' ? 1e12 : 1;
     note("bravato-cpu stand-in core: %s", line);
-    threads = 1; pool[0] = user[0] = 0; options(line); host = callback; running = 1;
+    int t[64], f[64], w[64]; gpus = read_gpus(t, f, w);
+    threads = gpus ? gpus : 1; pool[0] = user[0] = 0; options(line); host = callback; running = 1;
     memset(counts, 0, sizeof counts);
     for (int i = 0; i < threads; i++) pthread_create(&workers[i], NULL, work, (void *)(intptr_t)i);
     pthread_create(&reporter, NULL, report, NULL);
@@ -158,7 +181,7 @@ unsigned char dllResumeMiner(void) { return running; }
 unsigned char dllGetMoreAddParams(unsigned char mode, unsigned char kind, unsigned char enabled, uint16_t **buffer, int capacity) { return 0; }
 
 unsigned char dllGetGpuName(int i, uint16_t *buffer, int capacity) {
-    char name[64]; int n = snprintf(name, sizeof name, "CPU hash thread %d", i);
+    char name[64]; int n = i >= 0 && i < gpus ? snprintf(name, sizeof name, "%s", names[i]) : snprintf(name, sizeof name, "CPU hash thread %d", i);
     if (!running || i < 0 || i >= threads || capacity <= n) return 0;
     for (int k = 0; k <= n; k++) buffer[k] = (unsigned char)name[k];
     return 1;

@@ -391,6 +391,7 @@ namespace Bravato.Client
             // download.
             var backupServer = BackupPool.Validate(J.S(task, "backup_pool_server", ""), J.S(task, "pool_server", ""));
             var root = InstallCore(core, coin, task, token, false);
+            ClientDownloads.Progress(settings, J.S(task, "core_request", ""), "ready");
             var storage = new CoreStorage(settings);
             var exe = ResolveExe(root, J.S(coin, "exe", ""));
             var cmd = J.S(coin, "cmd", "");
