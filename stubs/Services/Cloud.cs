@@ -1,0 +1,94 @@
+// Stand-in for the maker's cloud download server (the programs' cloud_url). It serves, from the
+// plain files of a data folder (default stubs/Services/cloud), what the programs ask it for:
+//   /X.php            the rows of X.json (cores.php, pools.php, clientver.php, controllerver.php,
+//                     driver.php, news2.php, help2.php), keeping only those of the query's os when it
+//                     names one (a row without os is os 0); cores.php and pools.php in the programs'
+//                     catalog container (Wire.Catalog), the others as JSON
+//   /os/drivers.json  os/drivers.json (the Linux driver catalogue) in its envelope {"payload": base64}
+//   /NAME             the file NAME of the data folder (mail-releases.json, packages by name)
+//   /HASH.bak         the package whose MD5 is HASH
+//   POST /logerror.php  a usage or installation report: printed, and answered "ok"
+// A row with "package" (a file, relative to the repository; * matches the build's file name) or
+// "build" (a build folder, with the "files" to take from it) stands for a package: the row is
+// served with its "hash" (MD5), "sha256" and, unless set, "url" (HASH.bak) computed from the
+// package. A "build" package is the zip that the update code unpacks: the files, the exe named
+// by "exe" with the row's "ver" stamped as its file version, and FILES-SHA256.json.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using Map = System.Collections.Generic.Dictionary<string, object>;
+
+namespace Bravato.Services {
+sealed class Cloud {
+ readonly string data;
+ public Cloud(string data) { this.data = data; }
+ public void Run(int port) { Program.Http("cloud", port, Serve); }
+ Tuple<int, string, byte[]> Serve(string method, string path, Dictionary<string, string> query, byte[] body) {
+  if (path == "/logerror.php" && method == "POST") { Console.WriteLine("report: " + Encoding.UTF8.GetString(body)); return Ok("text/plain", Encoding.UTF8.GetBytes("ok")); }
+  if (path.EndsWith(".php")) {
+   var file = Path.Combine(data, path.Substring(1, path.Length - 5) + ".json"); if (!File.Exists(file)) return NotFound();
+   string os; var rows = Rows(file).Where(r => !query.TryGetValue("os", out os) || Program.S(r, "os", "0") == os).ToArray();
+   return path == "/cores.php" || path == "/pools.php" ? Ok("application/octet-stream", Program.Catalog(rows)) : Ok("application/json", Encoding.UTF8.GetBytes(Program.Json.Serialize(rows)));
+  }
+  if (path == "/os/drivers.json") return Ok("application/json", Encoding.UTF8.GetBytes(Program.Json.Serialize(new Map { { "payload", Convert.ToBase64String(Encoding.UTF8.GetBytes(Program.Json.Serialize(new Map { { "releases", Rows(Path.Combine(data, "os/drivers.json")) } }))) } })));
+  var named = Path.GetFullPath(Path.Combine(data, path.TrimStart('/')));
+  if (named.StartsWith(data + "/") && File.Exists(named)) return Ok("application/octet-stream", File.ReadAllBytes(named));
+  if (path.EndsWith(".bak")) {
+   var hash = path.Substring(1, path.Length - 5).ToLowerInvariant();
+   bool known; lock (packages) known = packages.ContainsKey(hash);
+   if (!known) foreach (var f in Directory.GetFiles(data, "*.json", SearchOption.AllDirectories)) try { Rows(f); } catch (Exception) { }
+   lock (packages) if (packages.ContainsKey(hash)) return Ok("application/octet-stream", packages[hash]);
+  }
+  return NotFound();
+ }
+ static Tuple<int, string, byte[]> Ok(string type, byte[] b) { return Tuple.Create(200, type, b); }
+ static Tuple<int, string, byte[]> NotFound() { return Tuple.Create(404, "text/plain", Encoding.UTF8.GetBytes("not found")); }
+ readonly Dictionary<string, byte[]> packages = new Dictionary<string, byte[]>();
+ Map[] Rows(string file) { var v = Program.Json.DeserializeObject(File.ReadAllText(file)); return ((v as object[]) ?? (object[])((Map)v)["releases"]).Cast<Map>().Select(Row).ToArray(); }
+ /// <summary>The row as served: a package row gets the hashes and address of its package.</summary>
+ Map Row(Map row) {
+  byte[] b = row.ContainsKey("build") ? Zip(row) : row.ContainsKey("package") ? File.ReadAllBytes(Find(Program.S(row, "package"))) : null;
+  if (b == null) return row;
+  string md5; using (var h = MD5.Create()) md5 = Hex(h.ComputeHash(b));
+  using (var h = SHA256.Create()) row["sha256"] = Hex(h.ComputeHash(b));
+  row["hash"] = md5; if (!row.ContainsKey("url")) row["url"] = md5 + ".bak";
+  lock (packages) packages[md5] = b;
+  row.Remove("build"); row.Remove("files"); row.Remove("package"); return row;
+ }
+ static string Hex(byte[] b) { return BitConverter.ToString(b).Replace("-", "").ToLowerInvariant(); }
+ static string Find(string relative) {
+  var full = Path.Combine(Program.Root, relative); var found = Directory.GetFiles(Path.GetDirectoryName(full), Path.GetFileName(full));
+  if (found.Length != 1) throw new FileNotFoundException("no single package " + full); return found[0];
+ }
+ static byte[] Zip(Map row) {
+  var folder = Path.Combine(Program.Root, Program.S(row, "build")); var manifest = new List<Map>(); var m = new MemoryStream();
+  using (var z = new ZipArchive(m, ZipArchiveMode.Create, true)) {
+   foreach (var name in ((object[])row["files"]).Cast<string>().Where(n => File.Exists(Path.Combine(folder, n)))) {
+    var b = File.ReadAllBytes(Path.Combine(folder, name)); if (name == Program.S(row, "exe")) b = Stamp(b, Program.S(row, "ver"));
+    Add(z, name, b, File.GetLastWriteTime(Path.Combine(folder, name)));
+    using (var h = SHA256.Create()) manifest.Add(new Map { { "path", name }, { "bytes", b.Length }, { "sha256", Hex(h.ComputeHash(b)) } });
+   }
+   Add(z, "FILES-SHA256.json", Encoding.UTF8.GetBytes(Program.Json.Serialize(manifest)), new DateTime(2000, 1, 1));
+  }
+  return m.ToArray();
+ }
+ static void Add(ZipArchive z, string name, byte[] b, DateTime at) { var e = z.CreateEntry(name, CompressionLevel.Optimal); e.LastWriteTime = at; using (var s = e.Open()) s.Write(b, 0, b.Length); }
+ /// <summary>
+ /// Writes the version into the FileVersion string of the exe's version resource, which is what
+ /// FileVersionInfo reads; it must have as many characters as the build's.
+ /// </summary>
+ static byte[] Stamp(byte[] exe, string version) {
+  var key = Encoding.Unicode.GetBytes("FileVersion\0"); int at = -1;
+  for (int i = exe.Length - key.Length; i >= 0 && at < 0; i--) if (exe.Skip(i).Take(key.Length).SequenceEqual(key)) at = i + key.Length;
+  if (at < 0) throw new InvalidDataException("no version resource");
+  while (exe[at] == 0) at++;
+  int end = at; while (exe[end] != 0 || exe[end + 1] != 0) end += 2;
+  if ((end - at) / 2 != version.Length) throw new InvalidDataException("the version " + version + " must have as many characters as " + Encoding.Unicode.GetString(exe, at, end - at));
+  var copy = (byte[])exe.Clone(); Encoding.Unicode.GetBytes(version, 0, version.Length, copy, at); return copy;
+ }
+}
+}
