@@ -28,6 +28,9 @@ static class Program {
   int port = int.Parse(Arg("--port", service == "cloud" ? "8480" : service == "relay" ? "3620" : service == "pool" ? "3333" : "4650"));
   switch (service) {
    case "cloud": new Cloud(Path.GetFullPath(Arg("--data", Path.Combine(Root, "stubs/Services/cloud")))).Run(port); return 0;
+   case "relay": new Relay().Run(port); return 0;
+   case "pool": Pool.Run(port); return 0;
+   case "mail": new Mail(Arg("--cert", ""), Arg("--user", ""), Arg("--secret", ""), Path.GetFullPath(Arg("--mail", "mail"))).Run(port); return 0;
   }
   Console.Error.WriteLine("usage: Services.exe cloud|relay|pool|mail [--port N] [--data DIR] [--cert PFX --user ADDRESS --secret PASSWORD --mail DIR]");
   return 2;

@@ -50,5 +50,5 @@ namespace Bravato.Client{public static class Wire {public const int MaxMessage=6
  /// Bytes 3–18 come from the digest and 35–50 from id, which needs 32 hex characters. The port is
  /// little-endian in bytes 51–52.
  /// </summary>
- public static byte[] Registration(int account,string id,int peerPort){var b=new byte[53];b[0]=35;b[2]=145;string k=J.Digest(account.ToString(CultureInfo.InvariantCulture)+"REGISTRATION_SALT_PLACEHOLDER");for(int i=0;i<16;i++){b[3+i]=Convert.ToByte(k.Substring(i*2,2),16);b[35+i]=Convert.ToByte(id.Substring(i*2,2),16);}b[51]=(byte)peerPort;b[52]=(byte)(peerPort>>8);return b;}
+ public static byte[] Registration(int account,string id,int peerPort){var b=new byte[53];b[0]=35;b[2]=145;string k=J.Digest(account.ToString(CultureInfo.InvariantCulture)+"REGISTRATION_SALT");for(int i=0;i<16;i++){b[3+i]=Convert.ToByte(k.Substring(i*2,2),16);b[35+i]=Convert.ToByte(id.Substring(i*2,2),16);}b[51]=(byte)peerPort;b[52]=(byte)(peerPort>>8);return b;}
 }}
