@@ -86,6 +86,7 @@ namespace Bravato.Client
                 case "set_fan":{int fan=J.I(cmd,"fan",0);new NvidiaControl(settings.Root).ApplyFan(fan);settings.Update(d=>d["FanSpeed"]=fan);Log(fan==0?"风扇已恢复驱动控制":"风扇已设置为 "+fan+"%",2);break;}
                 case "start_update":{var stage=ClientUpdate.Download(settings,cmd,token,(text,kind)=>Log(text,kind));if(stage!=null)UpgradeApplication(stage);break;}
                 case "install_app":Install(cmd,token);break;
+                case "dyn2static":{string ip=SystemActions.Static();SettingsReceipt.Complete(settings,cmd,true,"已改为静态地址 "+ip);Log("已改为静态地址 "+ip,2);break;}
                 case "exec":using(Process.Start(new ProcessStartInfo(Path.Combine(Environment.SystemDirectory,"cmd.exe"),"/c "+J.S(cmd,"str","")){UseShellExecute=false,CreateNoWindow=true})){}Log("已执行系统命令："+J.S(cmd,"str",""),2);break;
                 case "reboot":case "reboot_batch":case "shutdown":case "shutdown_batch":Log(name.StartsWith("reboot")?"正在重启矿机":"正在关闭矿机",1);SystemActions.Power(name.StartsWith("reboot"));break;
                 case "reboot_app":RestartApplication();break;

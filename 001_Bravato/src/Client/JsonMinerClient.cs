@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
@@ -37,6 +38,35 @@ namespace Bravato.Client
                 PowerArguments(reboot)){UseShellExecute=false,CreateNoWindow=true}))
                 if(!process.WaitForExit(10000)||process.ExitCode != 0)
                     throw new IOException("Windows 未接受关机或重启请求，请检查权限");
+        }
+        /// <summary>
+        /// The rig's network adapter: the first that is up, not loopback, and has an IPv4 address;
+        /// null when there is none.
+        /// </summary>
+        public static NetworkInterface Adapter()
+        {
+            return NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(n=>n.OperationalStatus==OperationalStatus.Up&&n.NetworkInterfaceType!=NetworkInterfaceType.Loopback&&
+                n.GetIPProperties().UnicastAddresses.Any(u=>u.Address.AddressFamily==AddressFamily.InterNetwork));
+        }
+        /// <summary>
+        /// Makes the adapter's current IPv4 address, mask, gateway and DNS servers static through
+        /// netsh, and returns the address.
+        /// </summary>
+        public static string Static()
+        {
+            NetworkInterface nic=Adapter();if(nic==null)throw new IOException("没有找到可设置的网卡");
+            IPInterfaceProperties ip=nic.GetIPProperties();UnicastIPAddressInformation a=ip.UnicastAddresses.First(u=>u.Address.AddressFamily==AddressFamily.InterNetwork);
+            IPAddress gateway=ip.GatewayAddresses.Select(g=>g.Address).FirstOrDefault(g=>g.AddressFamily==AddressFamily.InterNetwork);
+            Netsh("interface ipv4 set address name="+J.Quote(nic.Name)+" static "+a.Address+" "+a.IPv4Mask+(gateway==null?"":" "+gateway));
+            IPAddress[] dns=ip.DnsAddresses.Where(x=>x.AddressFamily==AddressFamily.InterNetwork).ToArray();
+            for(int i=0;i<dns.Length;i++)Netsh("interface ipv4 "+(i==0?"set dnsservers name="+J.Quote(nic.Name)+" static "+dns[i]+" primary":"add dnsservers name="+J.Quote(nic.Name)+" "+dns[i]+" index="+(i+1)));
+            return a.Address.ToString();
+        }
+        static void Netsh(string arguments)
+        {
+            using(Process process=Process.Start(new ProcessStartInfo(Path.Combine(Environment.SystemDirectory,"netsh.exe"),arguments){UseShellExecute=false,CreateNoWindow=true}))
+                if(!process.WaitForExit(30000)||process.ExitCode != 0)
+                    throw new IOException("Windows 未接受静态地址设置，请检查权限");
         }
     }
     // One background queue bounds concurrent network transfers.

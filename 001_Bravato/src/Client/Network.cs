@@ -123,6 +123,7 @@ namespace Bravato.Client
             var names=gpu.Select(g=>J.S(g,"name","")).Where(x=>x!="").ToArray();
             int nvidia=names.Count(x=>x.IndexOf("NVIDIA",StringComparison.OrdinalIgnoreCase)>=0||x.Contains("RTX")||x.Contains("GTX")||x.Contains("CMP"));
             int amd=names.Count(x=>x.IndexOf("AMD",StringComparison.OrdinalIgnoreCase)>=0||x.IndexOf("Radeon",StringComparison.OrdinalIgnoreCase)>=0);
+            var nic=SystemActions.Adapter();if(nic!=null)p["mac"]=string.Join(":",nic.GetPhysicalAddress().GetAddressBytes().Select(b=>b.ToString("x2")));
             p["driver_version"]=J.Get(NvidiaControl.Cached(),"driver");
             p["restart_count"]=engine.Restarts;
             p["gpu_count"]=running?J.I(live,"gpu_count",live_gpu.Count):nvidia_gpu.Count;

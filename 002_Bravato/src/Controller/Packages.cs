@@ -39,8 +39,8 @@ namespace Bravato.Controller {
             byte[] b = DownloadBytes(J.S(settings.Snapshot(),"cloud_url","").TrimEnd('/')+"/"+file+"?os="+(linux?"1":"0")+"&a=0&n=1&ver=0"+(type=="client" && !linux?"&channel=replica":""),4*1024*1024,token);
             object value = J.Read(Encoding.UTF8.GetString(b));
             if (!(value is object[])) throw new InvalidDataException("版本列表须为 JSON 数组");
-            var arr = J.List(value).Select(J.Map).Where(d=>J.I(d,"os")==(linux?1:0) && J.S(d,"company","")!="a" && (!linux || J.S(d,"ext","")=="deb")).Select(J.Clone);
-            if(type=="server") return arr.Where(PackageDialog.IsControllerPackage).Select(d=>{d["url"]=new Uri(new Uri(J.S(settings.Snapshot(),"cloud_url","").TrimEnd('/')+"/"),J.S(d,"url","")).AbsoluteUri;return d;}).OrderByDescending(d=>ControllerVersion(J.S(d,"ver",""))).ToList();
+            var arr = J.List(value).Select(J.Map).Where(d=>J.I(d,"os")==(linux?1:0) && J.S(d,"company","")!="a" && (!linux || J.S(d,"ext","")=="deb")).Select(J.Clone).Select(d=>{d["url"]=new Uri(new Uri(J.S(settings.Snapshot(),"cloud_url","").TrimEnd('/')+"/"),J.S(d,"url","")).AbsoluteUri;return d;});
+            if(type=="server") return arr.Where(PackageDialog.IsControllerPackage).OrderByDescending(d=>ControllerVersion(J.S(d,"ver",""))).ToList();
             return arr.OrderByDescending(d=>J.I(d,"verint")).ToList();
         }
         public static Version ControllerVersion(string value){Version v;return Version.TryParse(value,out v)?new Version(v.Major,v.Minor,Math.Max(0,v.Build),Math.Max(0,v.Revision)):new Version(0,0,0,0);}
