@@ -111,7 +111,9 @@ namespace Bravato.Ui
 
         public static void Attach(Control control)
         {
-            if (control == null || control.IsDisposed) return;
+            // A form is left alone: under Mono a second window procedure on a form handle makes
+            // its frame count twice, shrinking the client area.
+            if (control == null || control.IsDisposed || control is Form) return;
             if (!(control is ScrollableControl) && !(control is ScrollBar) && !(control is TextBoxBase) &&
                 !(control is ListBox) && !(control is ListView) && !(control is TreeView)) return;
 
