@@ -111,8 +111,7 @@ namespace Bravato.Ui
 
         public static void Attach(Control control)
         {
-            // A form is left alone: under Mono a second window procedure on a form handle makes
-            // its frame count twice, shrinking the client area.
+            // Forms never scroll themselves; hooking a form's window under Mono shrinks its client area.
             if (control == null || control.IsDisposed || control is Form) return;
             if (!(control is ScrollableControl) && !(control is ScrollBar) && !(control is TextBoxBase) &&
                 !(control is ListBox) && !(control is ListView) && !(control is TreeView)) return;
