@@ -65,6 +65,10 @@ int ReleaseDC(H w,H dc){return 0;}
 int TrackMouseEvent(H track){return 0;}
 int RedrawWindow(H w,H rect,H region,unsigned flags){return 0;}
 int DwmSetWindowAttribute(H w,int attribute,H value,int size){return (int)0x80004001;}
+/* There is no display mode to change here: the request is recorded like SetComputerNameEx and
+   refused with DISP_CHANGE_FAILED. */
+int ChangeDisplaySettingsW(const char *mode,unsigned flags){const char *log=getenv("BRAVATO_STUB_LOG");FILE *f=log?fopen(log,"a"):0;
+ if(f){fprintf(f,"ChangeDisplaySettingsW %dx%d\n",*(const int *)(mode+172),*(const int *)(mode+176));fclose(f);}return -1;}
 /* shell32: one block holding the pointer table and the strings, freed by LocalFree. The program
    name ends at whitespace or its closing quote; then 2n backslashes and a quote give n backslashes
    and toggle quoting, 2n+1 give n and a literal quote, and "" inside quotes is a literal quote. */
