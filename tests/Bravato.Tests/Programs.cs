@@ -1,9 +1,12 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.ExceptionServices;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 
 namespace Bravato.Tests {
     /// <summary>
@@ -65,6 +68,36 @@ namespace Bravato.Tests {
         public static void WaitFor(Func<bool> condition, string message, int seconds = 60) {
             var end = DateTime.UtcNow.AddSeconds(seconds);
             while (!condition()) { if (DateTime.UtcNow > end) throw new TimeoutException(message); Thread.Sleep(250); }
+        }
+        /// <summary>Runs the body on a thread of its own for Windows Forms (STA), and rethrows its failure.</summary>
+        public static void OnUiThread(Action body) {
+            Exception error = null;
+            var thread = new Thread(() => { try { body(); } catch (Exception x) { error = x; } });
+            thread.SetApartmentState(ApartmentState.STA); thread.Start();
+            if (!thread.Join(120000)) throw new TimeoutException("the UI thread did not end");
+            if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+        }
+        /// <summary>
+        /// Calls open, which shows modal windows, and hands each window that opens to the next step, from the
+        /// message loop. A window that opens when the steps have run out, or one still open after 30 s, is
+        /// cancelled and fails the call, as does a step that throws.
+        /// </summary>
+        public static void Modal(Action open, params Action<Form>[] steps) {
+            var seen = new HashSet<Form>(Application.OpenForms.Cast<Form>()); int next = 0; string fault = null; var end = DateTime.UtcNow.AddSeconds(30);
+            using (var timer = new System.Windows.Forms.Timer { Interval = 50 }) {
+                timer.Tick += (s, e) => {
+                    var form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.Modal && !seen.Contains(f));
+                    if (form != null) {
+                        seen.Add(form);
+                        if (next == steps.Length) { fault = fault ?? "unexpected window " + form.Name + " " + form.Text; form.DialogResult = DialogResult.Cancel; return; }
+                        var step = steps[next++];
+                        form.BeginInvoke((Action)(() => { try { step(form); } catch (Exception x) { fault = fault ?? x.ToString(); form.DialogResult = DialogResult.Cancel; } }));
+                    } else if (DateTime.UtcNow > end) foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray()) { fault = fault ?? "still open: " + f.Name + " " + f.Text; f.DialogResult = DialogResult.Cancel; }
+                };
+                timer.Start(); open(); timer.Stop();
+            }
+            if (fault != null) throw new Exception(fault);
+            if (next < steps.Length) throw new Exception(next + " of " + steps.Length + " windows opened");
         }
         public void Dispose() { try { Directory.Delete(Dir, true); } catch { } }
     }
