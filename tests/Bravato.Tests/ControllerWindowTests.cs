@@ -89,5 +89,38 @@ namespace Bravato.Tests {
                 Assert.True(access.Login("admin", "secret", now.AddSeconds(31)));
             }
         }
+            /// <summary>The window each menu item, button and key opens through Run, told by its class, form or caption.</summary>
+        static readonly string[][] Windows = {
+            new[] { "actStartBatch", "StartDialog" }, new[] { "actStartAll", "开始挖矿" }, new[] { "N5", "开始挖矿" }, new[] { "actStopBatch", "停止挖矿" }, new[] { "N6", "停止挖矿" },
+            new[] { "actOverlockBatch", "HiveOverclockDialog" }, new[] { "N30", "HiveOverclockDialog" }, new[] { "actBatchSet", "BatchParameterDialog" }, new[] { "N15", "WorkerSettingsDialog" },
+            new[] { "actRebootBatch", "frmBatchShutdown" }, new[] { "mmiReboot", "frmBatchShutdown" }, new[] { "actPoolMgr", "PoolDialog" }, new[] { "actSet", "SettingsDialog" },
+            new[] { "actUpdateServer", "升级群控" }, new[] { "actUpdateClient", "升级矿工" }, new[] { "actInstallDrv", "DriverDialog" }, new[] { "actFileTransfer", "FileTransferDialog" },
+            new[] { "actAutoWorker", "frmAutoWorkerName" }, new[] { "actClean", "frmCleanOptions" }, new[] { "actExec", "一键运行" }, new[] { "actTestSigning", "设置驱动测试模式" },
+            new[] { "actDyn2Static", "设置静态地址" }, new[] { "actExport", "frmExport" }, new[] { "actRightMgr", "RightsDialog" }, new[] { "N11", "新建分组" }, new[] { "mmiGroupMgr", "GroupsDialog" },
+            new[] { "N27", "备注" }, new[] { "N13", "frmSelectCols" }, new[] { "N31", "保存视图" }, new[] { "actViewMgr", "ViewsDialog" }, new[] { "N21", "清空日志" }, new[] { "N22", "清空日志" },
+            new[] { "N23", "清空日志" }, new[] { "mmiDelAllRepairLog", "清空日志" }, new[] { "N24", "Save" }, new[] { "N1", "删除矿机" } };
+
+        [Fact]
+        public void EveryMenuItemAndButtonOpensItsWindowOrDoesItsAction() => Programs.OnUiThread(() => {
+            using (var c = new Console(19300)) {
+                foreach (var pair in Windows) {
+                    string opened = null;
+                    try { Programs.Modal(() => c.Run(pair[0]), form => { opened = form.GetType().Name + " " + form.Name + " " + form.Text; form.DialogResult = DialogResult.Cancel; }); }
+                    catch (Exception x) { throw new Exception(pair[0], x); }
+                    Assert.True(opened.Contains(pair[1]), pair[0] + " opened " + opened);
+                }
+                foreach (var action in new[] { "actRemote", "mmiScreenCtrl" }) {
+                    Programs.Modal(() => c.Run(action));
+                    var remote = Application.OpenForms.OfType<RemoteScreenForm>().Single(); remote.Close();
+                }
+                var repair = c.Form.Controls.Find("PanelRepairLog", true)[0]; bool shown = repair.Visible;
+                Programs.Modal(() => c.Run("actRepairLog")); Assert.NotEqual(shown, repair.Visible);
+                foreach (var step in new[] { "mmiUnselectAll", "", "mmiSelectAll", "rig-1", "mmiInvertSelect", "", "actSelAll", "rig-1" }.Select((x, i) => new { x, i }).GroupBy(x => x.i / 2, x => x.x)) {
+                    Programs.Modal(() => c.Run(step.First())); Assert.Equal(step.Last(), string.Join(",", c.Form.Grid.Targets()));
+                }
+                Programs.Modal(() => c.Run("mmiRecountHashrate")); Assert.Contains(c.Logs.Snapshot(), d => J.S(d, "msg", "").StartsWith("重新统计算力"));
+                Programs.Modal(() => c.Run("actClose")); Assert.True(c.Form.IsDisposed);
+            }
+        });
     }
 }

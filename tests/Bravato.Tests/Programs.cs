@@ -79,8 +79,8 @@ namespace Bravato.Tests {
         }
         /// <summary>
         /// Calls open, which shows modal windows, and hands each window that opens to the next step, from the
-        /// message loop. A window that opens when the steps have run out, or one still open after 30 s, is
-        /// cancelled and fails the call, as does a step that throws.
+        /// message loop, waiting for windows that open later. A window that opens when the steps have run out,
+        /// or one still open after 30 s, is cancelled and fails the call, as does a step that throws.
         /// </summary>
         public static void Modal(Action open, params Action<Form>[] steps) {
             var seen = new HashSet<Form>(Application.OpenForms.Cast<Form>()); int next = 0; string fault = null; var end = DateTime.UtcNow.AddSeconds(30);
@@ -94,7 +94,9 @@ namespace Bravato.Tests {
                         form.BeginInvoke((Action)(() => { try { step(form); } catch (Exception x) { fault = fault ?? x.ToString(); form.DialogResult = DialogResult.Cancel; } }));
                     } else if (DateTime.UtcNow > end) foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray()) { fault = fault ?? "still open: " + f.Name + " " + f.Text; f.DialogResult = DialogResult.Cancel; }
                 };
-                timer.Start(); open(); timer.Stop();
+                timer.Start(); open();
+                while (next < steps.Length && DateTime.UtcNow < end) { Application.DoEvents(); Thread.Sleep(20); }
+                timer.Stop();
             }
             if (fault != null) throw new Exception(fault);
             if (next < steps.Length) throw new Exception(next + " of " + steps.Length + " windows opened");
