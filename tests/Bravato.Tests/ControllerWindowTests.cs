@@ -83,6 +83,17 @@ namespace Bravato.Tests {
         });
 
         [Fact]
+        public void TheLockRefusesEveryActionUntilALogin() => Programs.OnUiThread(() => {
+            using (var c = new Console()) {
+                c.Access.SaveUser("admin", "", "secret", new[] { "admin" });
+                var button = (Button)c.Form.Controls.Find("btnLock", true)[0]; button.PerformClick();
+                Programs.Modal(() => c.Run("actSet"), refused => { Assert.IsNotType<SettingsDialog>(refused); refused.DialogResult = DialogResult.OK; });
+                Programs.Modal(() => button.PerformClick(), login => { Type(login, "edtUserId", "admin"); Type(login, "edtPwd", "secret"); Click(login, "Button1"); });
+                Opens(c, "actSet", "SettingsDialog");
+            }
+        });
+
+        [Fact]
         public void FiveFailedLoginsLockTheIdForThirtySeconds() {
             using (var files = new Programs()) {
                 var access = new AccessControl(new Settings(files.Dir)); var now = DateTime.UtcNow;
