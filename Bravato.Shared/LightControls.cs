@@ -155,7 +155,7 @@ namespace Bravato {
     /// picker; a wallet's button shows or hides the masked address instead.
     /// </summary>
     public class PickerEdit : UserControl {
-        readonly LightTextBox box = new LightTextBox { Dock = DockStyle.Fill };
+        readonly LightTextBox box = new LightTextBox { Dock = DockStyle.Fill, AutoSize = false };
         readonly Label button = new Label { Dock = DockStyle.Right, Width = 20, Text = "…", TextAlign = ContentAlignment.MiddleCenter, Cursor = Cursors.Hand, BackColor = LightStyle.Surface };
         Image normal, hot;
         public bool IsWallet;
