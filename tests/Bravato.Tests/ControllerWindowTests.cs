@@ -58,7 +58,7 @@ namespace Bravato.Tests {
                         Assert.Equal(new byte[] { 0xF0, 0x0E }, reply);
                     }
                     using (var tcp = new TcpClient()) tcp.Connect("127.0.0.1", 19264);
-                    using (var web = new WebClient()) Assert.Throws<WebException>(() => web.DownloadString("http://127.0.0.1:19267/none"));
+                    using (var web = new WebClient()) Assert.NotEmpty(web.DownloadData("http://127.0.0.1:19267/bravato.cores.db"));
                     Assert.False(controller.HasExited);
                     Assert.False(File.Exists(p.Path_("fatal.log")));
                 } finally { controller.Kill(); controller.WaitForExit(); }
