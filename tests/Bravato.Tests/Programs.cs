@@ -27,9 +27,11 @@ namespace Bravato.Tests {
         }
         static string Up(string dir) { while (!File.Exists(Path.Combine(dir, "Bravato.slnx"))) dir = Path.GetDirectoryName(dir.TrimEnd('/')); return dir; }
         public string Path_(string name) => Path.Combine(Dir, name);
-        public Process Start(string exe, params string[] args) {
-            var info = new ProcessStartInfo("mono", "--debug \"" + exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\""))) {
-                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Path.GetDirectoryName(exe) };
+        public Process Start(string exe, params string[] args) => Launch("mono", "--debug \"" + exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")), Path.GetDirectoryName(exe));
+        /// <summary>Starts any command with the same environment, in the given folder.</summary>
+        public Process Launch(string file, string arguments, string folder) {
+            var info = new ProcessStartInfo(file, arguments) {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = folder };
             info.EnvironmentVariables["PATH"] = Path.Combine(Root, "stubs/bin") + ":" + Environment.GetEnvironmentVariable("PATH");
             info.EnvironmentVariables["BRAVATO_NVAPI_GPUS"] = Gpus;
             info.EnvironmentVariables["BRAVATO_STUB_LOG"] = Calls;
