@@ -34,6 +34,7 @@ namespace Bravato.Tests {
             info.EnvironmentVariables["BRAVATO_NVAPI_GPUS"] = Gpus;
             info.EnvironmentVariables["BRAVATO_STUB_LOG"] = Calls;
             info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Dir, "registry");
+            info.EnvironmentVariables["FONTCONFIG_FILE"] = Path.Combine(Root, "Bravato.Shared/fonts.conf");
             return Process.Start(info);
         }
         /// <summary>Runs to the end and returns the exit code and what it printed.</summary>
