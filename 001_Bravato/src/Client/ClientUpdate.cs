@@ -77,7 +77,7 @@ namespace Bravato.Client {
    // The helper is a copy of this executable that runs from the stage folder, so it never locks
    // the files it replaces. Its config comes from beside the executable, or from the base
    // directory if that file is missing.
-   string helper=Path.Combine(stage,"update-helper.exe");File.Copy(Program.Executable,helper);string config=File.Exists(Program.Executable+".config")?Program.Executable+".config":Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"bravato.exe.config");File.Copy(config,helper+".config",true);using(Process start=Process.Start(new ProcessStartInfo(helper,"--apply-client-update "+J.Quote(stage)){UseShellExecute=false,CreateNoWindow=true,WorkingDirectory=stage})){}
+   string helper=Path.Combine(stage,"update-helper.exe");File.Copy(Program.Executable,helper);string config=File.Exists(Program.Executable+".config")?Program.Executable+".config":Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"bravato.exe.config");File.Copy(config,helper+".config",true);File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"Bravato.Shared.dll"),Path.Combine(stage,"Bravato.Shared.dll"),true);using(Process start=Process.Start(new ProcessStartInfo(helper,"--apply-client-update "+J.Quote(stage)){UseShellExecute=false,CreateNoWindow=true,WorkingDirectory=stage})){}
   }
   /// <summary>
   /// The source is copied to a temporary name beside the target and then swapped in, so the staged
@@ -90,7 +90,7 @@ namespace Bravato.Client {
   /// </summary>
   static void SafeTarget(string file,string root){string p=file;while(p!=null&&p.Length>=root.TrimEnd('\\').Length){if(File.Exists(p)||Directory.Exists(p)){FileAttributes a=File.GetAttributes(p);if((a&FileAttributes.ReparsePoint)!=0)throw new IOException("升级目标不能包含链接："+p);}p=Path.GetDirectoryName(p);}}
   public static int Apply(string folder){
-   string stage=Path.GetFullPath(folder);var job=J.Map(J.Read(File.ReadAllText(Path.Combine(stage,"job.json"))));string root=Path.GetFullPath(J.S(job,"root",""));string target=Path.GetFullPath(J.S(job,"target",""));if(!stage.StartsWith(Path.Combine(root,"updates")+"\\",StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("升级暂存路径无效");
+   string stage=Path.GetFullPath(folder);var job=J.Map(J.Read(File.ReadAllText(Path.Combine(stage,"job.json"))));string root=Path.GetFullPath(J.S(job,"root",""));string target=Path.GetFullPath(J.S(job,"target",""));if(!stage.StartsWith(Path.Combine(root,"updates")+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("升级暂存路径无效");
    string entry=J.S(job,"entry","");if(Path.GetFileName(entry)!=entry||!entry.EndsWith(".exe",StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("客户端入口无效");
    // Jobs created more than 15 minutes before or after now are rejected.
    DateTime created;if(!DateTime.TryParse(J.S(job,"created",""),out created)||(DateTime.UtcNow-created.ToUniversalTime()).Duration()>TimeSpan.FromMinutes(15))throw new InvalidDataException("升级任务已过期");
