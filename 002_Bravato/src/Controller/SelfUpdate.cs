@@ -54,6 +54,7 @@ namespace Bravato.Controller {
    VerifyStage(stage);ValidateExecutable(stagedApp);
    File.Copy(stagedApp,helper,true);
    if(File.Exists(stagedApp+".config"))File.Copy(stagedApp+".config",helper+".config",true);
+   File.Copy(Path.Combine(target,"Bravato.Shared.dll"),Path.Combine(stage,"Bravato.Shared.dll"),true);
    using(Process current=Process.GetCurrentProcess())
     J.Atomic(Path.Combine(stage,"job.json"),J.Write(new System.Collections.Generic.Dictionary<string,object>{{"target",target},{"data",dataRoot},{"pid",current.Id},{"started_filetime",current.StartTime.ToUniversalTime().ToFileTimeUtc().ToString(CultureInfo.InvariantCulture)}}));
    Process.Start(new ProcessStartInfo{FileName=helper,Arguments="--apply-update "+J.Quote(stage)+" --data "+J.Quote(dataRoot),UseShellExecute=false,CreateNoWindow=true,WindowStyle=ProcessWindowStyle.Hidden});
