@@ -10,8 +10,8 @@
 //   POST /logerror.php  a usage or installation report: printed, and answered "ok"
 // A row with "package" (a file, relative to the repository; * matches the build's file name) or
 // "build" (a build folder, with the "files" to take from it) stands for a package: the row is
-// served with its "hash" (MD5), "sha256" and, unless set, "url" (HASH.bak) computed from the
-// package. A "build" package is the zip that the update code unpacks: the files, the exe named
+// served with its "hash" (MD5), "sha256" and, unless set, "url" (http://HOST/HASH.bak) computed from
+// the package. A "build" package is the zip that the update code unpacks: the files, the exe named
 // by "exe" with the row's "ver" stamped as its file version, and FILES-SHA256.json.
 using System;
 using System.Collections.Generic;
@@ -27,7 +27,8 @@ sealed class Cloud {
  readonly string data;
  public Cloud(string data) { this.data = data; }
  public void Run(int port) { Program.Http("cloud", port, Serve); }
- Tuple<int, string, byte[]> Serve(string method, string path, Dictionary<string, string> query, byte[] body) {
+ Tuple<int, string, byte[]> Serve(string method, string path, Dictionary<string, string> query, Dictionary<string, string> headers, byte[] body) {
+  string host; origin = headers.TryGetValue("Host", out host) ? "http://" + host + "/" : "";
   if (path == "/logerror.php" && method == "POST") { Console.WriteLine("report: " + Encoding.UTF8.GetString(body)); return Ok("text/plain", Encoding.UTF8.GetBytes("ok")); }
   if (path.EndsWith(".php")) {
    var file = Path.Combine(data, path.Substring(1, path.Length - 5) + ".json"); if (!File.Exists(file)) return NotFound();
@@ -48,6 +49,7 @@ sealed class Cloud {
  static Tuple<int, string, byte[]> Ok(string type, byte[] b) { return Tuple.Create(200, type, b); }
  static Tuple<int, string, byte[]> NotFound() { return Tuple.Create(404, "text/plain", Encoding.UTF8.GetBytes("not found")); }
  readonly Dictionary<string, byte[]> packages = new Dictionary<string, byte[]>();
+ [ThreadStatic] static string origin;
  Map[] Rows(string file) { var v = Program.Json.DeserializeObject(File.ReadAllText(file)); return ((v as object[]) ?? (object[])((Map)v)["releases"]).Cast<Map>().Select(Row).ToArray(); }
  /// <summary>The row as served: a package row gets the hashes and address of its package.</summary>
  Map Row(Map row) {
@@ -55,7 +57,7 @@ sealed class Cloud {
   if (b == null) return row;
   string md5; using (var h = MD5.Create()) md5 = Hex(h.ComputeHash(b));
   using (var h = SHA256.Create()) row["sha256"] = Hex(h.ComputeHash(b));
-  row["hash"] = md5; if (!row.ContainsKey("url")) row["url"] = md5 + ".bak";
+  row["hash"] = md5; if (!row.ContainsKey("url")) row["url"] = origin + md5 + ".bak";
   lock (packages) packages[md5] = b;
   row.Remove("build"); row.Remove("files"); row.Remove("package"); return row;
  }
@@ -83,7 +85,7 @@ sealed class Cloud {
  /// </summary>
  static byte[] Stamp(byte[] exe, string version) {
   var key = Encoding.Unicode.GetBytes("FileVersion\0"); int at = -1;
-  for (int i = exe.Length - key.Length; i >= 0 && at < 0; i--) if (exe.Skip(i).Take(key.Length).SequenceEqual(key)) at = i + key.Length;
+  for (int i = exe.Length - key.Length; i >= 0 && at < 0; i--) { int n = 0; while (n < key.Length && exe[i + n] == key[n]) n++; if (n == key.Length) at = i + key.Length; }
   if (at < 0) throw new InvalidDataException("no version resource");
   while (exe[at] == 0) at++;
   int end = at; while (exe[end] != 0 || exe[end + 1] != 0) end += 2;

@@ -44,23 +44,24 @@ static class Program {
   while (true) { var c = l.AcceptTcpClient(); new Thread(() => { using (c) try { serve(c); } catch (Exception x) { Console.WriteLine("error: " + x.Message); } }) { IsBackground = true }.Start(); }
  }
  /// <summary>
- /// A small HTTP/1.1 server, one request a connection: handle gets the method, the path, the query
- /// and the body, and returns the status, the content type and the body. With a certificate (a PFX
+ /// A small HTTP/1.1 server, one request a connection: handle gets the method, the path, the query,
+ /// the headers and the body, and returns the status, the content type and the body. With a certificate (a PFX
  /// file) it speaks HTTPS.
  /// </summary>
- public static void Http(string service, int port, Func<string, string, Dictionary<string, string>, byte[], Tuple<int, string, byte[]>> handle, X509Certificate2 certificate = null) {
+ public static void Http(string service, int port, Func<string, string, Dictionary<string, string>, Dictionary<string, string>, byte[], Tuple<int, string, byte[]>> handle, X509Certificate2 certificate = null) {
   Accept(Listen(service, port), c => {
    Stream s = c.GetStream();
    if (certificate != null) { var ssl = new SslStream(s); ssl.AuthenticateAsServer(certificate, false, System.Security.Authentication.SslProtocols.Tls12, false); s = ssl; }
    var head = new List<byte>(); while (head.Count < 65536 && !(head.Count >= 4 && head[head.Count - 1] == 10 && head[head.Count - 2] == 13 && head[head.Count - 3] == 10)) { int b = s.ReadByte(); if (b < 0) return; head.Add((byte)b); }
    var lines = Encoding.ASCII.GetString(head.ToArray()).Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
    var first = lines[0].Split(' '); var target = first[1]; int q = target.IndexOf('?');
-   var length = lines.Skip(1).Select(h => h.Split(new[] { ':' }, 2)).Where(h => h[0].Trim().Equals("Content-Length", StringComparison.OrdinalIgnoreCase)).Select(h => int.Parse(h[1].Trim())).FirstOrDefault();
+   var headers = lines.Skip(1).Select(h => h.Split(new[] { ':' }, 2)).Where(h => h.Length == 2).GroupBy(h => h[0].Trim(), StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.Last()[1].Trim(), StringComparer.OrdinalIgnoreCase);
+   string value; int length = headers.TryGetValue("Content-Length", out value) ? int.Parse(value) : 0;
    var body = new byte[length]; for (int n = 0, r; n < length; n += r) if ((r = s.Read(body, n, length - n)) <= 0) return;
    var query = q < 0 ? new Dictionary<string, string>() : target.Substring(q + 1).Split('&').Select(p => p.Split(new[] { '=' }, 2)).ToDictionary(p => Uri.UnescapeDataString(p[0]), p => p.Length > 1 ? Uri.UnescapeDataString(p[1].Replace('+', ' ')) : "");
    var path = Uri.UnescapeDataString(q < 0 ? target : target.Substring(0, q));
    Tuple<int, string, byte[]> reply;
-   try { reply = handle(first[0], path, query, body); } catch (Exception x) { reply = Tuple.Create(500, "text/plain", Encoding.UTF8.GetBytes(x.Message)); }
+   try { reply = handle(first[0], path, query, headers, body); } catch (Exception x) { reply = Tuple.Create(500, "text/plain", Encoding.UTF8.GetBytes(x.Message)); }
    Console.WriteLine(service + ": " + first[0] + " " + target + " " + reply.Item1);
    var answer = Encoding.ASCII.GetBytes("HTTP/1.1 " + reply.Item1 + " " + (reply.Item1 == 200 ? "OK" : "Error") + "\r\nContent-Type: " + reply.Item2 + "\r\nContent-Length: " + reply.Item3.Length + "\r\nConnection: close\r\n\r\n");
    s.Write(answer, 0, answer.Length); s.Write(reply.Item3, 0, reply.Item3.Length); s.Flush();
