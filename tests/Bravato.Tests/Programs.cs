@@ -15,6 +15,9 @@ namespace Bravato.Tests {
         public static string Client => Path.Combine(Root, "001_Bravato/bin/Debug/bravato.exe");
         public static string NvTool => Path.Combine(Root, "001_Bravato/bin/Debug/tools/nvtool.exe");
         public static string Controller => Path.Combine(Root, "002_Bravato/bin/Debug/bravato-controller.exe");
+        public static string Services => Path.Combine(Root, "stubs/Services/bin/Debug/Services.exe");
+        /// <summary>Variables of the test's own for the programs it starts.</summary>
+        public readonly System.Collections.Generic.Dictionary<string, string> Variables = new System.Collections.Generic.Dictionary<string, string>();
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "bravato-test-" + Guid.NewGuid().ToString("N"));
         public string Gpus => Path.Combine(Dir, "gpus.json");
         public string Calls => Path.Combine(Dir, "calls.log");
@@ -31,6 +34,7 @@ namespace Bravato.Tests {
             info.EnvironmentVariables["BRAVATO_NVAPI_GPUS"] = Gpus;
             info.EnvironmentVariables["BRAVATO_STUB_LOG"] = Calls;
             info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Dir, "registry");
+            foreach (var v in Variables) info.EnvironmentVariables[v.Key] = v.Value;
             return Process.Start(info);
         }
         /// <summary>Runs to the end and returns the exit code and what it printed.</summary>
@@ -65,6 +69,25 @@ namespace Bravato.Tests {
         public static void WaitFor(Func<bool> condition, string message, int seconds = 60) {
             var end = DateTime.UtcNow.AddSeconds(seconds);
             while (!condition()) { if (DateTime.UtcNow > end) throw new TimeoutException(message); Thread.Sleep(250); }
+        }
+        public static int FreePort() { var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0); l.Start(); int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return port; }
+        /// <summary>
+        /// Starts a stand-in of stubs/Services (cloud, relay, pool, mail) on a free loopback port,
+        /// or the port given with --port; what it prints is kept in Output. Disposing stops it.
+        /// </summary>
+        public StandIn Service(string service, params string[] args) {
+            var s = new StandIn { Process = Start(Services, new[] { service }.Concat(args.Contains("--port") ? args : args.Concat(new[] { "--port", "0" })).ToArray()) };
+            s.Process.OutputDataReceived += (o, e) => { if (e.Data != null) lock (s.Output) s.Output.AppendLine(e.Data); };
+            s.Process.BeginOutputReadLine();
+            WaitFor(() => s.Text.Contains(" listening on "), service + " stand-in did not start", 30);
+            s.Port = int.Parse(s.Text.Split('\n')[0].Split(':').Last().Trim());
+            return s;
+        }
+        public sealed class StandIn : IDisposable {
+            public Process Process; public int Port; public readonly StringBuilder Output = new StringBuilder();
+            public string Url => "http://127.0.0.1:" + Port;
+            public string Text { get { lock (Output) return Output.ToString(); } }
+            public void Dispose() { try { Process.Kill(); Process.WaitForExit(5000); } catch { } Process.Dispose(); }
         }
         public void Dispose() { try { Directory.Delete(Dir, true); } catch { } }
     }
