@@ -9,9 +9,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
-using System.Net.Security;
 using System.Net.Sockets;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
@@ -45,13 +43,11 @@ static class Program {
  }
  /// <summary>
  /// A small HTTP/1.1 server, one request a connection: handle gets the method, the path, the query,
- /// the headers and the body, and returns the status, the content type and the body. With a certificate (a PFX
- /// file) it speaks HTTPS.
+ /// the headers and the body, and returns the status, the content type and the body.
  /// </summary>
- public static void Http(string service, int port, Func<string, string, Dictionary<string, string>, Dictionary<string, string>, byte[], Tuple<int, string, byte[]>> handle, X509Certificate2 certificate = null) {
+ public static void Http(string service, int port, Func<string, string, Dictionary<string, string>, Dictionary<string, string>, byte[], Tuple<int, string, byte[]>> handle) {
   Accept(Listen(service, port), c => {
    Stream s = c.GetStream();
-   if (certificate != null) { var ssl = new SslStream(s); ssl.AuthenticateAsServer(certificate, false, System.Security.Authentication.SslProtocols.Tls12, false); s = ssl; }
    var head = new List<byte>(); while (head.Count < 65536 && !(head.Count >= 4 && head[head.Count - 1] == 10 && head[head.Count - 2] == 13 && head[head.Count - 3] == 10)) { int b = s.ReadByte(); if (b < 0) return; head.Add((byte)b); }
    var lines = Encoding.ASCII.GetString(head.ToArray()).Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
    var first = lines[0].Split(' '); var target = first[1]; int q = target.IndexOf('?');
