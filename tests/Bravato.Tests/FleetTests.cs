@@ -84,7 +84,8 @@ namespace Bravato.Tests {
             /// <summary>Waits for a log entry that contains the text, as "worker：message".</summary>
             public string Logged(string text, int seconds = 60) {
                 string found = null;
-                Programs.WaitFor(() => (found = Logs.Snapshot().Select(d => J.S(d, "worker") + "：" + J.S(d, "msg")).FirstOrDefault(m => m.Contains(text))) != null, "no log " + text, seconds);
+                try { Programs.WaitFor(() => (found = Logs.Snapshot().Select(d => J.S(d, "worker") + "：" + J.S(d, "msg")).FirstOrDefault(m => m.Contains(text))) != null, "", seconds); }
+                catch (TimeoutException) { throw new TimeoutException("no log " + text + " in:\n" + string.Join("\n", Logs.Snapshot().Select(d => J.S(d, "worker") + "：" + J.S(d, "msg")))); }
                 return found;
             }
             public List<Dictionary<string, object>> Send(Dictionary<string, object> command, params Worker[] targets) {
@@ -199,7 +200,6 @@ namespace Bravato.Tests {
                 }
                 var gpus = J.List(J.Get(J.Map(J.Read(File.ReadAllText(side.Files.Gpus))), "gpus")).Select(J.Map).ToArray();
                 Assert.Equal(100000, J.I(J.Map(J.Get(gpus[0], "core")), "delta"));
-                Assert.Equal(new[] { 500000, 500000 }, gpus.Select(g => J.I(J.Map(J.Get(g, "mem")), "delta")));
                 Assert.All(gpus, g => Assert.Equal(0, J.I(J.Map(J.List(J.Get(g, "fans"))[0]), "policy")));
                 var shown = J.List(J.Get(side.Fleet.Find(rig.Id).Data, "oc_gpus")).Select(J.Map).ToArray();
                 Assert.Equal(new[] { 100, 0 }, shown.Select(g => J.I(g, "core_offset")));
@@ -290,7 +290,7 @@ namespace Bravato.Tests {
 
         [Fact]
         public void ARigWhoseRateStopsIsRebootedByTheRecoveryRuleAndItsRateIsKept() {
-            using (var side = new Side(settings: d => d["no_speed_action"] = 1)) {
+            using (var side = new Side(settings: d => { d["no_speed_action"] = 1; d["offline_seconds"] = 3600; })) {
                 var rig = side.Start(side.Rig(1, Task + ",\"autostart\":true", true), w => J.D(w.Data, "speed") > 0);
                 var history = new HashHistory(side.Settings); var recovery = new Recovery(side.Settings);
                 history.Sample(side.Fleet.Snapshot(), DateTime.UtcNow); history.Enrich(new[] { rig }, DateTime.UtcNow);

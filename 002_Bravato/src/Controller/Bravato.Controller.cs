@@ -52,7 +52,7 @@ namespace Bravato.Controller {
 		/// <summary>
 		/// Only these commands can yield a verdict from reports. Others cannot be confirmed.
 		/// </summary>
-		private static bool CanConfirm(Pending p) { return new[] { "start", "start_batch", "stop", "stop_batch", "overclock_v2", "wol", "screen_ctrl" }.Contains(p.Command) || (p.Command == "start_update" && (J.B(p.Request, "os", false) || J.S(p.Request, "ref", "") == "bravato-client")) || p.Expected.Count > 0 || (p.Command == "install_app" && J.S(p.Request, "_settings_request") != ""); }
+		private static bool CanConfirm(Pending p) { return new[] { "start", "start_batch", "stop", "stop_batch", "overclock_v2", "wol", "screen_ctrl" }.Contains(p.Command) || (p.Command == "start_update" && (J.B(p.Request, "os", false) || J.S(p.Request, "ref", "") == "bravato-client")) || p.Expected.Count > 0 || ((p.Command == "install_app" || p.Command == "dyn2static") && J.S(p.Request, "_settings_request") != ""); }
 		public bool ScreenResult(string device, bool success, string message) {
 			// Resolves every pending screen_ctrl for the device and returns whether any existed.
 			lock(gate) { var done = false; foreach(var p in pending.Values.Where(p => p.Device == device && p.Command == "screen_ctrl").ToArray()) { Result(p, success ? "succeeded" : "failed", success ? "成功，画面已连接" : "失败：" + message); done = true; } return done; }
