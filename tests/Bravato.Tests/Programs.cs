@@ -24,9 +24,11 @@ namespace Bravato.Tests {
         }
         static string Up(string dir) { while (!File.Exists(Path.Combine(dir, "Bravato.slnx"))) dir = Path.GetDirectoryName(dir.TrimEnd('/')); return dir; }
         public string Path_(string name) => Path.Combine(Dir, name);
-        public Process Start(string exe, params string[] args) {
-            var info = new ProcessStartInfo("mono", "--debug \"" + exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\""))) {
-                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Path.GetDirectoryName(exe) };
+        public Process Start(string exe, params string[] args) => Launch("mono", "--debug \"" + exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")), Path.GetDirectoryName(exe));
+        /// <summary>Starts any command with the same environment, in the given folder.</summary>
+        public Process Launch(string file, string arguments, string folder) {
+            var info = new ProcessStartInfo(file, arguments) {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = folder };
             info.EnvironmentVariables["PATH"] = Path.Combine(Root, "stubs/bin") + ":" + Environment.GetEnvironmentVariable("PATH");
             info.EnvironmentVariables["BRAVATO_NVAPI_GPUS"] = Gpus;
             info.EnvironmentVariables["BRAVATO_STUB_LOG"] = Calls;
@@ -66,6 +68,13 @@ namespace Bravato.Tests {
             var end = DateTime.UtcNow.AddSeconds(seconds);
             while (!condition()) { if (DateTime.UtcNow > end) throw new TimeoutException(message); Thread.Sleep(250); }
         }
-        public void Dispose() { try { Directory.Delete(Dir, true); } catch { } }
+        /// <summary>The ids of the processes whose command line holds the text, such as a rig folder.</summary>
+        public static int[] Running(string text) => Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(n => n.All(char.IsDigit)).Where(n => {
+            try { return File.ReadAllText("/proc/" + n + "/cmdline").Contains(text); } catch (IOException) { return false; } }).Select(int.Parse).ToArray();
+        /// <summary>Ends what still runs from the test's folder (Clients relaunched by their helpers, adapter hosts), then deletes it.</summary>
+        public void Dispose() {
+            foreach (int id in Running(Dir)) try { using (var p = Process.GetProcessById(id)) p.Kill(); } catch (Exception) { }
+            try { Directory.Delete(Dir, true); } catch { }
+        }
     }
 }

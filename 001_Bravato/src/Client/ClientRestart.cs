@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Threading;
 
 namespace Bravato.Client {
 /// <summary>
@@ -31,10 +32,17 @@ public static class ClientRestart {
     /// </summary>
     public static int WaitAndLaunch(string ticket, string root) {
         string path = Ticket(ticket, root); var job = J.Map(J.Read(File.ReadAllText(path, Encoding.UTF8)));
-        try { using (Process old = Process.GetProcessById(J.I(job, "pid", 0))) if (old.StartTime.ToUniversalTime().Ticks.ToString() == J.S(job, "started", "") && !old.WaitForExit(120000)) throw new TimeoutException("客户端未退出，重启已取消"); } catch (ArgumentException) { }
+        try { using (Process old = Process.GetProcessById(J.I(job, "pid", 0))) if (Math.Abs(old.StartTime.ToUniversalTime().Ticks - long.Parse(J.S(job, "started", "0"))) < TimeSpan.TicksPerSecond && !Exited(old, 120000)) throw new TimeoutException("客户端未退出，重启已取消"); } catch (ArgumentException) { }
         string args = "--data " + J.Quote(root) + " --resume-client " + J.Quote(path) + (J.B(job, "offline") ? " --offline" : "") + (J.B(job, "headless") ? " --headless --seconds " + Math.Max(60, J.I(job, "seconds", 3600)) : "");
         using (Process.Start(new ProcessStartInfo(Program.Executable, args) { UseShellExecute = false, CreateNoWindow = J.B(job, "headless"), WorkingDirectory = Path.GetDirectoryName(Program.Executable) })) { }
         return 0;
+    }
+    /// <summary>
+    /// Polls, because Mono's WaitForExit returns at once for a process it did not start.
+    /// </summary>
+    internal static bool Exited(Process process, int milliseconds) {
+        for (var watch = Stopwatch.StartNew(); !process.HasExited; Thread.Sleep(100)) if (watch.ElapsedMilliseconds > milliseconds) return false;
+        return true;
     }
     /// <summary>
     /// No ticket gives false. A ticket is deleted as it is read, so a second use, or one outside

@@ -77,7 +77,7 @@ namespace Bravato.Client {
    // The helper is a copy of this executable that runs from the stage folder, so it never locks
    // the files it replaces. Its config comes from beside the executable, or from the base
    // directory if that file is missing.
-   string helper=Path.Combine(stage,"update-helper.exe");File.Copy(Program.Executable,helper);string config=File.Exists(Program.Executable+".config")?Program.Executable+".config":Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"bravato.exe.config");File.Copy(config,helper+".config",true);using(Process start=Process.Start(new ProcessStartInfo(helper,"--apply-client-update "+J.Quote(stage)){UseShellExecute=false,CreateNoWindow=true,WorkingDirectory=stage})){}
+   string helper=Path.Combine(stage,"update-helper.exe");File.Copy(Program.Executable,helper);File.Copy(Path.Combine(Path.GetDirectoryName(Program.Executable),"Bravato.Shared.dll"),Path.Combine(stage,"Bravato.Shared.dll"));string config=File.Exists(Program.Executable+".config")?Program.Executable+".config":Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"bravato.exe.config");File.Copy(config,helper+".config",true);using(Process start=Process.Start(new ProcessStartInfo(helper,"--apply-client-update "+J.Quote(stage)){UseShellExecute=false,CreateNoWindow=true,WorkingDirectory=stage})){}
   }
   /// <summary>
   /// The source is copied to a temporary name beside the target and then swapped in, so the staged
@@ -90,7 +90,7 @@ namespace Bravato.Client {
   /// </summary>
   static void SafeTarget(string file,string root){string p=file;while(p!=null&&p.Length>=root.TrimEnd('\\').Length){if(File.Exists(p)||Directory.Exists(p)){FileAttributes a=File.GetAttributes(p);if((a&FileAttributes.ReparsePoint)!=0)throw new IOException("升级目标不能包含链接："+p);}p=Path.GetDirectoryName(p);}}
   public static int Apply(string folder){
-   string stage=Path.GetFullPath(folder);var job=J.Map(J.Read(File.ReadAllText(Path.Combine(stage,"job.json"))));string root=Path.GetFullPath(J.S(job,"root",""));string target=Path.GetFullPath(J.S(job,"target",""));if(!stage.StartsWith(Path.Combine(root,"updates")+"\\",StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("升级暂存路径无效");
+   string stage=Path.GetFullPath(folder);var job=J.Map(J.Read(File.ReadAllText(Path.Combine(stage,"job.json"))));string root=Path.GetFullPath(J.S(job,"root",""));string target=Path.GetFullPath(J.S(job,"target",""));if(!stage.StartsWith(Path.Combine(root,"updates")+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("升级暂存路径无效");
    string entry=J.S(job,"entry","");if(Path.GetFileName(entry)!=entry||!entry.EndsWith(".exe",StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("客户端入口无效");
    // Jobs created more than 15 minutes before or after now are rejected.
    DateTime created;if(!DateTime.TryParse(J.S(job,"created",""),out created)||(DateTime.UtcNow-created.ToUniversalTime()).Duration()>TimeSpan.FromMinutes(15))throw new InvalidDataException("升级任务已过期");
@@ -101,9 +101,10 @@ namespace Bravato.Client {
    // The staged version must equal version.json and be higher than the installed exe.
    if(!files.Contains("bravato.exe")||VersionOf(FileVersionInfo.GetVersionInfo(Path.Combine(stage,"bravato.exe")).FileVersion)!=VersionOf(expected)||VersionOf(expected)<=VersionOf(FileVersionInfo.GetVersionInfo(exe).FileVersion))throw new InvalidDataException("升级版本无效或不高于当前版本");
    // ArgumentException from GetProcessById means the old process has already exited, so the update
-   // goes ahead. A matching start time and module path guard against a reused pid. The wait is
+   // goes ahead. A start time within a second and, outside Mono (whose main module is the
+   // runtime), the module path guard against a reused pid. The wait is
    // capped at 120 seconds.
-   try{using(Process old=Process.GetProcessById(J.I(job,"pid",0))){if(old.StartTime.ToUniversalTime().Ticks.ToString()!=J.S(job,"started","")||!old.MainModule.FileName.Equals(exe,StringComparison.OrdinalIgnoreCase))throw new IOException("待升级进程不匹配");if(!old.WaitForExit(120000))throw new TimeoutException("客户端未退出，升级已取消");}}catch(ArgumentException){}
+   try{using(Process old=Process.GetProcessById(J.I(job,"pid",0))){if(Math.Abs(old.StartTime.ToUniversalTime().Ticks-long.Parse(J.S(job,"started","0")))>=TimeSpan.TicksPerSecond||(Type.GetType("Mono.Runtime")==null&&!old.MainModule.FileName.Equals(exe,StringComparison.OrdinalIgnoreCase)))throw new IOException("待升级进程不匹配");if(!ClientRestart.Exited(old,120000))throw new TimeoutException("客户端未退出，升级已取消");}}catch(ArgumentException){}
    string backup=Path.Combine(stage,"backup");Directory.CreateDirectory(backup);var changed=new List<string>();var existed=new HashSet<string>();
    // bravato.exe and its config take the running entry's file names. Each existing file is backed
    // up before it is replaced. "changed" keeps the order for rollback, and "existed" decides

@@ -1,0 +1,248 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading.Tasks;
+using Bravato.Client;
+using Xunit;
+
+namespace Bravato.Tests {
+    /// <summary>
+    /// The Client's Engine on headless rigs that mine the stand-in core, commanded as the Controller
+    /// does it: Wire packets from 127.0.0.1 on the rig's controller port, reports and logs back there.
+    /// </summary>
+    public class ClientEngineTests {
+        const int ListenPort = 29168, HttpPort = 29166, ControllerPort = 29169, ControllerHttp = 29167;
+        static readonly string Bin = Path.GetDirectoryName(Programs.Client);
+        static readonly string Package = Directory.GetFiles(Path.Combine(Bin, "data"), "*.bak").Single();
+
+        /// <summary>A rig whose task is the stand-in core, with the core's package in its download cache unless cached is false.</summary>
+        static string Rig(Programs p, string name, string extra, bool cached = true, int httpPort = HttpPort) {
+            string root = p.Rig(name, ListenPort, httpPort, "\"bill\":\"cpu\",\"cpu\":{\"core\":\"bravatocpu_1.0\",\"wallet\":\"wallet1\",\"server1\":\"127.0.0.1:29333\",\"pool1\":\"local\"}," +
+                "\"wait\":0,\"add_params\":\"--threads 1\",\"controller_port\":" + ControllerPort + ",\"controller_log\":29164,\"cloud_url\":\"http://127.0.0.1:29000\"," + extra);
+            Directory.CreateDirectory(Path.Combine(root, "download-cache"));
+            if (cached) File.Copy(Package, Path.Combine(root, "download-cache", Path.GetFileName(Package)));
+            return root;
+        }
+        static string Log(string root) => File.Exists(Path.Combine(root, "headless.log")) ? File.ReadAllText(Path.Combine(root, "headless.log")) : "";
+        /// <summary>Waits until nothing runs from the rig's folder any more: the Client and its adapter host have stopped.</summary>
+        static void Gone(string root) => Programs.WaitFor(() => Programs.Running(root).Length == 0, "processes left running from " + root, 30);
+
+        /// <summary>The test as the rig's Controller: a UDP socket on 127.0.0.1 at the rig's controller port.</summary>
+        sealed class Controller : IDisposable {
+            readonly UdpClient udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, ControllerPort)) { Client = { ReceiveTimeout = 500 } };
+            public void Send(string json) { var b = Wire.Encode(J.Map(J.Read(json))); udp.Send(b, b.Length, "127.0.0.1", ListenPort); }
+            /// <summary>Reads what the rig sends (status reports, logs) until a packet matches.</summary>
+            public Dictionary<string, object> WaitFor(Func<Dictionary<string, object>, bool> match, string message, int seconds = 30) {
+                var end = DateTime.UtcNow.AddSeconds(seconds); var from = new IPEndPoint(IPAddress.Any, 0);
+                while (DateTime.UtcNow < end) {
+                    try { var m = Wire.Decode(udp.Receive(ref from)); if (match(m)) return m; } catch (SocketException) { }
+                }
+                throw new TimeoutException(message);
+            }
+            public Dictionary<string, object> Report(Func<Dictionary<string, object>, bool> match, string message) => WaitFor(m => J.S(m, "cmd") == "broadcast" && match(m), message);
+            public Dictionary<string, object> Logged(string text) => WaitFor(m => J.S(m, "cmd") == "log" && J.S(m, "msg") == text, "no log " + text);
+            public void Dispose() => udp.Close();
+        }
+
+        [Fact]
+        public void HeadlessRigMinesThroughTheAdapterHostAndStopsOnTheExitFile() {
+            using (var p = new Programs()) {
+                string root = Rig(p, "rig1", "\"autostart\":true");
+                var client = p.Headless(root);
+                Dictionary<string, object> status = null;
+                Programs.WaitFor(() => {
+                    try { using (var web = new WebClient { Proxy = null }) status = J.Map(J.Read(web.DownloadString("http://127.0.0.1:" + HttpPort + "/status"))); } catch (WebException) { return false; }
+                    return J.I(status, "running") == 1 && J.D(status, "speed") > 0;
+                }, "/status never showed the core running with a rate");
+                Assert.Equal("bravatocpu_1.0", J.S(status, "core_name"));
+                Assert.True(J.B(status, "stats_valid"));
+                Assert.NotEmpty(Programs.Running("--adapter-host" + "\0" + Path.Combine(root, "runtime", "core-")));
+                Programs.WaitFor(() => Log(root).Contains("挖矿中：bravatocpu_1.0，算力 "), "headless.log never told the rate");
+                Assert.Contains("挖矿核心已启动：bravatocpu_1.0", Log(root));
+                Programs.Stop(root, client);
+                Assert.Equal(0, client.ExitCode);
+                Assert.Contains("客户端退出，已停止挖矿", Log(root));
+                Assert.Empty(Programs.Running(root));
+                Assert.EndsWith("stopped\n", File.ReadAllText(Path.Combine(root, "exts", "bravatocpu", "miner-output.log")));
+            }
+        }
+
+        [Fact]
+        public void ControllerCommandsStartAndStopMiningChangeASettingAndRefuseABadOne() {
+            using (var p = new Programs())
+            using (var ctl = new Controller()) {
+                string root = Rig(p, "rig1", "\"autostart\":false");
+                var client = p.Headless(root);
+                ctl.Report(m => true, "no status report");
+                ctl.Send("{\"cmd\":\"start\"}");
+                ctl.Report(m => J.I(m, "running") == 1 && J.D(m, "speed") > 0, "start did not lead to mining");
+                ctl.Send("{\"cmd\":\"set_params\",\"params\":\"--threads 2\"}");
+                ctl.Report(m => J.S(m, "set_params") == "--threads 2", "the reply never reported the new value");
+                ctl.Send("{\"cmd\":\"set_worker\",\"worker\":\"bad name\"}");
+                Assert.Equal(3, J.I(ctl.Logged("设置失败：设备名、矿工名须为 1–64 个字符，不能包含空格、换行或制表符"), "msg_type"));
+                ctl.Send("{\"cmd\":\"stop\"}");
+                ctl.Logged("停止挖矿");
+                ctl.Report(m => J.I(m, "running") == 0, "stop did not end mining");
+                Assert.Empty(Programs.Running(Path.Combine(root, "runtime", "core-")));
+                Programs.Stop(root, client);
+                var config = J.Map(J.Read(File.ReadAllText(Path.Combine(root, "bravato.config"))));
+                Assert.Equal("rig1", J.S(config, "worker"));
+                Assert.Equal("--threads 2", J.S(config, "add_params"));
+            }
+        }
+
+        [Fact]
+        public void OverclockIsAppliedToTheStandInGpusAndReset() {
+            using (var p = new Programs())
+            using (var ctl = new Controller()) {
+                string root = Rig(p, "rig1", "\"autostart\":false");
+                var client = p.Headless(root);
+                Func<List<Dictionary<string, object>>> gpus = () => J.List(J.Get(J.Map(J.Read(File.ReadAllText(p.Gpus))), "gpus")).Select(J.Map).ToList();
+                Func<Dictionary<string, object>, string, int> value = (g, path) => J.I(J.Map(J.Get(g, path.Split('.')[0])), path.Split('.')[1]);
+                ctl.Report(m => true, "no status report");
+                ctl.Send("{\"cmd\":\"overclock_v2\",\"oc_schema\":2,\"request_id\":\"11111111111111111111111111111111\",\"all\":true,\"defaults\":{\"core_offset\":100,\"power_w\":110,\"fan\":70},\"cards\":[]}");
+                var applied = ctl.Report(m => J.S(J.Map(J.Get(m, "oc_result")), "request_id") == "11111111111111111111111111111111", "no overclock result");
+                Assert.Equal("verified", J.S(J.Map(J.Get(applied, "oc_result")), "state"));
+                Assert.Equal(1, J.I(applied, "set_oc"));
+                Assert.All(gpus(), g => {
+                    Assert.Equal(100000, value(g, "core.delta"));
+                    Assert.Equal(11000000 / J.I(J.Map(J.Get(g, "power")), "watts"), value(g, "power.target"));
+                    Assert.All(J.List(J.Get(g, "fans")).Select(J.Map), f => { Assert.Equal(70, J.I(f, "level")); Assert.Equal(1, J.I(f, "policy")); });
+                });
+                ctl.Send("{\"cmd\":\"reset_overclock\",\"request_id\":\"22222222222222222222222222222222\"}");
+                var reset = ctl.Report(m => J.S(J.Map(J.Get(m, "oc_result")), "request_id") == "22222222222222222222222222222222", "no reset result");
+                Assert.Equal("verified", J.S(J.Map(J.Get(reset, "oc_result")), "state"));
+                Assert.Equal(0, J.I(reset, "set_oc"));
+                Assert.All(gpus(), g => {
+                    Assert.Equal(0, value(g, "core.delta"));
+                    Assert.Equal(value(g, "power.default"), value(g, "power.target"));
+                    Assert.All(J.List(J.Get(g, "fans")).Select(J.Map), f => Assert.Equal(0, J.I(f, "policy")));
+                });
+                Programs.Stop(root, client);
+            }
+        }
+
+        [Fact]
+        public void ReceivesAFileFromTheControllersHttpPort() {
+            using (var p = new Programs())
+            using (var ctl = new Controller()) {
+                string root = Rig(p, "rig1", "\"autostart\":false");
+                var body = new byte[100000]; new Random(7).NextBytes(body);
+                string key = new string('a', 64), sha = Sha(body);
+                var listener = new TcpListener(IPAddress.Loopback, ControllerHttp); listener.Start();
+                try {
+                    var served = Task.Run(() => {
+                        using (var c = listener.AcceptTcpClient()) using (var s = c.GetStream()) {
+                            var reader = new StreamReader(s, Encoding.ASCII); string request = reader.ReadLine(); while (reader.ReadLine() != "") { }
+                            var head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
+                            s.Write(head, 0, head.Length); s.Write(body, 0, body.Length); return request;
+                        }
+                    });
+                    var client = p.Headless(root);
+                    ctl.Report(m => true, "no status report");
+                    ctl.Send("{\"cmd\":\"receive_file\",\"transfer_id\":\"0123456789abcdef0123456789abcdef\",\"file_source\":\"controller\",\"file_name\":\"payload.bin\",\"file_size\":" + body.Length +
+                        ",\"sha256\":\"" + sha + "\",\"transfer_key\":\"" + key + "\",\"httpport\":" + ControllerHttp + "}");
+                    var done = ctl.Report(m => J.List(J.Get(m, "file_transfers")).Select(J.Map).Any(f => J.S(f, "state") == "succeeded"), "the transfer never succeeded");
+                    Assert.Equal("GET /transfers/" + key + " HTTP/1.1", served.Result);
+                    Assert.Equal(body, File.ReadAllBytes(Path.Combine(root, "desk", "payload.bin")));
+                    Programs.Stop(root, client);
+                } finally { listener.Stop(); }
+            }
+        }
+
+        /// <summary>
+        /// A rig asks for a package on its own listen port at the broadcast address of each up
+        /// interface. In a network namespace of the test's own, a veth end with a /32 address has that
+        /// address as its broadcast address: the first Client listens there, the second on loopback,
+        /// both on the same port. Each Client reads the interfaces from a sysfs mounted in the namespace.
+        /// </summary>
+        [Fact]
+        public void SecondClientGetsTheCoreFromTheFirstThroughThePeerQuery() {
+            using (var p = new Programs()) {
+                string first = Rig(p, "rig1", "\"autostart\":false,\"listen_address\":\"10.77.0.1\""),
+                    second = Rig(p, "rig2", "\"autostart\":true,\"listen_address\":\"127.0.0.1\",\"DefaultSvrIp\":\"\"", false, HttpPort - 1);
+                File.WriteAllText(p.Path_("lan.sh"), "ip link set lo up && ip link add va type veth peer name vb && ip addr add 10.77.0.1/32 dev va && ip link set va up && ip link set vb up && mount -t sysfs sysfs /sys || exit 1\n" +
+                    "mono --debug bravato.exe --headless --data '" + first + "' --seconds 60 &\nuntil ss -Htln | grep -q 10.77.0.1:" + HttpPort + "; do sleep 0.2; done\n" +
+                    "mono --debug bravato.exe --headless --data '" + second + "' --seconds 60; wait\n");
+                var lan = p.Launch("unshare", "-n -m sh " + p.Path_("lan.sh"), Bin);
+                Programs.WaitFor(() => Log(second).Contains("挖矿核心已启动") || Log(second).Contains("启动挖矿失败"), "the second Client never started its core");
+                File.WriteAllText(Path.Combine(first, "exit"), ""); File.WriteAllText(Path.Combine(second, "exit"), "");
+                Assert.True(lan.WaitForExit(30000));
+                Assert.Contains("正在从局域网设备下载文件", Log(second));
+                Assert.Contains("挖矿核心已启动：bravatocpu_1.0", Log(second));
+                Assert.Equal(File.ReadAllBytes(Package), File.ReadAllBytes(Path.Combine(second, "download-cache", Path.GetFileName(Package))));
+            }
+        }
+
+        /// <summary>reboot_app schedules the restart helper (--restart-client TICKET), which waits for the old Client and relaunches it with --resume-client.</summary>
+        [Fact]
+        public void RestartHelperWaitsForTheOldClientAndTheNewOneResumesMining() {
+            using (var p = new Programs())
+            using (var ctl = new Controller()) {
+                string root = Rig(p, "rig1", "\"autostart\":false");
+                var client = p.Headless(root);
+                ctl.Report(m => true, "no status report");
+                ctl.Send("{\"cmd\":\"start\"}");
+                ctl.Report(m => J.I(m, "running") == 1, "start did not lead to mining");
+                ctl.Send("{\"cmd\":\"reboot_app\"}");
+                Assert.True(client.WaitForExit(30000));
+                Assert.Equal(0, client.ExitCode);
+                Programs.WaitFor(() => Log(root).Split(new[] { "挖矿核心已启动" }, StringSplitOptions.None).Length == 3, "the relaunched Client did not resume mining");
+                string log = Log(root);
+                Assert.True(log.IndexOf("客户端退出，已停止挖矿") < log.LastIndexOf("正在准备挖矿核心"), log);
+                Assert.Single(Programs.Running("--resume-client"), id => File.ReadAllText("/proc/" + id + "/cmdline").Contains(root));
+                Assert.Empty(Directory.GetFiles(Path.Combine(root, "runtime"), "restart-*"));
+                File.WriteAllText(Path.Combine(root, "exit"), "");
+                Gone(root);
+            }
+        }
+
+        /// <summary>
+        /// start_update stages a package (ClientUpdate.Download, Prepare) and hands it to the update
+        /// helper (Launch, --apply-client-update STAGE), which swaps it into the install folder and
+        /// relaunches the new version. The package holds the built bravato.exe with its version raised.
+        /// </summary>
+        [Fact]
+        public void UpdateHelperSwapsTheNewerClientIntoTheInstallFolderAndRelaunchesIt() {
+            using (var p = new Programs())
+            using (var ctl = new Controller()) {
+                string install = p.Path_("install"), root = Rig(p, "rig1", "\"autostart\":true");
+                foreach (var f in Directory.GetFiles(Bin, "*", SearchOption.AllDirectories)) { var to = install + f.Substring(Bin.Length); Directory.CreateDirectory(Path.GetDirectoryName(to)); File.Copy(f, to); }
+                var files = new Dictionary<string, byte[]> { { "bravato.exe", Raise(File.ReadAllBytes(Programs.Client)) } };
+                foreach (var f in new[] { "bravato.exe.config", "NvAPIWrapper.dll", "tools/7za.exe" }) files[f] = File.ReadAllBytes(Path.Combine(Bin, f));
+                using (var zip = ZipFile.Open(p.Path_("client.zip"), ZipArchiveMode.Create)) {
+                    foreach (var f in files) using (var s = zip.CreateEntry(f.Key).Open()) s.Write(f.Value, 0, f.Value.Length);
+                    var manifest = Encoding.UTF8.GetBytes(J.Write(files.Select(f => new Dictionary<string, object> { { "path", f.Key }, { "bytes", f.Value.Length }, { "sha256", Sha(f.Value) } }).ToArray()));
+                    using (var s = zip.CreateEntry("FILES-SHA256.json").Open()) s.Write(manifest, 0, manifest.Length);
+                }
+                var package = File.ReadAllBytes(p.Path_("client.zip")); string md5 = J.MD5(package);
+                File.WriteAllBytes(Path.Combine(root, "download-cache", md5 + ".bak"), package);
+                var client = p.Start(Path.Combine(install, "bravato.exe"), "--headless", "--data", root, "--seconds", "120");
+                ctl.Report(m => J.I(m, "running") == 1, "the rig never mined");
+                ctl.Send("{\"cmd\":\"start_update\",\"ref\":\"bravato-client\",\"ext\":\"zip\",\"hash\":\"" + md5 + "\",\"sha256\":\"" + Sha(package) + "\",\"version\":\"5.0.35\"}");
+                Assert.True(client.WaitForExit(30000));
+                ctl.Report(m => J.S(m, "app_ver") == "5.0.35" && J.I(m, "running") == 1, "the new version was not relaunched mining");
+                Assert.Equal("5.0.35", FileVersionInfo.GetVersionInfo(Path.Combine(install, "bravato.exe")).FileVersion);
+                Assert.Equal("completed", J.S(J.Map(J.Read(File.ReadAllText(Path.Combine(root, "bravato.config")))), "update_state"));
+                File.WriteAllText(Path.Combine(root, "exit"), "");
+                Gone(root);
+            }
+        }
+        /// <summary>The exe with every version string 5.0.34 (UTF-16 resources and literals, UTF-8 attribute) raised to 5.0.35.</summary>
+        static byte[] Raise(byte[] exe) {
+            foreach (var e in new Encoding[] { Encoding.Unicode, Encoding.UTF8 }) {
+                byte[] from = e.GetBytes("5.0.34"), to = e.GetBytes("5.0.35");
+                for (int i = 0, k; i + from.Length <= exe.Length; i++) { for (k = 0; k < from.Length && exe[i + k] == from[k]; k++) { } if (k == from.Length) Array.Copy(to, 0, exe, i, to.Length); }
+            }
+            return exe;
+        }
+        static string Sha(byte[] data) { using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant(); }
+    }
+}
