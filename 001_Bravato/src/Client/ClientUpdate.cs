@@ -77,7 +77,7 @@ namespace Bravato.Client {
    // The helper is a copy of this executable that runs from the stage folder, so it never locks
    // the files it replaces. Its config comes from beside the executable, or from the base
    // directory if that file is missing.
-   string helper=Path.Combine(stage,"update-helper.exe");File.Copy(Program.Executable,helper);File.Copy(Path.Combine(Path.GetDirectoryName(Program.Executable),"Bravato.Shared.dll"),Path.Combine(stage,"Bravato.Shared.dll"));string config=File.Exists(Program.Executable+".config")?Program.Executable+".config":Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"bravato.exe.config");File.Copy(config,helper+".config",true);using(Process start=Process.Start(new ProcessStartInfo(helper,"--apply-client-update "+J.Quote(stage)){UseShellExecute=false,CreateNoWindow=true,WorkingDirectory=stage})){}
+   string helper=Path.Combine(stage,"update-helper.exe");File.Copy(Program.Executable,helper);string config=File.Exists(Program.Executable+".config")?Program.Executable+".config":Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"bravato.exe.config");File.Copy(config,helper+".config",true);File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"Bravato.Shared.dll"),Path.Combine(stage,"Bravato.Shared.dll"),true);using(Process start=Process.Start(new ProcessStartInfo(helper,"--apply-client-update "+J.Quote(stage)){UseShellExecute=false,CreateNoWindow=true,WorkingDirectory=stage})){}
   }
   /// <summary>
   /// The source is copied to a temporary name beside the target and then swapped in, so the staged
