@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -23,9 +22,9 @@ namespace Bravato.Tests {
         static readonly string Package = Directory.GetFiles(Path.Combine(Bin, "data"), "*.bak").Single();
 
         /// <summary>A rig whose task is the stand-in core, with the core's package in its download cache unless cached is false.</summary>
-        static string Rig(Programs p, string name, string extra, bool cached = true, int httpPort = HttpPort) {
+        static string Rig(Programs p, string name, string extra, string cloud = "http://127.0.0.1:29000", bool cached = true, int httpPort = HttpPort) {
             string root = p.Rig(name, ListenPort, httpPort, "\"bill\":\"cpu\",\"cpu\":{\"core\":\"bravatocpu_1.0\",\"wallet\":\"wallet1\",\"server1\":\"127.0.0.1:29333\",\"pool1\":\"local\"}," +
-                "\"wait\":0,\"add_params\":\"--threads 1\",\"controller_port\":" + ControllerPort + ",\"controller_log\":29164,\"cloud_url\":\"http://127.0.0.1:29000\"," + extra);
+                "\"wait\":0,\"add_params\":\"--threads 1\",\"controller_port\":" + ControllerPort + ",\"controller_log\":29164,\"controller_http\":" + ControllerHttp + ",\"cloud_url\":\"" + cloud + "\"," + extra);
             Directory.CreateDirectory(Path.Combine(root, "download-cache"));
             if (cached) File.Copy(Package, Path.Combine(root, "download-cache", Path.GetFileName(Package)));
             return root;
@@ -42,7 +41,9 @@ namespace Bravato.Tests {
             public Dictionary<string, object> WaitFor(Func<Dictionary<string, object>, bool> match, string message, int seconds = 30) {
                 var end = DateTime.UtcNow.AddSeconds(seconds); var from = new IPEndPoint(IPAddress.Any, 0);
                 while (DateTime.UtcNow < end) {
-                    try { var m = Wire.Decode(udp.Receive(ref from)); if (match(m)) return m; } catch (SocketException) { }
+                    byte[] b; try { b = udp.Receive(ref from); } catch (SocketException) { continue; }
+                    Dictionary<string, object> m; try { m = Wire.Decode(b); } catch (Exception) { continue; } // a package query, not a message
+                    if (match(m)) return m;
                 }
                 throw new TimeoutException(message);
             }
@@ -53,8 +54,9 @@ namespace Bravato.Tests {
 
         [Fact]
         public void HeadlessRigMinesThroughTheAdapterHostAndStopsOnTheExitFile() {
-            using (var p = new Programs()) {
-                string root = Rig(p, "rig1", "\"autostart\":true");
+            using (var p = new Programs())
+            using (var cloud = p.Service("cloud")) {
+                string root = Rig(p, "rig1", "\"autostart\":true", cloud.Url, false);
                 var client = p.Headless(root);
                 Dictionary<string, object> status = null;
                 Programs.WaitFor(() => {
@@ -135,22 +137,26 @@ namespace Bravato.Tests {
             using (var ctl = new Controller()) {
                 string root = Rig(p, "rig1", "\"autostart\":false");
                 var body = new byte[100000]; new Random(7).NextBytes(body);
-                string key = new string('a', 64), sha = Sha(body);
+                string key = new string('a', 64), sha = BitConverter.ToString(SHA256.Create().ComputeHash(body)).Replace("-", "").ToLowerInvariant();
                 var listener = new TcpListener(IPAddress.Loopback, ControllerHttp); listener.Start();
+                var requests = new List<string>();
                 try {
-                    var served = Task.Run(() => {
-                        using (var c = listener.AcceptTcpClient()) using (var s = c.GetStream()) {
-                            var reader = new StreamReader(s, Encoding.ASCII); string request = reader.ReadLine(); while (reader.ReadLine() != "") { }
-                            var head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
-                            s.Write(head, 0, head.Length); s.Write(body, 0, body.Length); return request;
+                    // The Controller's HTTP port: the transfer's file at /transfers/KEY, nothing else.
+                    Task.Run(() => {
+                        while (true) using (var c = listener.AcceptTcpClient()) using (var s = c.GetStream()) {
+                            var reader = new StreamReader(s, Encoding.ASCII); string request = reader.ReadLine(); while (!string.IsNullOrEmpty(reader.ReadLine())) { }
+                            lock (requests) requests.Add(request);
+                            var answer = request == "GET /transfers/" + key + " HTTP/1.1" ? body : new byte[0];
+                            var head = Encoding.ASCII.GetBytes("HTTP/1.1 " + (answer.Length > 0 ? "200 OK" : "404 Not Found") + "\r\nContent-Length: " + answer.Length + "\r\nConnection: close\r\n\r\n");
+                            s.Write(head, 0, head.Length); s.Write(answer, 0, answer.Length);
                         }
                     });
                     var client = p.Headless(root);
                     ctl.Report(m => true, "no status report");
                     ctl.Send("{\"cmd\":\"receive_file\",\"transfer_id\":\"0123456789abcdef0123456789abcdef\",\"file_source\":\"controller\",\"file_name\":\"payload.bin\",\"file_size\":" + body.Length +
                         ",\"sha256\":\"" + sha + "\",\"transfer_key\":\"" + key + "\",\"httpport\":" + ControllerHttp + "}");
-                    var done = ctl.Report(m => J.List(J.Get(m, "file_transfers")).Select(J.Map).Any(f => J.S(f, "state") == "succeeded"), "the transfer never succeeded");
-                    Assert.Equal("GET /transfers/" + key + " HTTP/1.1", served.Result);
+                    ctl.Report(m => J.List(J.Get(m, "file_transfers")).Select(J.Map).Any(f => J.S(f, "state") == "succeeded"), "the transfer never succeeded");
+                    lock (requests) Assert.Contains("GET /transfers/" + key + " HTTP/1.1", requests);
                     Assert.Equal(body, File.ReadAllBytes(Path.Combine(root, "desk", "payload.bin")));
                     Programs.Stop(root, client);
                 } finally { listener.Stop(); }
@@ -167,7 +173,7 @@ namespace Bravato.Tests {
         public void SecondClientGetsTheCoreFromTheFirstThroughThePeerQuery() {
             using (var p = new Programs()) {
                 string first = Rig(p, "rig1", "\"autostart\":false,\"listen_address\":\"10.77.0.1\""),
-                    second = Rig(p, "rig2", "\"autostart\":true,\"listen_address\":\"127.0.0.1\",\"DefaultSvrIp\":\"\"", false, HttpPort - 1);
+                    second = Rig(p, "rig2", "\"autostart\":true,\"listen_address\":\"127.0.0.1\",\"DefaultSvrIp\":\"\"", cached: false, httpPort: HttpPort - 1);
                 File.WriteAllText(p.Path_("lan.sh"), "ip link set lo up && ip link add va type veth peer name vb && ip addr add 10.77.0.1/32 dev va && ip link set va up && ip link set vb up && mount -t sysfs sysfs /sys || exit 1\n" +
                     "mono --debug bravato.exe --headless --data '" + first + "' --seconds 60 &\nuntil ss -Htln | grep -q 10.77.0.1:" + HttpPort + "; do sleep 0.2; done\n" +
                     "mono --debug bravato.exe --headless --data '" + second + "' --seconds 60; wait\n");
@@ -181,23 +187,33 @@ namespace Bravato.Tests {
             }
         }
 
+        /// <summary>
+        /// Mines through the start command, then sends the command that hands the rig over to a helper,
+        /// and waits until the Client the helper relaunched has resumed mining after the old one stopped.
+        /// </summary>
+        static void Relaunch(Controller ctl, Process client, string root, string command) {
+            ctl.Report(m => true, "no status report");
+            ctl.Send("{\"cmd\":\"start\"}");
+            ctl.Report(m => J.I(m, "running") == 1, "start did not lead to mining");
+            ctl.Send(command);
+            Assert.True(client.WaitForExit(30000));
+            Assert.Equal(0, client.ExitCode);
+            Programs.WaitFor(() => Log(root).Split(new[] { "挖矿核心已启动" }, StringSplitOptions.None).Length == 3, "the relaunched Client did not resume mining");
+            string log = Log(root);
+            Assert.True(log.IndexOf("客户端退出，已停止挖矿") < log.LastIndexOf("正在准备挖矿核心"), log);
+        }
+        /// <summary>The command line of the one process that runs with the argument on the rig's folder.</summary>
+        static string Relaunched(string root, string argument) =>
+            Assert.Single(Programs.Running(argument).Select(id => File.ReadAllText("/proc/" + id + "/cmdline")), c => c.Contains(root));
+
         /// <summary>reboot_app schedules the restart helper (--restart-client TICKET), which waits for the old Client and relaunches it with --resume-client.</summary>
         [Fact]
         public void RestartHelperWaitsForTheOldClientAndTheNewOneResumesMining() {
             using (var p = new Programs())
             using (var ctl = new Controller()) {
                 string root = Rig(p, "rig1", "\"autostart\":false");
-                var client = p.Headless(root);
-                ctl.Report(m => true, "no status report");
-                ctl.Send("{\"cmd\":\"start\"}");
-                ctl.Report(m => J.I(m, "running") == 1, "start did not lead to mining");
-                ctl.Send("{\"cmd\":\"reboot_app\"}");
-                Assert.True(client.WaitForExit(30000));
-                Assert.Equal(0, client.ExitCode);
-                Programs.WaitFor(() => Log(root).Split(new[] { "挖矿核心已启动" }, StringSplitOptions.None).Length == 3, "the relaunched Client did not resume mining");
-                string log = Log(root);
-                Assert.True(log.IndexOf("客户端退出，已停止挖矿") < log.LastIndexOf("正在准备挖矿核心"), log);
-                Assert.Single(Programs.Running("--resume-client"), id => File.ReadAllText("/proc/" + id + "/cmdline").Contains(root));
+                Relaunch(ctl, p.Headless(root), root, "{\"cmd\":\"reboot_app\"}");
+                Relaunched(root, "--resume-client");
                 Assert.Empty(Directory.GetFiles(Path.Combine(root, "runtime"), "restart-*"));
                 File.WriteAllText(Path.Combine(root, "exit"), "");
                 Gone(root);
@@ -205,44 +221,27 @@ namespace Bravato.Tests {
         }
 
         /// <summary>
-        /// start_update stages a package (ClientUpdate.Download, Prepare) and hands it to the update
-        /// helper (Launch, --apply-client-update STAGE), which swaps it into the install folder and
-        /// relaunches the new version. The package holds the built bravato.exe with its version raised.
+        /// start_update stages the cloud's newer release (ClientUpdate.Download, Prepare) and hands it
+        /// to the update helper (Launch, --apply-client-update STAGE), which waits for the old Client to
+        /// stop its core, swaps the files into the install folder and relaunches the new version.
         /// </summary>
         [Fact]
-        public void UpdateHelperSwapsTheNewerClientIntoTheInstallFolderAndRelaunchesIt() {
+        public void UpdateHelperWaitsForTheMiningClientAndTheNewVersionResumesMining() {
             using (var p = new Programs())
+            using (var cloud = p.Service("cloud"))
             using (var ctl = new Controller()) {
-                string install = p.Path_("install"), root = Rig(p, "rig1", "\"autostart\":true");
+                string install = p.Path_("install"), root = Rig(p, "rig1", "\"autostart\":false", cloud.Url);
                 foreach (var f in Directory.GetFiles(Bin, "*", SearchOption.AllDirectories)) { var to = install + f.Substring(Bin.Length); Directory.CreateDirectory(Path.GetDirectoryName(to)); File.Copy(f, to); }
-                var files = new Dictionary<string, byte[]> { { "bravato.exe", Raise(File.ReadAllBytes(Programs.Client)) } };
-                foreach (var f in new[] { "bravato.exe.config", "NvAPIWrapper.dll", "tools/7za.exe" }) files[f] = File.ReadAllBytes(Path.Combine(Bin, f));
-                using (var zip = ZipFile.Open(p.Path_("client.zip"), ZipArchiveMode.Create)) {
-                    foreach (var f in files) using (var s = zip.CreateEntry(f.Key).Open()) s.Write(f.Value, 0, f.Value.Length);
-                    var manifest = Encoding.UTF8.GetBytes(J.Write(files.Select(f => new Dictionary<string, object> { { "path", f.Key }, { "bytes", f.Value.Length }, { "sha256", Sha(f.Value) } }).ToArray()));
-                    using (var s = zip.CreateEntry("FILES-SHA256.json").Open()) s.Write(manifest, 0, manifest.Length);
-                }
-                var package = File.ReadAllBytes(p.Path_("client.zip")); string md5 = J.MD5(package);
-                File.WriteAllBytes(Path.Combine(root, "download-cache", md5 + ".bak"), package);
-                var client = p.Start(Path.Combine(install, "bravato.exe"), "--headless", "--data", root, "--seconds", "120");
-                ctl.Report(m => J.I(m, "running") == 1, "the rig never mined");
-                ctl.Send("{\"cmd\":\"start_update\",\"ref\":\"bravato-client\",\"ext\":\"zip\",\"hash\":\"" + md5 + "\",\"sha256\":\"" + Sha(package) + "\",\"version\":\"5.0.35\"}");
-                Assert.True(client.WaitForExit(30000));
-                ctl.Report(m => J.S(m, "app_ver") == "5.0.35" && J.I(m, "running") == 1, "the new version was not relaunched mining");
+                Dictionary<string, object> release;
+                using (var web = new WebClient { Proxy = null }) release = J.List(J.Read(web.DownloadString(cloud.Url + "/clientver.php?os=0"))).Select(J.Map).Single(r => J.S(r, "ver") == "5.0.35");
+                Relaunch(ctl, p.Start(Path.Combine(install, "bravato.exe"), "--headless", "--data", root, "--seconds", "120"), root,
+                    J.Write(new Dictionary<string, object> { { "cmd", "start_update" }, { "ref", "bravato-client" }, { "ext", "zip" }, { "hash", J.S(release, "hash") }, { "sha256", J.S(release, "sha256") }, { "version", "5.0.35" } }));
+                Assert.Contains("--resume-update", Relaunched(root, "--updated-client"));
                 Assert.Equal("5.0.35", FileVersionInfo.GetVersionInfo(Path.Combine(install, "bravato.exe")).FileVersion);
                 Assert.Equal("completed", J.S(J.Map(J.Read(File.ReadAllText(Path.Combine(root, "bravato.config")))), "update_state"));
                 File.WriteAllText(Path.Combine(root, "exit"), "");
                 Gone(root);
             }
         }
-        /// <summary>The exe with every version string 5.0.34 (UTF-16 resources and literals, UTF-8 attribute) raised to 5.0.35.</summary>
-        static byte[] Raise(byte[] exe) {
-            foreach (var e in new Encoding[] { Encoding.Unicode, Encoding.UTF8 }) {
-                byte[] from = e.GetBytes("5.0.34"), to = e.GetBytes("5.0.35");
-                for (int i = 0, k; i + from.Length <= exe.Length; i++) { for (k = 0; k < from.Length && exe[i + k] == from[k]; k++) { } if (k == from.Length) Array.Copy(to, 0, exe, i, to.Length); }
-            }
-            return exe;
-        }
-        static string Sha(byte[] data) { using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant(); }
     }
 }
