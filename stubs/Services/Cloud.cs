@@ -80,8 +80,9 @@ sealed class Cloud {
  }
  static void Add(ZipArchive z, string name, byte[] b, DateTime at) { var e = z.CreateEntry(name, CompressionLevel.Optimal); e.LastWriteTime = at; using (var s = e.Open()) s.Write(b, 0, b.Length); }
  /// <summary>
- /// Writes the version into the FileVersion string of the exe's version resource, which is what
- /// FileVersionInfo reads; it must have as many characters as the build's.
+ /// Writes the version over every UTF-16 copy of the build's version in the exe: the FileVersion
+ /// string of its version resource, which FileVersionInfo reads, and the version the program
+ /// reports. It must have as many characters as the build's.
  /// </summary>
  static byte[] Stamp(byte[] exe, string version) {
   var key = Encoding.Unicode.GetBytes("FileVersion\0"); int at = -1;
@@ -90,7 +91,9 @@ sealed class Cloud {
   while (exe[at] == 0) at++;
   int end = at; while (exe[end] != 0 || exe[end + 1] != 0) end += 2;
   if ((end - at) / 2 != version.Length) throw new InvalidDataException("the version " + version + " must have as many characters as " + Encoding.Unicode.GetString(exe, at, end - at));
-  var copy = (byte[])exe.Clone(); Encoding.Unicode.GetBytes(version, 0, version.Length, copy, at); return copy;
+  byte[] from = exe.Skip(at).Take(end - at).ToArray(), to = Encoding.Unicode.GetBytes(version); var copy = (byte[])exe.Clone();
+  for (int i = 0; i + from.Length <= copy.Length; i++) { int n = 0; while (n < from.Length && copy[i + n] == from[n]) n++; if (n == from.Length) Array.Copy(to, 0, copy, i, to.Length); }
+  return copy;
  }
 }
 }

@@ -15,7 +15,7 @@ namespace Bravato.Client {
   /// Only these relative paths may be extracted from a package or written into the install folder.
   /// Manifest names must match exactly, including case and forward slashes.
   /// </summary>
-  static readonly string[] Allowed = new string[]{"bravato.exe","bravato.exe.config","bravato-client.exe","bravato-client.exe.config","NvAPIWrapper.dll","dalnezo.ico","tools/nvtool.exe","tools/nvtool.exe.config","tools/NvAPIWrapper.dll","tools/7za.exe","data/bravato.cores.db","data/bravato.pools.db","defaults/bravato.cores.bin","defaults/bravato.pools.bin","README.txt","超频说明.txt","功能对照.csv","验证报告.txt","THIRD-PARTY-NOTICES.txt","dependencies.lock.json","licenses/7zip.txt","licenses/7z2604-src.7z","licenses/NvAPIWrapper-LGPL-3.0.txt","licenses/GPL-3.0.txt","licenses/NvAPIWrapper-source-0.8.1.101.zip"};
+  static readonly string[] Allowed = new string[]{"bravato.exe","bravato.exe.config","Bravato.Shared.dll","tools/Bravato.Shared.dll","bravato-client.exe","bravato-client.exe.config","NvAPIWrapper.dll","dalnezo.ico","tools/nvtool.exe","tools/nvtool.exe.config","tools/NvAPIWrapper.dll","tools/7za.exe","data/bravato.cores.db","data/bravato.pools.db","defaults/bravato.cores.bin","defaults/bravato.pools.bin","README.txt","超频说明.txt","功能对照.csv","验证报告.txt","THIRD-PARTY-NOTICES.txt","dependencies.lock.json","licenses/7zip.txt","licenses/7z2604-src.7z","licenses/NvAPIWrapper-LGPL-3.0.txt","licenses/GPL-3.0.txt","licenses/NvAPIWrapper-source-0.8.1.101.zip"};
   /// <summary>
   /// The result is lowercase hex with no dashes (64 characters). Manifest digests are compared as
   /// exact strings, so they must be lowercase too.
@@ -77,7 +77,7 @@ namespace Bravato.Client {
    // The helper is a copy of this executable that runs from the stage folder, so it never locks
    // the files it replaces. Its config comes from beside the executable, or from the base
    // directory if that file is missing.
-   string helper=Path.Combine(stage,"update-helper.exe");File.Copy(Program.Executable,helper);string config=File.Exists(Program.Executable+".config")?Program.Executable+".config":Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"bravato.exe.config");File.Copy(config,helper+".config",true);File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"Bravato.Shared.dll"),Path.Combine(stage,"Bravato.Shared.dll"),true);using(Process start=Process.Start(new ProcessStartInfo(helper,"--apply-client-update "+J.Quote(stage)){UseShellExecute=false,CreateNoWindow=true,WorkingDirectory=stage})){}
+   string helper=Path.Combine(stage,"update-helper.exe");File.Copy(Program.Executable,helper);string config=File.Exists(Program.Executable+".config")?Program.Executable+".config":Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"bravato.exe.config");File.Copy(config,helper+".config",true);if(!File.Exists(Path.Combine(stage,"Bravato.Shared.dll")))File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"Bravato.Shared.dll"),Path.Combine(stage,"Bravato.Shared.dll"));using(Process start=Process.Start(new ProcessStartInfo(helper,"--apply-client-update "+J.Quote(stage)){UseShellExecute=false,CreateNoWindow=true,WorkingDirectory=stage})){}
   }
   /// <summary>
   /// The source is copied to a temporary name beside the target and then swapped in, so the staged

@@ -9,7 +9,7 @@ using System.Security.Cryptography;
 using System.Web.Script.Serialization;
 namespace Bravato.Controller {
  public static class SelfUpdate {
-  static readonly string[] Allowed = new string[] {"bravato-controller.exe","bravato-controller.exe.config","dalnezo.ico","data/bravato.cores.db","data/bravato.pools.db","data/bravato.cores-linux.db","README.txt","超频说明.txt","功能对照.csv","验证报告.txt","THIRD-PARTY-NOTICES.txt","UI-RESTORATION.txt","底部UI说明.txt","OS同步说明.txt","飞行表说明.txt","独立安装说明.txt","Linux同步对照-1.6.34.csv"};
+  static readonly string[] Allowed = new string[] {"bravato-controller.exe","bravato-controller.exe.config","Bravato.Shared.dll","dalnezo.ico","data/bravato.cores.db","data/bravato.pools.db","data/bravato.cores-linux.db","README.txt","超频说明.txt","功能对照.csv","验证报告.txt","THIRD-PARTY-NOTICES.txt","UI-RESTORATION.txt","底部UI说明.txt","OS同步说明.txt","飞行表说明.txt","独立安装说明.txt","Linux同步对照-1.6.34.csv"};
   public static string Sha256(byte[] data){using(SHA256 h=SHA256.Create()){return BitConverter.ToString(h.ComputeHash(data)).Replace("-","").ToLowerInvariant();}}
   public static string Prepare(string archive,string root,string expectedVersion=null){
    string stage=Path.Combine(root,"updates",Guid.NewGuid().ToString("N")); Directory.CreateDirectory(stage);
@@ -54,7 +54,7 @@ namespace Bravato.Controller {
    VerifyStage(stage);ValidateExecutable(stagedApp);
    File.Copy(stagedApp,helper,true);
    if(File.Exists(stagedApp+".config"))File.Copy(stagedApp+".config",helper+".config",true);
-   File.Copy(Path.Combine(target,"Bravato.Shared.dll"),Path.Combine(stage,"Bravato.Shared.dll"),true);
+   if(!File.Exists(Path.Combine(stage,"Bravato.Shared.dll")))File.Copy(Path.Combine(target,"Bravato.Shared.dll"),Path.Combine(stage,"Bravato.Shared.dll"));
    using(Process current=Process.GetCurrentProcess())
     J.Atomic(Path.Combine(stage,"job.json"),J.Write(new System.Collections.Generic.Dictionary<string,object>{{"target",target},{"data",dataRoot},{"pid",current.Id},{"started_filetime",current.StartTime.ToUniversalTime().ToFileTimeUtc().ToString(CultureInfo.InvariantCulture)}}));
    Process.Start(new ProcessStartInfo{FileName=helper,Arguments="--apply-update "+J.Quote(stage)+" --data "+J.Quote(dataRoot),UseShellExecute=false,CreateNoWindow=true,WindowStyle=ProcessWindowStyle.Hidden});
