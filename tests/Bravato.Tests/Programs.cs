@@ -127,6 +127,13 @@ namespace Bravato.Tests {
             if (fault != null) throw new Exception(fault);
             if (next < steps.Length) throw new Exception(next + " of " + steps.Length + " windows opened");
         }
-        public void Dispose() { try { Directory.Delete(Dir, true); } catch { } }
+        /// <summary>The ids of the processes whose command line holds the text, such as a rig folder.</summary>
+        public static int[] Running(string text) => Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(n => n.All(char.IsDigit)).Where(n => {
+            try { return File.ReadAllText("/proc/" + n + "/cmdline").Contains(text); } catch (IOException) { return false; } }).Select(int.Parse).ToArray();
+        /// <summary>Ends what still runs from the test's folder (Clients relaunched by their helpers, adapter hosts), then deletes it.</summary>
+        public void Dispose() {
+            foreach (int id in Running(Dir)) try { using (var p = Process.GetProcessById(id)) p.Kill(); } catch (Exception) { }
+            try { Directory.Delete(Dir, true); } catch { }
+        }
     }
 }
