@@ -22,17 +22,17 @@ namespace Bravato.Tests {
     public class FleetTests {
         const int Udp = 39169, LogPort = 39164, Http = 39167;
         const string Task = "\"bill\":\"cpu\",\"cpu\":{\"core\":\"bravatocpu_1.0\",\"wallet\":\"wallet1\",\"server1\":\"127.0.0.1:39333\",\"pool1\":\"p1\"}";
-        static readonly string Services = Path.Combine(Programs.Root, "stubs/Services/bin/Debug/Services.exe");
+        static int links;
         static readonly string Package = Directory.GetFiles(Path.Combine(Path.GetDirectoryName(Programs.Client), "data"), "*.bak").Single();
 
         sealed class Side : IDisposable {
             public readonly Programs Files = new Programs();
             public readonly Settings Settings; public readonly Fleet Fleet; public readonly LogBook Logs; public readonly Catalog Catalog; public readonly Network Network;
             public readonly string Cloud = "http://127.0.0.1:1";
-            readonly List<Process> processes = new List<Process>(); readonly List<string> rigs = new List<string>(); bool lan;
+            readonly List<Process> processes = new List<Process>(); readonly List<string> rigs = new List<string>(); readonly Programs.StandIn cloud; bool lan;
             /// <summary>The Controller, with the cloud stand-in when cloud is set, and settings of the test's own.</summary>
             public Side(bool cloud = false, Action<Dictionary<string, object>> settings = null) {
-                if (cloud) { var c = Started(Files.Start(Services, "cloud", "--port", "0")); Cloud = "http://" + c.StandardOutput.ReadLine().Split(' ').Last(); System.Threading.Tasks.Task.Run(() => c.StandardOutput.ReadToEnd()); }
+                if (cloud) Cloud = (this.cloud = Files.Service("cloud")).Url;
                 string root = Files.Path_("ctl"); Directory.CreateDirectory(root);
                 foreach (var db in Directory.GetFiles(Path.Combine(Path.GetDirectoryName(Programs.Controller), "data"), "*.db")) File.Copy(db, Path.Combine(root, Path.GetFileName(db)));
                 Settings = new Settings(root);
@@ -55,9 +55,9 @@ namespace Bravato.Tests {
                 if (cached) File.Copy(Package, Path.Combine(root, "download-cache", Path.GetFileName(Package)));
                 rigs.Add(root); return root;
             }
-            /// <summary>Starts a headless Client on the folder and waits until its rig reports and the condition holds.</summary>
-            public Worker Start(string root, Func<Worker, bool> ready = null) {
-                Started(Files.Headless(root, 300)); string name = Path.GetFileName(root);
+            /// <summary>Starts a headless Client (the build's, or the exe given) on the folder and waits until its rig reports and the condition holds.</summary>
+            public Worker Start(string root, Func<Worker, bool> ready = null, string exe = null) {
+                Started(Files.Start(exe ?? Programs.Client, "--headless", "--data", root, "--seconds", "300")); string name = Path.GetFileName(root);
                 return Wait(name, ready ?? (w => true), name + " never reported");
             }
             /// <summary>
@@ -66,16 +66,17 @@ namespace Bravato.Tests {
             /// </summary>
             public Worker StartOnLan(string root, int n, Func<Worker, bool> ready = null) {
                 if (!lan) { lan = true; Ip("link add fleetbr type bridge"); Ip("addr add 10.77.1.2/24 dev fleetbr"); Ip("link set fleetbr up"); }
-                int self = Process.GetCurrentProcess().Id;
-                File.WriteAllText(root + ".sh", "ip link set lo up && ip link add eth0 type veth peer name fleet" + n + " netns " + self + " && ip addr add 10.77.1.1" + n + "/24 dev eth0 && ip link set eth0 up && " +
-                    "nsenter -t " + self + " -n sh -c 'ip link set fleet" + n + " master fleetbr && ip link set fleet" + n + " up' && mount -t sysfs sysfs /sys && " +
+                // Each link has a name of its own: an ended namespace takes its links down only after a while.
+                int self = Process.GetCurrentProcess().Id; string link = "fleet" + Interlocked.Increment(ref links);
+                File.WriteAllText(root + ".sh", "ip link set lo up && ip link add eth0 type veth peer name " + link + " netns " + self + " && ip addr add 10.77.1.1" + n + "/24 dev eth0 && ip link set eth0 up && " +
+                    "nsenter -t " + self + " -n sh -c 'ip link set " + link + " master fleetbr && ip link set " + link + " up' && mount -t sysfs sysfs /sys && " +
                     "exec mono --debug bravato.exe --headless --data '" + root + "' --seconds 300\n");
                 Started(Files.Launch("unshare", "-n -m sh '" + root + ".sh'", Path.GetDirectoryName(Programs.Client))); string name = Path.GetFileName(root);
                 return Wait(name, ready ?? (w => true), name + " never reported from the LAN");
             }
             static void Ip(string arguments) { using (var p = Process.Start(new ProcessStartInfo("ip", arguments) { UseShellExecute = false })) p.WaitForExit(); }
             /// <summary>The process of the rig's Client.</summary>
-            public Process Client(string root) => processes.Last(p => { try { return File.ReadAllText("/proc/" + p.Id + "/cmdline").Contains(root); } catch (IOException) { return false; } });
+            public Process Client(string root) => processes.Last(p => Programs.Running(root).Contains(p.Id));
             public Worker Wait(string name, Func<Worker, bool> condition, string message, int seconds = 60) {
                 Worker found = null;
                 Programs.WaitFor(() => (found = Fleet.Snapshot().FirstOrDefault(w => w.Name == name && condition(w))) != null, message, seconds);
@@ -98,7 +99,8 @@ namespace Bravato.Tests {
             public void Dispose() {
                 foreach (var root in rigs) File.WriteAllText(Path.Combine(root, "exit"), "");
                 foreach (var p in processes) { if (!p.WaitForExit(20000)) p.Kill(); p.WaitForExit(); }
-                Network.Dispose(); if (lan) Ip("link del fleetbr"); Files.Dispose();
+                foreach (var root in rigs) Programs.WaitFor(() => Programs.Running(root).Length == 0, "processes left running from " + root, 30);
+                Network.Dispose(); cloud?.Dispose(); if (lan) Ip("link del fleetbr"); Files.Dispose();
             }
         }
         static Dictionary<string, object> Cmd(string cmd, params object[] pairs) {
@@ -296,8 +298,8 @@ namespace Bravato.Tests {
                 history.Sample(side.Fleet.Snapshot(), DateTime.UtcNow); history.Enrich(new[] { rig }, DateTime.UtcNow);
                 Assert.Equal(J.D(rig.Data, "speed"), J.D(rig.Data, "avg_speed"), 3);
                 // The core hangs: the rig keeps reporting that it mines, with no rate.
-                var host = Process.GetProcesses().Single(p => { try { return File.ReadAllText("/proc/" + p.Id + "/cmdline").Contains("--adapter-host\0" + Path.Combine(side.Files.Path_("rig1"), "runtime")); } catch (IOException) { return false; } });
-                Process.Start("kill", "-STOP " + host.Id).WaitForExit();
+                int host = Programs.Running("--adapter-host\0" + Path.Combine(side.Files.Path_("rig1"), "runtime")).Single();
+                Process.Start("kill", "-STOP " + host).WaitForExit();
                 try {
                     side.Wait("rig1", w => J.I(w.Data, "running") == 1 && J.Get(w.Data, "speed") == null, "rig1 never reported mining without a rate", 40);
                     Assert.Empty(recovery.Evaluate(side.Fleet.Snapshot(), DateTime.UtcNow));
@@ -305,7 +307,48 @@ namespace Bravato.Tests {
                     Assert.Equal("rig1：超过5分钟无算力，自动重启矿机", item.Item3);
                     side.Network.Dispatch(new[] { item.Item1 }, item.Item2, CancellationToken.None, null, "自动恢复");
                     Programs.WaitFor(() => side.Calls.Contains("shutdown.exe /r"), "the rig was not rebooted");
-                } finally { Process.Start("kill", "-CONT " + host.Id).WaitForExit(); }
+                } finally { Process.Start("kill", "-CONT " + host).WaitForExit(); }
+            }
+        }
+
+        [Fact]
+        public void ClientUpgradeFromTheControllerSwapsTheClientAndTheNewVersionReports() {
+            using (var side = new Side(cloud: true)) {
+                string bin = side.Files.Path_("bin"), from = Path.GetDirectoryName(Programs.Client);
+                foreach (var f in Directory.GetFiles(from, "*", SearchOption.AllDirectories)) { var to = bin + f.Substring(from.Length); Directory.CreateDirectory(Path.GetDirectoryName(to)); File.Copy(f, to); }
+                var rig = side.Start(side.Rig(1), null, Path.Combine(bin, "bravato.exe"));
+                var packages = new Packages(side.Settings); var release = packages.List("client").First(d => J.S(d, "ver") == "5.0.35");
+                packages.Stage("client", release, CancellationToken.None);
+                side.Send(packages.Command("client", release), rig);
+                side.Logged("rig1：升级客户端成功，当前版本 5.0.35", 120);
+                side.Wait("rig1", w => J.S(w.Data, "app_ver") == "5.0.35", "rig1 never reported the new version");
+                Assert.Equal("5.0.35", FileVersionInfo.GetVersionInfo(Path.Combine(bin, "bravato.exe")).FileVersion);
+            }
+        }
+
+        [Fact]
+        public void ARigTakesTheCatalogsAndTheCoreFromTheControllerAndTheControllerServesItsCatalog() {
+            using (var side = new Side(cloud: true)) {
+                // The coin is only in the cloud's catalog, so the rig asks the Controller for both catalogs.
+                string root = side.Rig(1, "\"autostart\":true,\"bill\":\"vrsc\",\"vrsc\":{\"core\":\"bravatocpu_1.0\",\"wallet\":\"wallet1\",\"server1\":\"127.0.0.1:39333\",\"pool1\":\"p1\"}");
+                side.Start(root, w => J.D(w.Data, "speed") > 0);
+                Assert.Contains("内核与矿池清单已刷新", Side.Log(root));
+                Assert.Contains("正在从群控下载文件", Side.Log(root));
+                Assert.Contains(Wire.Catalog(File.ReadAllBytes(Path.Combine(root, "bravato.cores.db"))).Select(J.Map), c => J.List(J.Get(c, "coins")).Select(J.Map).Any(x => J.S(x, "name") == "vrsc"));
+                Assert.NotEmpty(Wire.Catalog(File.ReadAllBytes(Path.Combine(root, "bravato.pools.db"))));
+                using (var web = new WebClient { Proxy = null })
+                    Assert.Equal(File.ReadAllBytes(Path.Combine(side.Settings.Root, "bravato.cores.db")), web.DownloadData("http://127.0.0.1:" + Http + "/bravato.cores.db"));
+            }
+        }
+
+        [Fact]
+        public void WithoutTheCoreAtTheControllerARigTakesItFromTheOtherRigsCache() {
+            using (var side = new Side()) {
+                side.StartOnLan(side.Rig(1, "", true, true), 1);
+                string second = side.Rig(2, Task + ",\"autostart\":true", false, true);
+                side.StartOnLan(second, 2, w => J.D(w.Data, "speed") > 0);
+                Assert.Contains("正在从局域网设备下载文件", Side.Log(second));
+                Assert.Equal(File.ReadAllBytes(Package), File.ReadAllBytes(Path.Combine(second, "download-cache", Path.GetFileName(Package))));
             }
         }
     }
