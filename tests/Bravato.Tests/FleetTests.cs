@@ -159,6 +159,8 @@ namespace Bravato.Tests {
                     Assert.Equal("bravatocpu_1.0", J.S(w.Data, "core_name"));
                 }
                 Assert.Contains("正在从群控下载文件", Side.Log(side.Files.Path_("rig1")));
+                // A rig that looks for the Controller's download service gets its answer.
+                Assert.Equal(new[] { "http://127.0.0.1:" + Http }, Bravato.Downloads.LanPackages.FindControllers(Udp, CancellationToken.None, new[] { IPAddress.Loopback }));
             }
         }
 
