@@ -23,8 +23,9 @@ static class Program {
   var o=new Dictionary<string,string>();for(int i=1;i+1<args.Length;i+=2)o[args[i].TrimStart('-')]=args[i+1];
   switch(args.Length>0?args[0]:""){
    case "os-rig":new OsRig(o).Run();return 0;
+   case "portal":new Portal(o).Run();return 0;
    case "screen-peer":new ScreenPeer(o).Run();return 0;
-   default:Console.Error.WriteLine("usage: rigs.exe os-rig|screen-peer [--option value]…");return 2;}}
+   default:Console.Error.WriteLine("usage: rigs.exe portal|os-rig|screen-peer [--option value]…");return 2;}}
  public static string Opt(this Dictionary<string,string> o,string key,string value){string v;return o.TryGetValue(key,out v)?v:value;}
  public static int Opt(this Dictionary<string,string> o,string key,int value){return int.Parse(o.Opt(key,value.ToString()));}
  public static void Log(string text){lock(Console.Out)Console.WriteLine(DateTime.Now.ToString("HH:mm:ss ")+text);}
@@ -58,7 +59,7 @@ sealed class Http {
  public static TcpListener Serve(int port,X509Certificate2 certificate,Func<Http,Tuple<int,string>> answer){
   var listener=new TcpListener(IPAddress.Loopback,port);listener.Start();
   Task.Run(()=>{while(true){var client=listener.AcceptTcpClient();Task.Run(()=>{using(client)try{Stream s=client.GetStream();
-   if(certificate!=null){var ssl=new SslStream(s);ssl.AuthenticateAsServer(certificate);s=ssl;}
+   if(certificate!=null){var ssl=new SslStream(s);ssl.AuthenticateAsServer(certificate,false,System.Security.Authentication.SslProtocols.Tls12,false);s=ssl;}
    var r=Read(s);if(r==null)return;Tuple<int,string> reply;try{reply=answer(r);}catch(Exception x){reply=Tuple.Create(500,Json.Write(Json.Obj("error",x.Message)));}
    var body=Encoding.UTF8.GetBytes(reply.Item2);var head=Encoding.ASCII.GetBytes("HTTP/1.1 "+reply.Item1+" "+(reply.Item1==200?"OK":"Error")+"\r\nContent-Type: "+(reply.Item2.StartsWith("<")?"text/html":"application/json")+"; charset=utf-8\r\nContent-Length: "+body.Length+"\r\nConnection: close\r\n\r\n");
    s.Write(head,0,head.Length);s.Write(body,0,body.Length);s.Flush();}catch(Exception x){Program.Log("http: "+x.Message);}});}});

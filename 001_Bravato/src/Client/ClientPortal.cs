@@ -10,8 +10,8 @@ using System.Linq;
 namespace Bravato.Client {
     internal static class ClientPortal {
         internal const string Origin = "https://portal.example";
-        internal static Dictionary<string, object> Call(string endpoint, string token, object body, CancellationToken cancel, bool gzip = false) {
-            HttpWebRequest rq = (HttpWebRequest)WebRequest.Create(Origin + "/api/agent/" + endpoint);
+        internal static Dictionary<string, object> Call(Settings settings, string endpoint, string token, object body, CancellationToken cancel, bool gzip = false) {
+            HttpWebRequest rq = (HttpWebRequest)WebRequest.Create(J.S(settings.Snapshot(), "portal_url", Origin).TrimEnd('/') + "/api/agent/" + endpoint);
             if (endpoint == "sync") rq.Headers["X-Bravato-Sync"] = "2";
             rq.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
             rq.Method = "POST";
@@ -64,7 +64,7 @@ namespace Bravato.Client {
         internal static int Login(Settings settings, string account, string password, CancellationToken cancel) {
             var before = settings.Snapshot();
             string source = J.S(before, "client_id", "");
-            var answer = Call("login", "", new Dictionary<string, object>{{"account",account.Trim()}, {"password",password}, {"kind","windows"}, {"source",source}}, cancel);
+            var answer = Call(settings, "login", "", new Dictionary<string, object>{{"account",account.Trim()}, {"password",password}, {"kind","windows"}, {"source",source}}, cancel);
             string token = J.S(answer,"token","");
             int number = PortalLoginDialog.ValidateIdentity(answer);
             // The token must be exactly 64 hex characters before it is encrypted and stored.
@@ -86,7 +86,7 @@ namespace Bravato.Client {
             } catch {
                 // Never leave a just-created remote token orphaned if the local commit
                 // failed (disk full, profile permission loss, etc.).
-                try { Call("logout", token, new Dictionary<string,object>(), cancel); } catch { }
+                try { Call(settings, "logout", token, new Dictionary<string,object>(), cancel); } catch { }
                 // The original commit failure is rethrown after the best-effort remote logout.
                 throw;
             }
@@ -156,7 +156,7 @@ namespace Bravato.Client {
                     var request=new Dictionary<string,object>{{"devices",ds},{"results",finished}};
                     // wait_seconds is sent only when there is nothing to report.
                     if(timing.DeltaSupported && ds.Length==0 && finished.Length==0) request["wait_seconds"]=timing.WaitSeconds(observed);
-                    var answer=ClientPortal.Call("sync", token, request, cancel, timing.Supported); timing.Accept(answer, observed);
+                    var answer=ClientPortal.Call(settings, "sync", token, request, cancel, timing.Supported); timing.Accept(answer, observed);
                     if(J.List(J.Get(answer,"commands")).Length>0) timing.Force(); stoppedSeconds=0;
                     connection("网页群控在线 · "+J.S(snapshot,"portal_login_name","")); if(!noted){noted=true; log("网页群控已在线", 2);}
                     // An ack removes a result only once it has left "running". A running entry
