@@ -28,7 +28,7 @@ sealed class OsRig {
   var c=o.Opt("controller","127.0.0.1:9169").Split(':');controller=new IPEndPoint(IPAddress.Parse(c[0]),int.Parse(c[1]));
   udp=new UdpClient(new IPEndPoint(IPAddress.Loopback,o.Opt("udp",0)));settings["set_autostart"]=true;
   for(int i=0;i<o.Opt("gpus",2);i++)gpus.Add(Json.Obj("i",i,"pci","0000:0"+(i+1)+":00.0","name","NVIDIA GeForce RTX 3060 Ti","core_offset",0,"core_lock",0,"memory_offset",0,"memory_lock",0,"power_w",200,"fan",60));
-  Agent("OS 客户端 "+version+" 已启动");}
+  Agent("OS 客户端 "+version+" 已启动");minerLog.Add("等待挖矿任务");}
  bool Changing{get{return DateTime.UtcNow<changedUntil;}}
  void Agent(string line){agentLog.Add(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss ")+line);Program.Log(pcid+": "+line);}
  public void Run(){

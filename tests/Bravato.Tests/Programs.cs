@@ -15,6 +15,9 @@ namespace Bravato.Tests {
         public static string Client => Path.Combine(Root, "001_Bravato/bin/Debug/bravato.exe");
         public static string NvTool => Path.Combine(Root, "001_Bravato/bin/Debug/tools/nvtool.exe");
         public static string Controller => Path.Combine(Root, "002_Bravato/bin/Debug/bravato-controller.exe");
+        public static string Rigs => Path.Combine(Root, "stubs/Rigs/bin/Debug/rigs.exe");
+        /// <summary>Variables the started programs get beside the stand-in ones.</summary>
+        public readonly System.Collections.Generic.Dictionary<string, string> Environment = new System.Collections.Generic.Dictionary<string, string>();
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "bravato-test-" + Guid.NewGuid().ToString("N"));
         public string Gpus => Path.Combine(Dir, "gpus.json");
         public string Calls => Path.Combine(Dir, "calls.log");
@@ -27,10 +30,11 @@ namespace Bravato.Tests {
         public Process Start(string exe, params string[] args) {
             var info = new ProcessStartInfo("mono", "--debug \"" + exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\""))) {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Path.GetDirectoryName(exe) };
-            info.EnvironmentVariables["PATH"] = Path.Combine(Root, "stubs/bin") + ":" + Environment.GetEnvironmentVariable("PATH");
+            info.EnvironmentVariables["PATH"] = Path.Combine(Root, "stubs/bin") + ":" + System.Environment.GetEnvironmentVariable("PATH");
             info.EnvironmentVariables["BRAVATO_NVAPI_GPUS"] = Gpus;
             info.EnvironmentVariables["BRAVATO_STUB_LOG"] = Calls;
             info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Dir, "registry");
+            foreach (var pair in Environment) info.EnvironmentVariables[pair.Key] = pair.Value;
             return Process.Start(info);
         }
         /// <summary>Runs to the end and returns the exit code and what it printed.</summary>

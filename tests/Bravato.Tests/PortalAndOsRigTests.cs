@@ -1,0 +1,246 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Bravato.Controller;
+using Bravato.Overclock;
+using Xunit;
+
+namespace Bravato.Tests {
+    /// <summary>
+    /// The jobs of the web portal, the Linux mining-OS rigs and the remote screen, each against the
+    /// stand-ins of stubs/Rigs on loopback; the Controller runs in this process, as its Program joins
+    /// it, or as a program when it must trust the portal's certificate.
+    /// </summary>
+    public sealed class PortalAndOsRigTests : IDisposable {
+        readonly Programs run = new Programs();
+        readonly List<Process> started = new List<Process>();
+        readonly StringBuilder said = new StringBuilder();
+        Settings settings; Fleet fleet; LogBook logs; Network network;
+
+        Process Start(string exe, params string[] args) {
+            var p = run.Start(exe, args); started.Add(p);
+            DataReceivedEventHandler keep = (s, e) => { if (e.Data != null) lock (said) said.AppendLine(e.Data); };
+            p.OutputDataReceived += keep; p.ErrorDataReceived += keep; p.BeginOutputReadLine(); p.BeginErrorReadLine();
+            return p;
+        }
+        bool Said(string text) { lock (said) return said.ToString().Contains(text); }
+        static readonly Dictionary<string, object> Ports = new Dictionary<string, object> { { "listen_address", "127.0.0.1" }, { "listen_port", 19169 }, { "log_port", 19164 }, { "http_port", 19167 }, { "screen_port", 19165 }, { "auto_detect_server", false } };
+        void Controller() {
+            settings = new Settings(run.Path_("ctl")); settings.Update(d => { foreach (var p in Ports) d[p.Key] = p.Value; });
+            fleet = new Fleet(settings); logs = new LogBook(settings.Root); network = new Network(settings, fleet, logs, new Catalog(settings, false)); network.Start();
+        }
+        Worker Rig(string pcid, int udp, int api, string version = "1.7.20", int web = 19999) {
+            Start(Programs.Rigs, "os-rig", "--pcid", pcid, "--controller", "127.0.0.1:19169", "--udp", udp.ToString(), "--api", api.ToString(), "--web", web.ToString(), "--password", "secret", "--version", version, "--interval", "1");
+            Programs.WaitFor(() => fleet.Find(pcid) != null, pcid + " never reported");
+            return fleet.Find(pcid);
+        }
+        static void Pump(Func<bool> done, string message) {
+            var end = DateTime.UtcNow.AddSeconds(40);
+            while (!done()) { if (DateTime.UtcNow > end) throw new TimeoutException(message); Application.DoEvents(); Thread.Sleep(50); }
+        }
+        bool Logged(string text) => logs.Snapshot().Any(r => J.S(r, "msg").Contains(text));
+        public void Dispose() {
+            if (network != null) network.Dispose();
+            foreach (var p in started) try { p.Kill(); p.WaitForExit(5000); } catch (InvalidOperationException) { }
+            run.Dispose();
+        }
+
+        [Fact]
+        public void LinuxRigAppearsInTheFleet() {
+            Controller();
+            var rig = Rig("os-a", 19201, 19301);
+            Assert.True(OsCompatibility.IsLinux(rig));
+            Assert.Equal("lan", rig.Route);
+            Assert.Equal(2, J.I(rig.Data, "gpu_count"));
+        }
+
+        [Fact]
+        public void DetailsLogsAndSavedFlightSheetsOpen() {
+            Controller(); var rig = Rig("os-a", 19201, 19301);
+            using (var details = new OsDetailsDialog(settings, fleet, rig)) { details.Show(); Pump(() => J.S(fleet.Find("os-a").Data, "os_details_at") != "", "details never read"); }
+            using (var log = new OsLogsDialog(settings, rig)) {
+                log.Show(); var text = (RichTextBox)log.Controls.Find("osLiveLog", true).Single();
+                Pump(() => text.Text.Contains("等待挖矿任务"), "miner log never shown");
+            }
+            using (var library = new OsFlightLibraryDialog(settings, rig, fleet, logs)) {
+                library.Show(); var status = library.Controls.OfType<Label>().Last();
+                Pump(() => status.Text != "读取所选矿机上的飞行表与核心。" && !status.Text.StartsWith("正在"), "library never read");
+                Assert.DoesNotContain("失败", status.Text);
+            }
+        }
+
+        [Fact]
+        public void FlightSheetAppliedAndRigReportsIt() {
+            Controller(); var rig = Rig("os-a", 19201, 19301);
+            var service = new FlightSheetService(new FlightTransport(settings, rig), 200, 60);
+            string json = "{\"name\":\"ETC lolminer\",\"items\":[{\"coin\":\"ETC\",\"pool\":\"etc.pool:1010\",\"miner\":\"lolminer-flight\"}]}";
+            var profiles = service.Inspect(json, true, CancellationToken.None);
+            string message = service.Switch(new FlightSelection { Json = json, Index = 0, Wallet = "0xabc", Acknowledged = true, Profile = profiles[0] }, _ => { }, CancellationToken.None);
+            Assert.StartsWith("切换成功", message);
+            Programs.WaitFor(() => J.S(fleet.Find("os-a").Data, "core_name") == "lolminer-flight" && J.I(fleet.Find("os-a").Data, "running") == 1, "rig never reported the flight sheet mining");
+        }
+
+        [Fact]
+        public void OverclockAndAutoFanApply() {
+            Controller(); var rig = Rig("os-a", 19201, 19301);
+            network.RefreshOverclock(rig, CancellationToken.None);
+            var results = network.ApplyOverclocksAsync(new Dictionary<string, Dictionary<string, object>> {
+                { "os-a", new OcProfile { All = true, Defaults = { { "memory_offset", 1200 } } }.ToCommand() } }, CancellationToken.None, null).Result;
+            Assert.True(results[0].Success, results[0].Message);
+            Assert.All(J.List(J.Get(fleet.Find("os-a").Data, "oc_gpus")).Select(J.Map), g => Assert.Equal(1200, J.I(g, "memory_offset")));
+            network.RefreshOverclock(fleet.Find("os-a"), CancellationToken.None);
+            results = network.ApplyOverclocksAsync(new Dictionary<string, Dictionary<string, object>> {
+                { "os-a", new OcProfile { AutoFan = new Dictionary<string, object> { { "target", 65 }, { "min_fan", 40 } } }.ToCommand() } }, CancellationToken.None, null).Result;
+            Assert.True(results[0].Success, results[0].Message);
+            Programs.WaitFor(() => J.I(fleet.Find("os-a").Data, "oc_temp") == 65, "auto fan never reported");
+        }
+
+        [Fact]
+        public void StartAndStopBatchesReachBothRigs() {
+            Controller(); Rig("os-a", 19201, 19301); Rig("os-b", 19202, 19302, web: 19998);
+            var ids = new[] { "os-a", "os-b" };
+            foreach (var cmd in new[] { "start", "stop" }) {
+                var sent = network.DispatchAsync(ids, new Dictionary<string, object> { { "cmd", cmd } }, CancellationToken.None).Result;
+                Assert.Equal(2, sent.Count(r => J.B(r, "sent")));
+                Programs.WaitFor(() => ids.All(id => J.I(fleet.Find(id).Data, "running") == (cmd == "start" ? 1 : 0)), cmd + " never reported by both rigs");
+            }
+        }
+
+        [Fact]
+        public void ReturnToHiveOsThenTakeItBack() {
+            Controller(); Rig("os-a", 19201, 19301);
+            var back = new HiveHandoffService(settings, fleet, logs, "tester", null, 300, 60000).RunAsync(new[] { "os-a" }, CancellationToken.None).Result.Single();
+            Assert.Equal("succeeded", back.State);
+            Assert.Equal("returned", J.S(HiveHandoffState.Read(settings.Snapshot(), "os-a"), "state"));
+            Assert.True(Logged("交还 HiveOS 成功"));
+            var taken = new HiveReclaimService(settings, fleet, logs, "tester", null, 300, 60000).RunAsync(new[] { "os-a" }, CancellationToken.None).Result.Single();
+            Assert.Equal("succeeded", taken.State);
+            Assert.False(HiveHandoffState.Suspended(settings.Snapshot(), "os-a"));
+            Assert.True(Logged("接管hive成功"));
+        }
+
+        [Fact]
+        public void UninstallAgentEndsUninstalled() {
+            Controller(); Rig("os-a", 19201, 19301);
+            var result = new HiveUninstallService(settings, fleet, logs, "tester", null, null, 300, 60000).RunAsync(new[] { "os-a" }, CancellationToken.None).Result.Single();
+            Assert.Equal("succeeded", result.State);
+            Assert.Equal("uninstalled", J.S(HiveHandoffState.Read(settings.Snapshot(), "os-a"), "state"));
+            Assert.True(Logged("卸载轻松OS成功"));
+        }
+
+        [Fact]
+        public void TelemetryIsPolled() {
+            Controller(); Rig("os-a", 19201, 19301);
+            Programs.WaitFor(() => J.S(fleet.Find("os-a").Data, "os_details_at") != "" && J.Get(fleet.Find("os-a").Data, "os_web_meta") != null, "the rig's details were never polled");
+        }
+
+        [Fact]
+        public void WebPageOpensItsAddress() {
+            Controller(); var rig = Rig("os-old", 19203, 19303, "1.7.4", 19997);
+            settings.Update(d => d["os_web"] = new Dictionary<string, object> { { "os-old", new Dictionary<string, object> { { "password_dpapi", Settings.ProtectPassword("secret") }, { "port", 19997 } } } });
+            // OpenPage hands this address to the desktop, which Mono here can't reach: the page is read instead.
+            var address = OsWeb.Address(rig, J.I(OsWeb.Connection(settings, rig), "port"));
+            Assert.Equal("http://127.0.0.1:19997/", address.AbsoluteUri);
+            using (var page = new WebClient()) Assert.Contains("os-old", page.DownloadString(address));
+        }
+
+        [Fact]
+        public void WrongWebPasswordIsRefused() {
+            Controller(); var rig = Rig("os-old", 19203, 19303, "1.7.4", 19997);
+            settings.Update(d => d["os_web"] = new Dictionary<string, object> { { "os-old", new Dictionary<string, object> { { "password_dpapi", Settings.ProtectPassword("wrong") }, { "port", 19997 } } } });
+            var refused = Assert.Throws<OsApiException>(() => new OsSession(settings, rig).Status(CancellationToken.None));
+            Assert.Equal(401, refused.StatusCode);
+        }
+
+        [Fact]
+        public void RemoteScreenShowsFramesTakesInputAndCloses() {
+            Controller();
+            Start(Programs.Rigs, "screen-peer", "--pcid", "screen-rig", "--controller", "127.0.0.1:19169", "--udp", "19204");
+            Programs.WaitFor(() => fleet.Find("screen-rig") != null, "screen peer never reported");
+            var rig = fleet.Find("screen-rig");
+            using (var form = new RemoteScreenForm(rig, settings, command => network.Dispatch(new[] { rig.Id }, command).Any(r => J.B(r, "sent")), network, false)) {
+                form.Show(); var screen = form.View.Controls.OfType<PictureBox>().First();
+                Pump(() => screen.Image != null, "no frame shown");
+                Assert.Equal(640, screen.Image.Width);
+                typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(screen, new object[] { new MouseEventArgs(MouseButtons.Left, 1, screen.Width / 2, screen.Height / 2, 0) });
+                Pump(() => Said("input 12"), "the click never reached the peer");
+                form.Close();
+            }
+            Programs.WaitFor(() => Said("screen session ended"), "closing never ended the session");
+        }
+
+        // The portal's own stand-in certificate, trusted by the programs for this run only.
+        string Portal() {
+            string tls = run.Path_("tls");
+            var make = Process.Start(new ProcessStartInfo("sh", "\"" + Path.Combine(Programs.Root, "stubs/tls.sh") + "\" \"" + tls + "\"") { UseShellExecute = false });
+            make.WaitForExit(); Assert.Equal(0, make.ExitCode);
+            run.Environment["XDG_CONFIG_HOME"] = Path.Combine(tls, "config");
+            Start(Programs.Rigs, "portal", "--pfx", Path.Combine(tls, "server.pfx"), "--port", "18443", "--account", "operator", "--password", "secret");
+            Programs.WaitFor(() => Said("portal on"), "portal never started");
+            return "https://localhost:18443";
+        }
+        // What the portal's web pages would show and queue, through its admin routes.
+        static object Admin(string path, string body = null) {
+            var request = (HttpWebRequest)WebRequest.Create("https://localhost:18443/admin/" + path);
+            request.ServerCertificateValidationCallback = delegate { return true; };
+            if (body != null) { request.Method = "POST"; var b = Encoding.UTF8.GetBytes(body); using (var s = request.GetRequestStream()) s.Write(b, 0, b.Length); }
+            using (var response = request.GetResponse()) using (var r = new StreamReader(response.GetResponseStream())) return J.Read(r.ReadToEnd());
+        }
+        static Dictionary<string, object> Device(string name) => J.List(Admin("devices")).Select(J.Map).FirstOrDefault(d => J.S(d, "name") == name || J.S(d, "id") == name);
+        static Dictionary<string, object> Finished(string device, string method, string path, string body) {
+            string id = J.S(J.Map(Admin("commands", "{\"device\":\"" + device + "\",\"method\":\"" + method + "\",\"path\":\"" + path + "\",\"body\":" + body + "}")), "id");
+            Dictionary<string, object> command = null;
+            Programs.WaitFor(() => new[] { "success", "failed", "unconfirmed" }.Contains(J.S(command = J.List(Admin("commands")).Select(J.Map).Single(c => J.S(c, "id") == id), "state")), path + " never finished", 90);
+            return command;
+        }
+
+        [Fact]
+        public void ClientSignsInCarriesOutPortalCommandsAndSignsOut() {
+            string portal = Portal();
+            string root = run.Rig("win-portal", 19168, 19166, "\"portal_url\":\"" + portal + "\"");
+            File.WriteAllText(run.Path_("bad"), "wrong\n"); File.WriteAllText(run.Path_("good"), "secret\n");
+            var refused = run.Run(Programs.Client, "--headless", "--data", root, "--seconds", "5", "--portal-account", "operator", "--portal-password-file", run.Path_("bad"));
+            Assert.Equal(1, refused.Code);
+            Assert.Contains("网页群控暂时无法连接", File.ReadAllText(Path.Combine(root, "fatal.log")));
+            var client = Start(Programs.Client, "--headless", "--data", root, "--seconds", "120", "--portal-account", "operator", "--portal-password-file", run.Path_("good"));
+            Programs.WaitFor(() => Device("win-portal") != null, "the Client never synced its status");
+            string id = J.S(Device("win-portal"), "id");
+            Assert.Equal("success", J.S(Finished(id, "POST", "/api/action", "{\"action\":\"stop\"}"), "state"));
+            Assert.Equal("success", J.S(Finished(id, "POST", "/api/native", "{\"cmd\":\"set\",\"wait\":20}"), "state"));
+            Assert.Equal("success", J.S(Finished(id, "POST", "/api/overclock-batch", "{\"defaults\":{\"core_offset\":100},\"cards\":[]}"), "state"));
+            var start = Finished(id, "POST", "/api/action", "{\"action\":\"start\"}");
+            Assert.NotEqual("", J.S(start, "message"));
+            Programs.Stop(root, client);
+            Assert.Equal(0, run.Run(Programs.Client, "--headless", "--data", root, "--seconds", "1", "--auto-discover").Code);
+            Assert.False(J.B(J.Map(J.Read(File.ReadAllText(Path.Combine(root, "bravato.config")))), "portal_enabled"));
+        }
+
+        [Fact]
+        public void ControllerSyncsDevicesRunsPortalCommandsAndServesScreen() {
+            string portal = Portal();
+            string root = run.Path_("ctl"); Directory.CreateDirectory(root);
+            var cfg = new Dictionary<string, object>(Ports) { { "enable_kwqk", true }, { "user_name", "operator" }, { "password_dpapi", Settings.ProtectPassword("secret") }, { "portal_url", portal }, { "relay_host", "127.0.0.1" } };
+            File.WriteAllText(Path.Combine(root, "bravato_server.cfg"), J.Write(cfg));
+            Start(Programs.Controller, "--data", root);
+            Start(Programs.Rigs, "os-rig", "--pcid", "os-a", "--controller", "127.0.0.1:19169", "--udp", "19201", "--api", "19301", "--web", "19999", "--interval", "1");
+            Start(Programs.Rigs, "screen-peer", "--pcid", "screen-rig", "--controller", "127.0.0.1:19169", "--udp", "19204");
+            Programs.WaitFor(() => Device("os-a") != null && Device("screen-rig") != null, "the Controller never synced its devices", 90);
+            var started = Finished("os-a", "POST", "/api/action", "{\"action\":\"start\"}");
+            Assert.Equal("success", J.S(started, "state"));
+            Programs.WaitFor(() => Said("os-a: 开始挖矿"), "the rig never started");
+            var open = Finished("screen-rig", "POST", "/api/screen", "{\"action\":\"open\"}");
+            Assert.Equal("success", J.S(open, "state"));
+            string session = J.S(J.Map(J.Get(open, "result")), "session");
+            Dictionary<string, object> frame = null;
+            Programs.WaitFor(() => J.S(J.Map(J.Get(frame = Finished("screen-rig", "POST", "/api/screen", "{\"action\":\"frame\",\"session\":\"" + session + "\"}"), "result")), "image").StartsWith("data:image/jpeg;base64,"), "no screen snapshot", 60);
+            Assert.Equal(640, J.I(J.Map(J.Get(frame, "result")), "width"));
+        }
+    }
+}
