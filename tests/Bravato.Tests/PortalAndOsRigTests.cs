@@ -64,6 +64,7 @@ namespace Bravato.Tests {
         [Fact]
         public void DetailsLogsAndSavedFlightSheetsOpen() {
             Controller(); var rig = Rig("os-a", 19201, 19301);
+            Programs.OnUiThread(() => {
             using (var details = new OsDetailsDialog(settings, fleet, rig)) { details.Show(); Pump(() => J.S(fleet.Find("os-a").Data, "os_details_at") != "", "details never read"); }
             using (var log = new OsLogsDialog(settings, rig)) {
                 log.Show(); var text = (RichTextBox)log.Controls.Find("osLiveLog", true).Single();
@@ -74,6 +75,7 @@ namespace Bravato.Tests {
                 Pump(() => status.Text != "读取所选矿机上的飞行表与核心。" && !status.Text.StartsWith("正在"), "library never read");
                 Assert.DoesNotContain("失败", status.Text);
             }
+            });
         }
 
         [Fact]
@@ -165,6 +167,7 @@ namespace Bravato.Tests {
             Start(Programs.Rigs, "screen-peer", "--pcid", "screen-rig", "--controller", "127.0.0.1:19169", "--udp", "19204");
             Programs.WaitFor(() => fleet.Find("screen-rig") != null, "screen peer never reported");
             var rig = fleet.Find("screen-rig");
+            Programs.OnUiThread(() => {
             using (var form = new RemoteScreenForm(rig, settings, command => network.Dispatch(new[] { rig.Id }, command).Any(r => J.B(r, "sent")), network, false)) {
                 form.Show(); var screen = form.View.Controls.OfType<PictureBox>().First();
                 Pump(() => screen.Image != null, "no frame shown");
@@ -173,6 +176,7 @@ namespace Bravato.Tests {
                 Pump(() => Said("input 12"), "the click never reached the peer");
                 form.Close();
             }
+            });
             Programs.WaitFor(() => Said("screen session ended"), "closing never ended the session");
         }
 
@@ -181,7 +185,7 @@ namespace Bravato.Tests {
             string tls = run.Path_("tls");
             var make = Process.Start(new ProcessStartInfo("sh", "\"" + Path.Combine(Programs.Root, "stubs/tls.sh") + "\" \"" + tls + "\"") { UseShellExecute = false });
             make.WaitForExit(); Assert.Equal(0, make.ExitCode);
-            run.Environment["XDG_CONFIG_HOME"] = Path.Combine(tls, "config");
+            run.Variables["XDG_CONFIG_HOME"] = Path.Combine(tls, "config");
             Start(Programs.Rigs, "portal", "--pfx", Path.Combine(tls, "server.pfx"), "--port", "18443", "--account", "operator", "--password", "secret");
             Programs.WaitFor(() => Said("portal on"), "portal never started");
             return "https://localhost:18443";
