@@ -5,7 +5,7 @@
 // the address it sees it at (15 bytes: 50, then that address twice, IPv4 and port low byte first,
 // the rig's peer address and its NAT address), hands a registered Client's wire messages on to the
 // Controllers of its account, and a Controller's wire messages to the Client of its account that
-// they name by natip:natport.
+// they name by natip:natport, and its remote-screen control packets to the rig named in them.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -30,8 +30,10 @@ sealed class Relay {
    } else if (clients.TryGetValue(from, out account)) {
     IPEndPoint to; if (controllers.TryGetValue(account, out to)) { udp.Send(b, b.Length, to); Console.WriteLine("relay: " + from + " -> " + to); }
    } else if (controllers.ContainsValue(from)) {
-    var m = Program.Message(b); var to = new IPEndPoint(IPAddress.Parse(Program.S(m, "natip")), int.Parse(Program.S(m, "natport")));
-    if (clients.TryGetValue(to, out account) && controllers[account].Equals(from)) { udp.Send(b, b.Length, to); Console.WriteLine("relay: " + Program.S(m, "cmd") + " " + from + " -> " + to); }
+    // A remote-screen control packet (E4 E3 F4 F3) names its rig at 22 (IPv4) and 26 (port).
+    bool screen = b.Length == 36 && b[0] == 0xE4 && b[1] == 0xE3; var m = screen ? null : Program.Message(b);
+    var to = screen ? new IPEndPoint(new IPAddress(b.Skip(22).Take(4).ToArray()), BitConverter.ToUInt16(b, 26)) : new IPEndPoint(IPAddress.Parse(Program.S(m, "natip")), int.Parse(Program.S(m, "natport")));
+    if (clients.TryGetValue(to, out account) && controllers[account].Equals(from)) { udp.Send(b, b.Length, to); Console.WriteLine("relay: " + (screen ? "screen " + b[4] : Program.S(m, "cmd")) + " " + from + " -> " + to); }
    }
   } catch (Exception x) { Console.WriteLine("relay: dropped: " + x.Message); }
  }

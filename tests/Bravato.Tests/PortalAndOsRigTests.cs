@@ -32,8 +32,8 @@ namespace Bravato.Tests {
         }
         bool Said(string text) { lock (said) return said.ToString().Contains(text); }
         static readonly Dictionary<string, object> Ports = new Dictionary<string, object> { { "listen_address", "127.0.0.1" }, { "listen_port", 19169 }, { "log_port", 19164 }, { "http_port", 19167 }, { "screen_port", 19165 }, { "auto_detect_server", false } };
-        void Controller() {
-            settings = new Settings(run.Path_("ctl")); settings.Update(d => { foreach (var p in Ports) d[p.Key] = p.Value; });
+        void Controller(Action<Dictionary<string, object>> more = null) {
+            settings = new Settings(run.Path_("ctl")); settings.Update(d => { foreach (var p in Ports) d[p.Key] = p.Value; more?.Invoke(d); });
             fleet = new Fleet(settings); logs = new LogBook(settings.Root); network = new Network(settings, fleet, logs, new Catalog(settings, false)); network.Start();
         }
         Worker Rig(string pcid, int udp, int api, string version = "1.7.20", int web = 19999) {
@@ -178,6 +178,25 @@ namespace Bravato.Tests {
             }
             });
             Programs.WaitFor(() => Said("screen session ended"), "closing never ended the session");
+        }
+
+        [Fact]
+        public void RemoteScreenOverTheRelay() {
+            Controller(d => { d["enable_kwqk"] = true; d["relay_host"] = "127.0.0.1"; d["relay_port"] = 19620; d["user_name"] = "234567"; d["password_dpapi"] = Settings.ProtectPassword("secret"); });
+            Start(Path.Combine(Programs.Root, "stubs/Services/bin/Debug/Services.exe"), "relay", "--port", "19620");
+            Start(Programs.Rigs, "screen-peer", "--pcid", "relay-rig", "--relay", "127.0.0.1:19620", "--account", "234567", "--udp", "19205");
+            Programs.WaitFor(() => fleet.Find("relay-rig") != null && fleet.Find("relay-rig").Route == "relay", "the rig behind the relay never reported");
+            var rig = fleet.Find("relay-rig");
+            Programs.OnUiThread(() => {
+                using (var form = new RemoteScreenForm(rig, settings, command => network.Dispatch(new[] { rig.Id }, command).Any(r => J.B(r, "sent")), network, false)) {
+                    form.Show(); var screen = form.View.Controls.OfType<PictureBox>().First();
+                    Pump(() => screen.Image != null, "no frame came through the relay");
+                    Assert.Equal(320, screen.Image.Width);
+                    typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(screen, new object[] { new MouseEventArgs(MouseButtons.Left, 1, screen.Width / 2, screen.Height / 2, 0) });
+                    Pump(() => Said("relay-rig: input 12"), "the click never reached the rig through the relay");
+                    form.Close();
+                }
+            });
         }
 
         // The portal's own stand-in certificate, trusted by the programs for this run only.
