@@ -265,5 +265,23 @@ namespace Bravato.Tests {
             Programs.WaitFor(() => J.S(J.Map(J.Get(frame = Finished("screen-rig", "POST", "/api/screen", "{\"action\":\"frame\",\"session\":\"" + session + "\"}"), "result")), "image").StartsWith("data:image/jpeg;base64,"), "no screen snapshot", 60);
             Assert.Equal(640, J.I(J.Map(J.Get(frame, "result")), "width"));
         }
+
+        [Fact]
+        public void ControllerSendsItsReleaseMailThroughThePortal() {
+            string portal = Portal(), tls = run.Path_("tls"), root = run.Path_("ctl"), mail = run.Path_("mail"), services = Path.Combine(Programs.Root, "stubs/Services/bin/Debug/Services.exe");
+            Start(services, "cloud", "--port", "18480"); Start(services, "mail", "--port", "18465", "--cert", Path.Combine(tls, "server.pfx"), "--user", "ops@localhost", "--secret", "mailpw", "--mail", mail);
+            Directory.CreateDirectory(root); string cloud = "http://127.0.0.1:18480";
+            var cfg = new Dictionary<string, object>(Ports) { { "enable_kwqk", true }, { "user_name", "operator" }, { "password_dpapi", Settings.ProtectPassword("secret") }, { "portal_url", portal }, { "cloud_url", cloud },
+                { "enable_mail", true }, { "notify_options", new object[] { 0, 1 } }, { "mail_user", "ops@localhost" }, { "mail_password", Settings.ProtectPassword("mailpw") }, { "smtp_host", "localhost" }, { "smtp_port", 18465 }, { "smtp_security", "ssl" } };
+            File.WriteAllText(Path.Combine(root, "bravato_server.cfg"), J.Write(cfg));
+            // Revisions mailed before, and newer ones pending for ten minutes.
+            File.WriteAllText(Path.Combine(root, "release-mail.json"), J.Write(new Dictionary<string, object> { { "scope", J.Digest(cloud + "\n" + "ops@localhost" + "\n" + portal + "\n" + "operator") },
+                { "software_update", new Dictionary<string, object> { { "client", "5.0.34" }, { "controller", "5.0.50" } } }, { "core_update", new Dictionary<string, object> { { "bravatocpu", "0.9" } } },
+                { "since", DateTime.UtcNow.AddMinutes(-10).Ticks.ToString() } }));
+            Start(Programs.Controller, "--data", root);
+            Programs.WaitFor(() => Said("portal: release mail sent"), "the release mail was never confirmed to the portal", 120);
+            Assert.True(Said("portal: release mail claim") && Said("portal: release mail submit"));
+            Assert.NotEmpty(Directory.GetFiles(mail));
+        }
     }
 }
