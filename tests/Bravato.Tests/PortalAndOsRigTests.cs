@@ -31,13 +31,13 @@ namespace Bravato.Tests {
             return p;
         }
         bool Said(string text) { lock (said) return said.ToString().Contains(text); }
-        static readonly Dictionary<string, object> Ports = new Dictionary<string, object> { { "listen_address", "127.0.0.1" }, { "listen_port", 19169 }, { "log_port", 19164 }, { "http_port", 19167 }, { "screen_port", 19165 }, { "auto_detect_server", false } };
+        static readonly Dictionary<string, object> Ports = new Dictionary<string, object> { { "listen_address", "127.0.0.1" }, { "listen_port", 19569 }, { "log_port", 19564 }, { "http_port", 19567 }, { "screen_port", 19565 }, { "auto_detect_server", false } };
         void Controller(Action<Dictionary<string, object>> more = null) {
             settings = new Settings(run.Path_("ctl")); settings.Update(d => { foreach (var p in Ports) d[p.Key] = p.Value; more?.Invoke(d); });
             fleet = new Fleet(settings); logs = new LogBook(settings.Root); network = new Network(settings, fleet, logs, new Catalog(settings, false)); network.Start();
         }
-        Worker Rig(string pcid, int udp, int api, string version = "1.7.20", int web = 19999) {
-            Start(Programs.Rigs, "os-rig", "--pcid", pcid, "--controller", "127.0.0.1:19169", "--udp", udp.ToString(), "--api", api.ToString(), "--web", web.ToString(), "--password", "secret", "--version", version, "--interval", "1");
+        Worker Rig(string pcid, int udp, int api, string version = "1.7.20", int web = 19529) {
+            Start(Programs.Rigs, "os-rig", "--pcid", pcid, "--controller", "127.0.0.1:19569", "--udp", udp.ToString(), "--api", api.ToString(), "--web", web.ToString(), "--password", "secret", "--version", version, "--interval", "1");
             Programs.WaitFor(() => fleet.Find(pcid) != null, pcid + " never reported");
             return fleet.Find(pcid);
         }
@@ -55,7 +55,7 @@ namespace Bravato.Tests {
         [Fact]
         public void LinuxRigAppearsInTheFleet() {
             Controller();
-            var rig = Rig("os-a", 19201, 19301);
+            var rig = Rig("os-a", 19501, 19511);
             Assert.True(OsCompatibility.IsLinux(rig));
             Assert.Equal("lan", rig.Route);
             Assert.Equal(2, J.I(rig.Data, "gpu_count"));
@@ -63,7 +63,7 @@ namespace Bravato.Tests {
 
         [Fact]
         public void DetailsLogsAndSavedFlightSheetsOpen() {
-            Controller(); var rig = Rig("os-a", 19201, 19301);
+            Controller(); var rig = Rig("os-a", 19501, 19511);
             Programs.OnUiThread(() => {
             using (var details = new OsDetailsDialog(settings, fleet, rig)) { details.Show(); Pump(() => J.S(fleet.Find("os-a").Data, "os_details_at") != "", "details never read"); }
             using (var log = new OsLogsDialog(settings, rig)) {
@@ -71,16 +71,16 @@ namespace Bravato.Tests {
                 Pump(() => text.Text.Contains("等待挖矿任务"), "miner log never shown");
             }
             using (var library = new OsFlightLibraryDialog(settings, rig, fleet, logs)) {
-                library.Show(); var status = library.Controls.OfType<Label>().Last();
-                Pump(() => status.Text != "读取所选矿机上的飞行表与核心。" && !status.Text.StartsWith("正在"), "library never read");
-                Assert.DoesNotContain("失败", status.Text);
+                library.Show();
+                try { Pump(() => library.Controls.OfType<Label>().Any(l => l.Text.StartsWith("共 ")), "library never read"); }
+                catch (TimeoutException) { throw new TimeoutException("library never read: " + string.Join(" / ", library.Controls.OfType<Label>().Select(l => l.Text))); }
             }
             });
         }
 
         [Fact]
         public void FlightSheetAppliedAndRigReportsIt() {
-            Controller(); var rig = Rig("os-a", 19201, 19301);
+            Controller(); var rig = Rig("os-a", 19501, 19511);
             var service = new FlightSheetService(new FlightTransport(settings, rig), 200, 60);
             string json = "{\"name\":\"ETC lolminer\",\"items\":[{\"coin\":\"ETC\",\"pool\":\"etc.pool:1010\",\"miner\":\"lolminer-flight\"}]}";
             var profiles = service.Inspect(json, true, CancellationToken.None);
@@ -91,7 +91,7 @@ namespace Bravato.Tests {
 
         [Fact]
         public void OverclockAndAutoFanApply() {
-            Controller(); var rig = Rig("os-a", 19201, 19301);
+            Controller(); var rig = Rig("os-a", 19501, 19511);
             network.RefreshOverclock(rig, CancellationToken.None);
             var results = network.ApplyOverclocksAsync(new Dictionary<string, Dictionary<string, object>> {
                 { "os-a", new OcProfile { All = true, Defaults = { { "memory_offset", 1200 } } }.ToCommand() } }, CancellationToken.None, null).Result;
@@ -106,7 +106,7 @@ namespace Bravato.Tests {
 
         [Fact]
         public void StartAndStopBatchesReachBothRigs() {
-            Controller(); Rig("os-a", 19201, 19301); Rig("os-b", 19202, 19302, web: 19998);
+            Controller(); Rig("os-a", 19501, 19511); Rig("os-b", 19502, 19512, web: 19528);
             var ids = new[] { "os-a", "os-b" };
             foreach (var cmd in new[] { "start", "stop" }) {
                 var sent = network.DispatchAsync(ids, new Dictionary<string, object> { { "cmd", cmd } }, CancellationToken.None).Result;
@@ -117,7 +117,7 @@ namespace Bravato.Tests {
 
         [Fact]
         public void ReturnToHiveOsThenTakeItBack() {
-            Controller(); Rig("os-a", 19201, 19301);
+            Controller(); Rig("os-a", 19501, 19511);
             var back = new HiveHandoffService(settings, fleet, logs, "tester", null, 300, 60000).RunAsync(new[] { "os-a" }, CancellationToken.None).Result.Single();
             Assert.Equal("succeeded", back.State);
             Assert.Equal("returned", J.S(HiveHandoffState.Read(settings.Snapshot(), "os-a"), "state"));
@@ -130,7 +130,7 @@ namespace Bravato.Tests {
 
         [Fact]
         public void UninstallAgentEndsUninstalled() {
-            Controller(); Rig("os-a", 19201, 19301);
+            Controller(); Rig("os-a", 19501, 19511);
             var result = new HiveUninstallService(settings, fleet, logs, "tester", null, null, 300, 60000).RunAsync(new[] { "os-a" }, CancellationToken.None).Result.Single();
             Assert.Equal("succeeded", result.State);
             Assert.Equal("uninstalled", J.S(HiveHandoffState.Read(settings.Snapshot(), "os-a"), "state"));
@@ -139,24 +139,24 @@ namespace Bravato.Tests {
 
         [Fact]
         public void TelemetryIsPolled() {
-            Controller(); Rig("os-a", 19201, 19301);
+            Controller(); Rig("os-a", 19501, 19511);
             Programs.WaitFor(() => J.S(fleet.Find("os-a").Data, "os_details_at") != "" && J.Get(fleet.Find("os-a").Data, "os_web_meta") != null, "the rig's details were never polled");
         }
 
         [Fact]
         public void WebPageOpensItsAddress() {
-            Controller(); var rig = Rig("os-old", 19203, 19303, "1.7.4", 19997);
-            settings.Update(d => d["os_web"] = new Dictionary<string, object> { { "os-old", new Dictionary<string, object> { { "password_dpapi", Settings.ProtectPassword("secret") }, { "port", 19997 } } } });
+            Controller(); var rig = Rig("os-old", 19503, 19513, "1.7.4", 19527);
+            settings.Update(d => d["os_web"] = new Dictionary<string, object> { { "os-old", new Dictionary<string, object> { { "password_dpapi", Settings.ProtectPassword("secret") }, { "port", 19527 } } } });
             // OpenPage hands this address to the desktop, which Mono here can't reach: the page is read instead.
             var address = OsWeb.Address(rig, J.I(OsWeb.Connection(settings, rig), "port"));
-            Assert.Equal("http://127.0.0.1:19997/", address.AbsoluteUri);
+            Assert.Equal("http://127.0.0.1:19527/", address.AbsoluteUri);
             using (var page = new WebClient()) Assert.Contains("os-old", page.DownloadString(address));
         }
 
         [Fact]
         public void WrongWebPasswordIsRefused() {
-            Controller(); var rig = Rig("os-old", 19203, 19303, "1.7.4", 19997);
-            settings.Update(d => d["os_web"] = new Dictionary<string, object> { { "os-old", new Dictionary<string, object> { { "password_dpapi", Settings.ProtectPassword("wrong") }, { "port", 19997 } } } });
+            Controller(); var rig = Rig("os-old", 19503, 19513, "1.7.4", 19527);
+            settings.Update(d => d["os_web"] = new Dictionary<string, object> { { "os-old", new Dictionary<string, object> { { "password_dpapi", Settings.ProtectPassword("wrong") }, { "port", 19527 } } } });
             var refused = Assert.Throws<OsApiException>(() => new OsSession(settings, rig).Status(CancellationToken.None));
             Assert.Equal(401, refused.StatusCode);
         }
@@ -164,7 +164,7 @@ namespace Bravato.Tests {
         [Fact]
         public void RemoteScreenShowsFramesTakesInputAndCloses() {
             Controller();
-            Start(Programs.Rigs, "screen-peer", "--pcid", "screen-rig", "--controller", "127.0.0.1:19169", "--udp", "19204");
+            Start(Programs.Rigs, "screen-peer", "--pcid", "screen-rig", "--controller", "127.0.0.1:19569", "--udp", "19504");
             Programs.WaitFor(() => fleet.Find("screen-rig") != null, "screen peer never reported");
             var rig = fleet.Find("screen-rig");
             Programs.OnUiThread(() => {
@@ -184,7 +184,7 @@ namespace Bravato.Tests {
         public void RemoteScreenOverTheRelay() {
             Controller(d => { d["enable_kwqk"] = true; d["relay_host"] = "127.0.0.1"; d["relay_port"] = 19620; d["user_name"] = "234567"; d["password_dpapi"] = Settings.ProtectPassword("secret"); });
             Start(Path.Combine(Programs.Root, "stubs/Services/bin/Debug/Services.exe"), "relay", "--port", "19620");
-            Start(Programs.Rigs, "screen-peer", "--pcid", "relay-rig", "--relay", "127.0.0.1:19620", "--account", "234567", "--udp", "19205");
+            Start(Programs.Rigs, "screen-peer", "--pcid", "relay-rig", "--relay", "127.0.0.1:19620", "--account", "234567", "--udp", "19505");
             Programs.WaitFor(() => fleet.Find("relay-rig") != null && fleet.Find("relay-rig").Route == "relay", "the rig behind the relay never reported");
             var rig = fleet.Find("relay-rig");
             Programs.OnUiThread(() => {
@@ -227,7 +227,7 @@ namespace Bravato.Tests {
         [Fact]
         public void ClientSignsInCarriesOutPortalCommandsAndSignsOut() {
             string portal = Portal();
-            string root = run.Rig("win-portal", 19168, 19166, "\"portal_url\":\"" + portal + "\"");
+            string root = run.Rig("win-portal", 19568, 19566, "\"portal_url\":\"" + portal + "\"");
             File.WriteAllText(run.Path_("bad"), "wrong\n"); File.WriteAllText(run.Path_("good"), "secret\n");
             var refused = run.Run(Programs.Client, "--headless", "--data", root, "--seconds", "5", "--portal-account", "operator", "--portal-password-file", run.Path_("bad"));
             Assert.Equal(1, refused.Code);
@@ -252,8 +252,8 @@ namespace Bravato.Tests {
             var cfg = new Dictionary<string, object>(Ports) { { "enable_kwqk", true }, { "user_name", "operator" }, { "password_dpapi", Settings.ProtectPassword("secret") }, { "portal_url", portal }, { "relay_host", "127.0.0.1" } };
             File.WriteAllText(Path.Combine(root, "bravato_server.cfg"), J.Write(cfg));
             Start(Programs.Controller, "--data", root);
-            Start(Programs.Rigs, "os-rig", "--pcid", "os-a", "--controller", "127.0.0.1:19169", "--udp", "19201", "--api", "19301", "--web", "19999", "--interval", "1");
-            Start(Programs.Rigs, "screen-peer", "--pcid", "screen-rig", "--controller", "127.0.0.1:19169", "--udp", "19204");
+            Start(Programs.Rigs, "os-rig", "--pcid", "os-a", "--controller", "127.0.0.1:19569", "--udp", "19501", "--api", "19511", "--web", "19529", "--interval", "1");
+            Start(Programs.Rigs, "screen-peer", "--pcid", "screen-rig", "--controller", "127.0.0.1:19569", "--udp", "19504");
             Programs.WaitFor(() => Device("os-a") != null && Device("screen-rig") != null, "the Controller never synced its devices", 90);
             var started = Finished("os-a", "POST", "/api/action", "{\"action\":\"start\"}");
             Assert.Equal("success", J.S(started, "state"));

@@ -74,13 +74,22 @@ namespace Bravato.Tests {
             var end = DateTime.UtcNow.AddSeconds(seconds);
             while (!condition()) { if (DateTime.UtcNow > end) throw new TimeoutException(message); Thread.Sleep(250); }
         }
-        /// <summary>Runs the body on a thread of its own for Windows Forms (STA), and rethrows its failure.</summary>
+        /// <summary>
+        /// Runs the body on the one Windows Forms thread (STA) of the test run, one body at a time, and
+        /// rethrows its failure. One thread, because Mono posts every await's continuation in a window
+        /// to the thread that first made a window: a second UI thread would never see them.
+        /// </summary>
         public static void OnUiThread(Action body) {
-            Exception error = null;
-            var thread = new Thread(() => { try { body(); } catch (Exception x) { error = x; } });
-            thread.SetApartmentState(ApartmentState.STA); thread.Start();
-            if (!thread.Join(120000)) throw new TimeoutException("the UI thread did not end");
+            Exception error = null; var done = new ManualResetEventSlim();
+            ui.Add(() => { try { body(); } catch (Exception x) { error = x; } finally { done.Set(); } });
+            if (!done.Wait(300000)) throw new TimeoutException("the UI thread did not end");
             if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+        }
+        static readonly System.Collections.Concurrent.BlockingCollection<Action> ui = UiThread();
+        static System.Collections.Concurrent.BlockingCollection<Action> UiThread() {
+            var queue = new System.Collections.Concurrent.BlockingCollection<Action>();
+            var thread = new Thread(() => { foreach (var body in queue.GetConsumingEnumerable()) body(); }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA); thread.Start(); return queue;
         }
         /// <summary>
         /// Calls open, which shows modal windows, and hands each window that opens to the next step, from the
