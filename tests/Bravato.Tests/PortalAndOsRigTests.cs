@@ -183,7 +183,7 @@ namespace Bravato.Tests {
         [Fact]
         public void RemoteScreenOverTheRelay() {
             Controller(d => { d["enable_kwqk"] = true; d["relay_host"] = "127.0.0.1"; d["relay_port"] = 19620; d["user_name"] = "234567"; d["password_dpapi"] = Settings.ProtectPassword("secret"); });
-            Start(Path.Combine(Programs.Root, "stubs/Services/bin/Debug/Services.exe"), "relay", "--port", "19620");
+            Start(Programs.Services, "relay", "--port", "19620");
             Start(Programs.Rigs, "screen-peer", "--pcid", "relay-rig", "--relay", "127.0.0.1:19620", "--account", "234567", "--udp", "19505");
             Programs.WaitFor(() => fleet.Find("relay-rig") != null && fleet.Find("relay-rig").Route == "relay", "the rig behind the relay never reported");
             var rig = fleet.Find("relay-rig");
@@ -268,7 +268,7 @@ namespace Bravato.Tests {
 
         [Fact]
         public void ControllerSendsItsReleaseMailThroughThePortal() {
-            string portal = Portal(), tls = run.Path_("tls"), root = run.Path_("ctl"), mail = run.Path_("mail"), services = Path.Combine(Programs.Root, "stubs/Services/bin/Debug/Services.exe");
+            string portal = Portal(), tls = run.Path_("tls"), root = run.Path_("ctl"), mail = run.Path_("mail"), services = Programs.Services;
             Start(services, "cloud", "--port", "18480"); Start(services, "mail", "--port", "18465", "--cert", Path.Combine(tls, "server.pfx"), "--user", "ops@localhost", "--secret", "mailpw", "--mail", mail);
             Directory.CreateDirectory(root); string cloud = "http://127.0.0.1:18480";
             var cfg = new Dictionary<string, object>(Ports) { { "enable_kwqk", true }, { "user_name", "operator" }, { "password_dpapi", Settings.ProtectPassword("secret") }, { "portal_url", portal }, { "cloud_url", cloud },

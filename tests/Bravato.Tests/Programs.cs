@@ -19,6 +19,7 @@ namespace Bravato.Tests {
         public static string NvTool => Path.Combine(Root, "001_Bravato/bin/Debug/tools/nvtool.exe");
         public static string Controller => Path.Combine(Root, "002_Bravato/bin/Debug/bravato-controller.exe");
         public static string Rigs => Path.Combine(Root, "stubs/Rigs/bin/Debug/rigs.exe");
+        public static string Services => Path.Combine(Root, "stubs/Services/bin/Debug/Services.exe");
         /// <summary>Variables of the test's own for the programs it starts.</summary>
         public readonly System.Collections.Generic.Dictionary<string, string> Variables = new System.Collections.Generic.Dictionary<string, string>();
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "bravato-test-" + Guid.NewGuid().ToString("N"));
@@ -30,15 +31,17 @@ namespace Bravato.Tests {
         }
         static string Up(string dir) { while (!File.Exists(Path.Combine(dir, "Bravato.slnx"))) dir = Path.GetDirectoryName(dir.TrimEnd('/')); return dir; }
         public string Path_(string name) => Path.Combine(Dir, name);
-        public Process Start(string exe, params string[] args) {
-            var info = new ProcessStartInfo("mono", "--debug \"" + exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\""))) {
-                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Path.GetDirectoryName(exe) };
+        public Process Start(string exe, params string[] args) => Launch("mono", "--debug \"" + exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")), Path.GetDirectoryName(exe));
+        /// <summary>Starts any command with the same environment, in the given folder.</summary>
+        public Process Launch(string file, string arguments, string folder) {
+            var info = new ProcessStartInfo(file, arguments) {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = folder };
             info.EnvironmentVariables["PATH"] = Path.Combine(Root, "stubs/bin") + ":" + Environment.GetEnvironmentVariable("PATH");
             info.EnvironmentVariables["BRAVATO_NVAPI_GPUS"] = Gpus;
             info.EnvironmentVariables["BRAVATO_STUB_LOG"] = Calls;
             info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Dir, "registry");
-            foreach (var v in Variables) info.EnvironmentVariables[v.Key] = v.Value;
             info.EnvironmentVariables["FONTCONFIG_FILE"] = Path.Combine(Root, "Bravato.Shared/fonts.conf");
+            foreach (var v in Variables) info.EnvironmentVariables[v.Key] = v.Value;
             return Process.Start(info);
         }
         /// <summary>Runs to the end and returns the exit code and what it printed.</summary>
@@ -73,6 +76,25 @@ namespace Bravato.Tests {
         public static void WaitFor(Func<bool> condition, string message, int seconds = 60) {
             var end = DateTime.UtcNow.AddSeconds(seconds);
             while (!condition()) { if (DateTime.UtcNow > end) throw new TimeoutException(message); Thread.Sleep(250); }
+        }
+        public static int FreePort() { var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0); l.Start(); int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return port; }
+        /// <summary>
+        /// Starts a stand-in of stubs/Services (cloud, relay, pool, mail) on a free loopback port,
+        /// or the port given with --port; what it prints is kept in Output. Disposing stops it.
+        /// </summary>
+        public StandIn Service(string service, params string[] args) {
+            var s = new StandIn { Process = Start(Services, new[] { service }.Concat(args.Contains("--port") ? args : args.Concat(new[] { "--port", "0" })).ToArray()) };
+            s.Process.OutputDataReceived += (o, e) => { if (e.Data != null) lock (s.Output) s.Output.AppendLine(e.Data); };
+            s.Process.BeginOutputReadLine();
+            WaitFor(() => s.Text.Contains(" listening on "), service + " stand-in did not start", 30);
+            s.Port = int.Parse(s.Text.Split('\n')[0].Split(':').Last().Trim());
+            return s;
+        }
+        public sealed class StandIn : IDisposable {
+            public Process Process; public int Port; public readonly StringBuilder Output = new StringBuilder();
+            public string Url => "http://127.0.0.1:" + Port;
+            public string Text { get { lock (Output) return Output.ToString(); } }
+            public void Dispose() { try { Process.Kill(); Process.WaitForExit(5000); } catch { } Process.Dispose(); }
         }
         /// <summary>
         /// Runs the body on the one Windows Forms thread (STA) of the test run, one body at a time, and
@@ -115,6 +137,13 @@ namespace Bravato.Tests {
             if (fault != null) throw new Exception(fault);
             if (next < steps.Length) throw new Exception(next + " of " + steps.Length + " windows opened");
         }
-        public void Dispose() { try { Directory.Delete(Dir, true); } catch { } }
+        /// <summary>The ids of the processes whose command line holds the text, such as a rig folder.</summary>
+        public static int[] Running(string text) => Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(n => n.All(char.IsDigit)).Where(n => {
+            try { return File.ReadAllText("/proc/" + n + "/cmdline").Contains(text); } catch (IOException) { return false; } }).Select(int.Parse).ToArray();
+        /// <summary>Ends what still runs from the test's folder (Clients relaunched by their helpers, adapter hosts), then deletes it.</summary>
+        public void Dispose() {
+            foreach (int id in Running(Dir)) try { using (var p = Process.GetProcessById(id)) p.Kill(); } catch (Exception) { }
+            try { Directory.Delete(Dir, true); } catch { }
+        }
     }
 }
