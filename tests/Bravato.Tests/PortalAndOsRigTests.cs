@@ -65,16 +65,14 @@ namespace Bravato.Tests {
         public void DetailsLogsAndSavedFlightSheetsOpen() {
             Controller(); var rig = Rig("os-a", 19501, 19511);
             Programs.OnUiThread(() => {
-            using (var details = new OsDetailsDialog(settings, fleet, rig)) { details.Show(); Pump(() => J.S(fleet.Find("os-a").Data, "os_details_at") != "", "details never read"); }
-            using (var log = new OsLogsDialog(settings, rig)) {
-                log.Show(); var text = (RichTextBox)log.Controls.Find("osLiveLog", true).Single();
-                Pump(() => text.Text.Contains("等待挖矿任务"), "miner log never shown");
-            }
-            using (var library = new OsFlightLibraryDialog(settings, rig, fleet, logs)) {
-                library.Show();
-                try { Pump(() => library.Controls.OfType<Label>().Any(l => l.Text.StartsWith("共 ")), "library never read"); }
-                catch (TimeoutException) { throw new TimeoutException("library never read: " + string.Join(" / ", library.Controls.OfType<Label>().Select(l => l.Text))); }
-            }
+                using (var details = new OsDetailsDialog(settings, fleet, rig)) { details.Show(); Pump(() => J.S(fleet.Find("os-a").Data, "os_details_at") != "", "details never read"); }
+                using (var log = new OsLogsDialog(settings, rig)) {
+                    log.Show(); var text = (RichTextBox)log.Controls.Find("osLiveLog", true).Single();
+                    Pump(() => text.Text.Contains("等待挖矿任务"), "miner log never shown");
+                }
+                using (var library = new OsFlightLibraryDialog(settings, rig, fleet, logs)) {
+                    library.Show(); Pump(() => library.Controls.OfType<Label>().Any(l => l.Text.StartsWith("共 ")), "library never read");
+                }
             });
         }
 
@@ -166,17 +164,7 @@ namespace Bravato.Tests {
             Controller();
             Start(Programs.Rigs, "screen-peer", "--pcid", "screen-rig", "--controller", "127.0.0.1:19569", "--udp", "19504");
             Programs.WaitFor(() => fleet.Find("screen-rig") != null, "screen peer never reported");
-            var rig = fleet.Find("screen-rig");
-            Programs.OnUiThread(() => {
-            using (var form = new RemoteScreenForm(rig, settings, command => network.Dispatch(new[] { rig.Id }, command).Any(r => J.B(r, "sent")), network, false)) {
-                form.Show(); var screen = form.View.Controls.OfType<PictureBox>().First();
-                Pump(() => screen.Image != null, "no frame shown");
-                Assert.Equal(640, screen.Image.Width);
-                typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(screen, new object[] { new MouseEventArgs(MouseButtons.Left, 1, screen.Width / 2, screen.Height / 2, 0) });
-                Pump(() => Said("input 12"), "the click never reached the peer");
-                form.Close();
-            }
-            });
+            Screen(fleet.Find("screen-rig"), 640);
             Programs.WaitFor(() => Said("screen session ended"), "closing never ended the session");
         }
 
@@ -186,18 +174,19 @@ namespace Bravato.Tests {
             Start(Programs.Services, "relay", "--port", "19620");
             Start(Programs.Rigs, "screen-peer", "--pcid", "relay-rig", "--relay", "127.0.0.1:19620", "--account", "234567", "--udp", "19505");
             Programs.WaitFor(() => fleet.Find("relay-rig") != null && fleet.Find("relay-rig").Route == "relay", "the rig behind the relay never reported");
-            var rig = fleet.Find("relay-rig");
-            Programs.OnUiThread(() => {
-                using (var form = new RemoteScreenForm(rig, settings, command => network.Dispatch(new[] { rig.Id }, command).Any(r => J.B(r, "sent")), network, false)) {
-                    form.Show(); var screen = form.View.Controls.OfType<PictureBox>().First();
-                    Pump(() => screen.Image != null, "no frame came through the relay");
-                    Assert.Equal(320, screen.Image.Width);
-                    typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(screen, new object[] { new MouseEventArgs(MouseButtons.Left, 1, screen.Width / 2, screen.Height / 2, 0) });
-                    Pump(() => Said("relay-rig: input 12"), "the click never reached the rig through the relay");
-                    form.Close();
-                }
-            });
+            Screen(fleet.Find("relay-rig"), 320);
         }
+        /// <summary>The remote-screen window shows the rig's frames, hands a click to it and closes.</summary>
+        void Screen(Worker rig, int width) => Programs.OnUiThread(() => {
+            using (var form = new RemoteScreenForm(rig, settings, command => network.Dispatch(new[] { rig.Id }, command).Any(r => J.B(r, "sent")), network, false)) {
+                form.Show(); var screen = form.View.Controls.OfType<PictureBox>().First();
+                Pump(() => screen.Image != null, "no frame shown");
+                Assert.Equal(width, screen.Image.Width);
+                typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(screen, new object[] { new MouseEventArgs(MouseButtons.Left, 1, screen.Width / 2, screen.Height / 2, 0) });
+                Pump(() => Said(rig.Id + ": input 12"), "the click never reached the rig");
+                form.Close();
+            }
+        });
 
         // The portal's own stand-in certificate, trusted by the programs for this run only.
         string Portal() {
@@ -227,7 +216,9 @@ namespace Bravato.Tests {
         [Fact]
         public void ClientSignsInCarriesOutPortalCommandsAndSignsOut() {
             string portal = Portal();
-            string root = run.Rig("win-portal", 19568, 19566, "\"portal_url\":\"" + portal + "\"");
+            var cloud = run.Service("cloud"); var pool = run.Service("pool"); started.Add(cloud.Process); started.Add(pool.Process);
+            string root = run.Rig("win-portal", 19568, 19566, "\"portal_url\":\"" + portal + "\",\"cloud_url\":\"" + cloud.Url + "\",\"bill\":\"cpu\",\"wait\":0,\"add_params\":\"--threads 1\"," +
+                "\"cpu\":{\"core\":\"bravatocpu_1.0\",\"wallet\":\"wallet1\",\"server1\":\"127.0.0.1:" + pool.Port + "\",\"pool1\":\"local\"}");
             File.WriteAllText(run.Path_("bad"), "wrong\n"); File.WriteAllText(run.Path_("good"), "secret\n");
             var refused = run.Run(Programs.Client, "--headless", "--data", root, "--seconds", "5", "--portal-account", "operator", "--portal-password-file", run.Path_("bad"));
             Assert.Equal(1, refused.Code);
@@ -235,11 +226,9 @@ namespace Bravato.Tests {
             var client = Start(Programs.Client, "--headless", "--data", root, "--seconds", "120", "--portal-account", "operator", "--portal-password-file", run.Path_("good"));
             Programs.WaitFor(() => Device("win-portal") != null, "the Client never synced its status");
             string id = J.S(Device("win-portal"), "id");
-            Assert.Equal("success", J.S(Finished(id, "POST", "/api/action", "{\"action\":\"stop\"}"), "state"));
+            foreach (var body in new[] { "{\"action\":\"start\"}", "{\"action\":\"stop\"}" }) Assert.Equal("success", J.S(Finished(id, "POST", "/api/action", body), "state"));
             Assert.Equal("success", J.S(Finished(id, "POST", "/api/native", "{\"cmd\":\"set\",\"wait\":20}"), "state"));
             Assert.Equal("success", J.S(Finished(id, "POST", "/api/overclock-batch", "{\"defaults\":{\"core_offset\":100},\"cards\":[]}"), "state"));
-            var start = Finished(id, "POST", "/api/action", "{\"action\":\"start\"}");
-            Assert.NotEqual("", J.S(start, "message"));
             Programs.Stop(root, client);
             Assert.Equal(0, run.Run(Programs.Client, "--headless", "--data", root, "--seconds", "1", "--auto-discover").Code);
             Assert.False(J.B(J.Map(J.Read(File.ReadAllText(Path.Combine(root, "bravato.config")))), "portal_enabled"));
