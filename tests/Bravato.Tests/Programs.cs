@@ -70,12 +70,21 @@ namespace Bravato.Tests {
             var end = DateTime.UtcNow.AddSeconds(seconds);
             while (!condition()) { if (DateTime.UtcNow > end) throw new TimeoutException(message); Thread.Sleep(250); }
         }
-        /// <summary>Runs the body on a thread of its own for Windows Forms (STA), and rethrows its failure.</summary>
+        static readonly System.Collections.Concurrent.BlockingCollection<Action> ui = new System.Collections.Concurrent.BlockingCollection<Action>();
+        static readonly Thread uiThread = StartUi();
+        static Thread StartUi() {
+            var thread = new Thread(() => { foreach (var work in ui.GetConsumingEnumerable()) work(); }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA); thread.Start(); return thread;
+        }
+        /// <summary>
+        /// Runs the body on the one Windows Forms thread (STA) that every test shares, one body at a time, as a
+        /// program has one UI thread (Mono posts every await's continuation to the first thread that made a
+        /// window); rethrows its failure.
+        /// </summary>
         public static void OnUiThread(Action body) {
-            Exception error = null;
-            var thread = new Thread(() => { try { body(); } catch (Exception x) { error = x; } });
-            thread.SetApartmentState(ApartmentState.STA); thread.Start();
-            if (!thread.Join(120000)) throw new TimeoutException("the UI thread did not end");
+            Exception error = null; var started = DateTime.MaxValue; var done = new ManualResetEventSlim();
+            ui.Add(() => { started = DateTime.UtcNow; try { body(); } catch (Exception x) { error = x; } finally { done.Set(); } });
+            while (!done.Wait(1000)) if (DateTime.UtcNow - started > TimeSpan.FromSeconds(120)) throw new TimeoutException("the UI thread did not end");
             if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
         }
         /// <summary>
