@@ -28,12 +28,11 @@ namespace Bravato.Tests {
         }
         sealed class Rig : IDisposable {
             public readonly Programs Files = new Programs(); public readonly string Root; public readonly Settings Settings; public readonly MainForm Form;
-            Process cloud;
+            Programs.StandIn cloud;
             /// <summary>A rig whose task is the stand-in core; with cloud, the cloud stand-in runs for it; with cached, the core's package is in its download cache.</summary>
             public Rig(bool cloud = false, bool cached = false, string extra = "", string bill = "cpu") {
-                string url = "http://127.0.0.1:1";
-                if (cloud) { this.cloud = Files.Start(Path.Combine(Programs.Root, "stubs/Services/bin/Debug/Services.exe"), "cloud", "--port", "0"); url = "http://127.0.0.1:" + this.cloud.StandardOutput.ReadLine().Split(':').Last(); }
-                Root = Arguments(Files, url, extra, bill);
+                if (cloud) this.cloud = Files.Service("cloud");
+                Root = Arguments(Files, this.cloud?.Url ?? "http://127.0.0.1:1", extra, bill);
                 if (cached) { Directory.CreateDirectory(Path.Combine(Root, "download-cache")); foreach (var bak in Directory.GetFiles(Path.Combine(Path.GetDirectoryName(Programs.Client), "data"), "*.bak")) File.Copy(bak, Path.Combine(Root, "download-cache", Path.GetFileName(bak))); }
                 Environment.SetEnvironmentVariable("BRAVATO_STUB_LOG", Files.Calls);
                 Settings = new Settings(Root); Form = new MainForm(Settings, false); Form.Show(); Application.DoEvents();
@@ -46,7 +45,7 @@ namespace Bravato.Tests {
             public bool Running => J.B(Field<Engine>("engine").Runtime(), "running");
             public void Dispose() {
                 if (!Form.IsDisposed) { Form.Close(); Form.Dispose(); }
-                if (cloud != null) { cloud.Kill(); cloud.WaitForExit(); }
+                cloud?.Dispose();
                 Files.Dispose();
             }
         }
