@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -32,7 +31,7 @@ namespace Bravato.Tests {
             /// <summary>A rig whose task is the stand-in core; with cloud, the cloud stand-in runs for it; with cached, the core's package is in its download cache.</summary>
             public Rig(bool cloud = false, bool cached = false, string extra = "", string bill = "cpu") {
                 if (cloud) this.cloud = Files.Service("cloud");
-                Root = Arguments(Files, this.cloud?.Url ?? "http://127.0.0.1:1", extra, bill);
+                Root = RigFolder(Files, this.cloud?.Url ?? "http://127.0.0.1:1", extra, bill);
                 if (cached) { Directory.CreateDirectory(Path.Combine(Root, "download-cache")); foreach (var bak in Directory.GetFiles(Path.Combine(Path.GetDirectoryName(Programs.Client), "data"), "*.bak")) File.Copy(bak, Path.Combine(Root, "download-cache", Path.GetFileName(bak))); }
                 Environment.SetEnvironmentVariable("BRAVATO_STUB_LOG", Files.Calls);
                 Settings = new Settings(Root); Form = new MainForm(Settings, false); Form.Show(); Application.DoEvents();
@@ -49,8 +48,8 @@ namespace Bravato.Tests {
                 Files.Dispose();
             }
         }
-        /// <summary>Writes the rig's bravato.config: the stand-in core's coin and task, its own ports, the cloud at url.</summary>
-        static string Arguments(Programs files, string url, string extra = "", string bill = "cpu") => files.Rig("rig1", 29568, 29566, "\"bill\":\"" + bill + "\",\"cpu\":{\"core\":\"bravatocpu_1.0\",\"wallet\":\"wallet1\",\"server1\":\"127.0.0.1:29333\",\"pool1\":\"local\"}," +
+        /// <summary>Writes the rig's bravato.config: its own ports, the cloud at url, and unless bill is empty the stand-in core's coin and task.</summary>
+        static string RigFolder(Programs files, string url, string extra = "", string bill = "cpu") => files.Rig("rig1", 29568, 29566, "\"bill\":\"" + bill + "\"," + (bill == "" ? "" : "\"cpu\":{\"core\":\"bravatocpu_1.0\",\"wallet\":\"wallet1\",\"server1\":\"127.0.0.1:29333\",\"pool1\":\"local\"},") +
             "\"controller_port\":29569,\"add_params\":\"--threads 1\",\"cloud_url\":\"" + url + "\"" + extra);
         /// <summary>Runs the message loop until the condition holds, or fails with the message.</summary>
         static void Until(Func<bool> condition, string message, int seconds = 60) {
@@ -82,7 +81,7 @@ namespace Bravato.Tests {
         [Fact]
         public void TheSplashShowsUntilTheMainWindowOpens() => Programs.OnUiThread(() => {
             using (var p = new Programs()) {
-                string root = Arguments(p, "http://127.0.0.1:1"); var seen = new List<string>(); int code;
+                string root = RigFolder(p, "http://127.0.0.1:1"); var seen = new List<string>(); int code;
                 using (var timer = new System.Windows.Forms.Timer { Interval = 1 }) {
                     timer.Tick += (s, e) => {
                         var forms = Application.OpenForms.Cast<Form>().Where(f => f.Visible && (f is MainForm || f.Name == "frmStartLoading")).ToArray();
