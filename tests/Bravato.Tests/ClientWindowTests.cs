@@ -81,16 +81,15 @@ namespace Bravato.Tests {
         [Fact]
         public void TheSplashShowsUntilTheMainWindowOpens() => Programs.OnUiThread(() => {
             using (var p = new Programs()) {
-                string root = RigFolder(p, "http://127.0.0.1:1"); var seen = new List<string>(); int code;
-                using (var timer = new System.Windows.Forms.Timer { Interval = 1 }) {
-                    timer.Tick += (s, e) => {
-                        var forms = Application.OpenForms.Cast<Form>().Where(f => f.Visible && (f is MainForm || f.Name == "frmStartLoading")).ToArray();
-                        string now = string.Join("+", forms.Select(f => f.Text));
-                        if (now != "" && seen.LastOrDefault() != now) seen.Add(now);
-                        if (now == "轻松矿工 - 为用户创造价值") forms[0].Close();
-                    };
-                    timer.Start(); code = Program.Main(new[] { "--data", root });
+                string root = RigFolder(p, "http://127.0.0.1:1"); var seen = new List<string>(); bool ended = false; int code;
+                // Which of the two windows are up, watched from another thread, since the splash shows while the UI thread is busy.
+                Func<string> shown = () => { try { return string.Join("+", Application.OpenForms.Cast<Form>().Where(f => f.Visible && (f is MainForm || f.Name == "frmStartLoading")).Select(f => f.Text)); } catch (InvalidOperationException) { return ""; } };
+                var watch = new Thread(() => { while (!ended) { string now = shown(); if (now != "" && seen.LastOrDefault() != now) seen.Add(now); Thread.Sleep(1); } });
+                using (var timer = new System.Windows.Forms.Timer { Interval = 100 }) {
+                    timer.Tick += (s, e) => { if (shown() == "轻松矿工 - 为用户创造价值") Application.OpenForms.OfType<MainForm>().Single().Close(); };
+                    watch.Start(); timer.Start(); code = Program.Main(new[] { "--data", root });
                 }
+                ended = true; watch.Join();
                 Assert.Equal(0, code);
                 Assert.Equal("轻松矿工 - 正在启动…", seen.First()); Assert.Equal("轻松矿工 - 为用户创造价值", seen.Last());
             }
