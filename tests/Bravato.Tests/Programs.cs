@@ -97,14 +97,14 @@ namespace Bravato.Tests {
             public void Dispose() { try { Process.Kill(); Process.WaitForExit(5000); } catch { } Process.Dispose(); }
         }
         /// <summary>
-        /// Runs the body on the one Windows Forms thread (STA) of the test run, one body at a time, and
-        /// rethrows its failure. One thread, because Mono posts every await's continuation in a window
-        /// to the thread that first made a window: a second UI thread would never see them.
+        /// Runs the body on the one Windows Forms thread (STA) that every test shares, one body at a time, as a
+        /// program has one UI thread (Mono posts every await's continuation to the first thread that made a
+        /// window); rethrows its failure.
         /// </summary>
         public static void OnUiThread(Action body) {
-            Exception error = null; var done = new ManualResetEventSlim();
-            ui.Add(() => { try { body(); } catch (Exception x) { error = x; } finally { done.Set(); } });
-            if (!done.Wait(300000)) throw new TimeoutException("the UI thread did not end");
+            Exception error = null; var started = DateTime.MaxValue; var done = new ManualResetEventSlim();
+            ui.Add(() => { started = DateTime.UtcNow; try { body(); } catch (Exception x) { error = x; } finally { done.Set(); } });
+            while (!done.Wait(1000)) if (DateTime.UtcNow - started > TimeSpan.FromSeconds(120)) throw new TimeoutException("the UI thread did not end");
             if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
         }
         static readonly System.Collections.Concurrent.BlockingCollection<Action> ui = UiThread();
