@@ -18,6 +18,7 @@ namespace Bravato.Tests {
         public static string Client => Path.Combine(Root, "001_Bravato/bin/Debug/bravato.exe");
         public static string NvTool => Path.Combine(Root, "001_Bravato/bin/Debug/tools/nvtool.exe");
         public static string Controller => Path.Combine(Root, "002_Bravato/bin/Debug/bravato-controller.exe");
+        public static string Rigs => Path.Combine(Root, "stubs/Rigs/bin/Debug/rigs.exe");
         public static string Services => Path.Combine(Root, "stubs/Services/bin/Debug/Services.exe");
         /// <summary>Variables of the test's own for the programs it starts.</summary>
         public readonly System.Collections.Generic.Dictionary<string, string> Variables = new System.Collections.Generic.Dictionary<string, string>();
@@ -95,13 +96,22 @@ namespace Bravato.Tests {
             public string Text { get { lock (Output) return Output.ToString(); } }
             public void Dispose() { try { Process.Kill(); Process.WaitForExit(5000); } catch { } Process.Dispose(); }
         }
-        /// <summary>Runs the body on a thread of its own for Windows Forms (STA), and rethrows its failure.</summary>
+        /// <summary>
+        /// Runs the body on the one Windows Forms thread (STA) that every test shares, one body at a time, as a
+        /// program has one UI thread (Mono posts every await's continuation to the first thread that made a
+        /// window); rethrows its failure.
+        /// </summary>
         public static void OnUiThread(Action body) {
-            Exception error = null;
-            var thread = new Thread(() => { try { body(); } catch (Exception x) { error = x; } });
-            thread.SetApartmentState(ApartmentState.STA); thread.Start();
-            if (!thread.Join(120000)) throw new TimeoutException("the UI thread did not end");
+            Exception error = null; var started = DateTime.MaxValue; var done = new ManualResetEventSlim();
+            ui.Add(() => { started = DateTime.UtcNow; try { body(); } catch (Exception x) { error = x; } finally { done.Set(); } });
+            while (!done.Wait(1000)) if (DateTime.UtcNow - started > TimeSpan.FromSeconds(120)) throw new TimeoutException("the UI thread did not end");
             if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+        }
+        static readonly System.Collections.Concurrent.BlockingCollection<Action> ui = UiThread();
+        static System.Collections.Concurrent.BlockingCollection<Action> UiThread() {
+            var queue = new System.Collections.Concurrent.BlockingCollection<Action>();
+            var thread = new Thread(() => { foreach (var body in queue.GetConsumingEnumerable()) body(); }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA); thread.Start(); return queue;
         }
         /// <summary>
         /// Calls open, which shows modal windows, and hands each window that opens to the next step, from the
