@@ -20,22 +20,26 @@ using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using Bravato.Stubs;
 using Map = System.Collections.Generic.Dictionary<string, object>;
 
 namespace Bravato.Services {
 sealed class Cloud {
  readonly string data;
  public Cloud(string data) { this.data = data; }
- public void Run(int port) { Program.Http("cloud", port, Serve); }
- Tuple<int, string, byte[]> Serve(string method, string path, Dictionary<string, string> query, Dictionary<string, string> headers, byte[] body) {
-  string host; origin = headers.TryGetValue("Host", out host) ? "http://" + host + "/" : "";
-  if (path == "/logerror.php" && method == "POST") { Console.WriteLine("report: " + Encoding.UTF8.GetString(body)); return Ok("text/plain", Encoding.UTF8.GetBytes("ok")); }
+ public void Run(int port) {
+  var l = Http.Serve(port, null, r => { var a = Serve(r); Console.WriteLine("cloud: " + r.Method + " " + r.Path + " " + a.Item1); return a; });
+  Console.WriteLine("cloud listening on 127.0.0.1:" + ((System.Net.IPEndPoint)l.LocalEndpoint).Port); System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
+ }
+ Tuple<int, string, byte[]> Serve(Http r) {
+  string host, method = r.Method, path = Uri.UnescapeDataString(r.Path.Split('?')[0]); origin = r.Headers.TryGetValue("Host", out host) ? "http://" + host + "/" : "";
+  if (path == "/logerror.php" && method == "POST") { Console.WriteLine("report: " + r.Body); return Ok("text/plain", Encoding.UTF8.GetBytes("ok")); }
   if (path.EndsWith(".php")) {
    var file = Path.Combine(data, path.Substring(1, path.Length - 5) + ".json"); if (!File.Exists(file)) return NotFound();
-   string os; var rows = Rows(file).Where(r => !query.TryGetValue("os", out os) || Program.S(r, "os", "0") == os).ToArray();
-   return path == "/cores.php" || path == "/pools.php" ? Ok("application/octet-stream", Program.Catalog(rows)) : Ok("application/json", Encoding.UTF8.GetBytes(Program.Json.Serialize(rows)));
+   string os = r.Query("os"); var rows = Rows(file).Where(row => os == null || row.S("os", "0") == os).ToArray();
+   return path == "/cores.php" || path == "/pools.php" ? Ok("application/octet-stream", Wire.Catalog(rows)) : Ok("application/json", Encoding.UTF8.GetBytes(Json.Write(rows)));
   }
-  if (path == "/os/drivers.json") return Ok("application/json", Encoding.UTF8.GetBytes(Program.Json.Serialize(new Map { { "payload", Convert.ToBase64String(Encoding.UTF8.GetBytes(Program.Json.Serialize(new Map { { "releases", Rows(Path.Combine(data, "os/drivers.json")) } }))) } })));
+  if (path == "/os/drivers.json") return Ok("application/json", Encoding.UTF8.GetBytes(Json.Write(new Map { { "payload", Convert.ToBase64String(Encoding.UTF8.GetBytes(Json.Write(new Map { { "releases", Rows(Path.Combine(data, "os/drivers.json")) } }))) } })));
   var named = Path.GetFullPath(Path.Combine(data, path.TrimStart('/')));
   if (named.StartsWith(data + "/") && File.Exists(named)) return Ok("application/octet-stream", File.ReadAllBytes(named));
   if (path.EndsWith(".bak")) {
@@ -50,10 +54,10 @@ sealed class Cloud {
  static Tuple<int, string, byte[]> NotFound() { return Tuple.Create(404, "text/plain", Encoding.UTF8.GetBytes("not found")); }
  readonly Dictionary<string, byte[]> packages = new Dictionary<string, byte[]>();
  [ThreadStatic] static string origin;
- Map[] Rows(string file) { var v = Program.Json.DeserializeObject(File.ReadAllText(file)); return ((v as object[]) ?? (object[])((Map)v)["releases"]).Cast<Map>().Select(Row).ToArray(); }
+ Map[] Rows(string file) { var v = Json.Parse(File.ReadAllText(file)); return ((v as object[]) ?? (object[])((Map)v)["releases"]).Cast<Map>().Select(Row).ToArray(); }
  /// <summary>The row as served: a package row gets the hashes and address of its package.</summary>
  Map Row(Map row) {
-  byte[] b = row.ContainsKey("build") ? Zip(row) : row.ContainsKey("package") ? File.ReadAllBytes(Find(Program.S(row, "package"))) : null;
+  byte[] b = row.ContainsKey("build") ? Zip(row) : row.ContainsKey("package") ? File.ReadAllBytes(Find(row.S("package"))) : null;
   if (b == null) return row;
   string md5; using (var h = MD5.Create()) md5 = Hex(h.ComputeHash(b));
   using (var h = SHA256.Create()) row["sha256"] = Hex(h.ComputeHash(b));
@@ -67,14 +71,14 @@ sealed class Cloud {
   if (found.Length != 1) throw new FileNotFoundException("no single package " + full); return found[0];
  }
  static byte[] Zip(Map row) {
-  var folder = Path.Combine(Program.Root, Program.S(row, "build")); var manifest = new List<Map>(); var m = new MemoryStream();
+  var folder = Path.Combine(Program.Root, row.S("build")); var manifest = new List<Map>(); var m = new MemoryStream();
   using (var z = new ZipArchive(m, ZipArchiveMode.Create, true)) {
    foreach (var name in ((object[])row["files"]).Cast<string>().Where(n => File.Exists(Path.Combine(folder, n)))) {
-    var b = File.ReadAllBytes(Path.Combine(folder, name)); if (name == Program.S(row, "exe")) b = Stamp(b, Program.S(row, "ver"));
+    var b = File.ReadAllBytes(Path.Combine(folder, name)); if (name == row.S("exe")) b = Stamp(b, row.S("ver"));
     Add(z, name, b, File.GetLastWriteTime(Path.Combine(folder, name)));
     using (var h = SHA256.Create()) manifest.Add(new Map { { "path", name }, { "bytes", b.Length }, { "sha256", Hex(h.ComputeHash(b)) } });
    }
-   Add(z, "FILES-SHA256.json", Encoding.UTF8.GetBytes(Program.Json.Serialize(manifest)), new DateTime(2000, 1, 1));
+   Add(z, "FILES-SHA256.json", Encoding.UTF8.GetBytes(Json.Write(manifest)), new DateTime(2000, 1, 1));
   }
   return m.ToArray();
  }

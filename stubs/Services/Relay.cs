@@ -12,6 +12,8 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 
+using Bravato.Stubs;
+
 namespace Bravato.Services {
 sealed class Relay {
  readonly Dictionary<string, IPEndPoint> controllers = new Dictionary<string, IPEndPoint>();
@@ -31,9 +33,9 @@ sealed class Relay {
     IPEndPoint to; if (controllers.TryGetValue(account, out to)) { udp.Send(b, b.Length, to); Console.WriteLine("relay: " + from + " -> " + to); }
    } else if (controllers.ContainsValue(from)) {
     // A remote-screen control packet (E4 E3 F4 F3) names its rig at 22 (IPv4) and 26 (port).
-    bool screen = b.Length == 36 && b[0] == 0xE4 && b[1] == 0xE3; var m = screen ? null : Program.Message(b);
-    var to = screen ? new IPEndPoint(new IPAddress(b.Skip(22).Take(4).ToArray()), BitConverter.ToUInt16(b, 26)) : new IPEndPoint(IPAddress.Parse(Program.S(m, "natip")), int.Parse(Program.S(m, "natport")));
-    if (clients.TryGetValue(to, out account) && controllers[account].Equals(from)) { udp.Send(b, b.Length, to); Console.WriteLine("relay: " + (screen ? "screen " + b[4] : Program.S(m, "cmd")) + " " + from + " -> " + to); }
+    bool screen = b.Length == 36 && b[0] == 0xE4 && b[1] == 0xE3; var m = screen ? null : Wire.Decode(b);
+    var to = screen ? new IPEndPoint(new IPAddress(b.Skip(22).Take(4).ToArray()), BitConverter.ToUInt16(b, 26)) : new IPEndPoint(IPAddress.Parse(m.S("natip")), int.Parse(m.S("natport")));
+    if (clients.TryGetValue(to, out account) && controllers[account].Equals(from)) { udp.Send(b, b.Length, to); Console.WriteLine("relay: " + (screen ? "screen " + b[4] : m.S("cmd")) + " " + from + " -> " + to); }
    }
   } catch (Exception x) { Console.WriteLine("relay: dropped: " + x.Message); }
  }
