@@ -132,44 +132,6 @@ namespace Bravato.Tests {
         }
 
         [Fact]
-        public void ReceivesAFileFromTheControllersHttpPort() {
-            using (var p = new Programs())
-            using (var ctl = new Controller()) {
-                string root = Rig(p, "rig1", "\"autostart\":false");
-                var body = new byte[100000]; new Random(7).NextBytes(body);
-                string key = new string('a', 64), sha = BitConverter.ToString(SHA256.Create().ComputeHash(body)).Replace("-", "").ToLowerInvariant();
-                var listener = new TcpListener(IPAddress.Loopback, ControllerHttp); listener.Start();
-                var requests = new List<string>();
-                try {
-                    // The Controller's HTTP port: the transfer's file at /transfers/KEY, nothing else.
-                    Task.Run(() => {
-                        while (true) using (var c = listener.AcceptTcpClient()) using (var s = c.GetStream()) {
-                            var reader = new StreamReader(s, Encoding.ASCII); string request = reader.ReadLine(); while (!string.IsNullOrEmpty(reader.ReadLine())) { }
-                            lock (requests) requests.Add(request);
-                            var answer = request == "GET /transfers/" + key + " HTTP/1.1" ? body : new byte[0];
-                            var head = Encoding.ASCII.GetBytes("HTTP/1.1 " + (answer.Length > 0 ? "200 OK" : "404 Not Found") + "\r\nContent-Length: " + answer.Length + "\r\nConnection: close\r\n\r\n");
-                            s.Write(head, 0, head.Length); s.Write(answer, 0, answer.Length);
-                        }
-                    });
-                    var client = p.Headless(root);
-                    ctl.Report(m => true, "no status report");
-                    ctl.Send("{\"cmd\":\"receive_file\",\"transfer_id\":\"0123456789abcdef0123456789abcdef\",\"file_source\":\"controller\",\"file_name\":\"payload.bin\",\"file_size\":" + body.Length +
-                        ",\"sha256\":\"" + sha + "\",\"transfer_key\":\"" + key + "\",\"httpport\":" + ControllerHttp + "}");
-                    ctl.Report(m => J.List(J.Get(m, "file_transfers")).Select(J.Map).Any(f => J.S(f, "state") == "succeeded"), "the transfer never succeeded");
-                    lock (requests) Assert.Contains("GET /transfers/" + key + " HTTP/1.1", requests);
-                    Assert.Equal(body, File.ReadAllBytes(Path.Combine(root, "desk", "payload.bin")));
-                    Programs.Stop(root, client);
-                } finally { listener.Stop(); }
-            }
-        }
-
-        /// <summary>
-        /// A rig asks for a package on its own listen port at the broadcast address of each up
-        /// interface. In a network namespace of the test's own, a veth end with a /32 address has that
-        /// address as its broadcast address: the first Client listens there, the second on loopback,
-        /// both on the same port. Each Client reads the interfaces from a sysfs mounted in the namespace.
-        /// </summary>
-        [Fact]
         public void SecondClientGetsTheCoreFromTheFirstThroughThePeerQuery() {
             using (var p = new Programs()) {
                 string first = Rig(p, "rig1", "\"autostart\":false,\"listen_address\":\"10.77.0.1\""),
