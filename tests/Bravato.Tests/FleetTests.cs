@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -177,19 +178,60 @@ namespace Bravato.Tests {
             }
         }
 
+        /// <summary>
+        /// Runs xdotool on the window's own X window, as a user's keys and clicks reach it, whatever else is on
+        /// the screen; the window's message loop takes them until the condition holds.
+        /// </summary>
+        static async System.Threading.Tasks.Task User(Control window, Func<bool> taken, string actions) {
+            using (var p = Process.Start(new ProcessStartInfo("xdotool", actions.Replace("WINDOW", window.Handle.ToString())) { UseShellExecute = false })) p.WaitForExit();
+            for (var end = DateTime.UtcNow.AddSeconds(10); !taken(); await System.Threading.Tasks.Task.Delay(100))
+                if (DateTime.UtcNow > end) throw new TimeoutException("the window never took: " + actions);
+        }
+        static System.Threading.Tasks.Task Press(Form form, Func<bool> taken, string keys) => User(form, taken, "windowfocus --sync WINDOW key --delay 20 " + keys);
+        static System.Threading.Tasks.Task Click(TreeView tree, string node, Func<bool> taken) {
+            // Scrolled into sight first, as the user does.
+            var item = tree.Nodes.Cast<TreeNode>().SelectMany(n => new[] { n }.Concat(n.Nodes.Cast<TreeNode>())).Single(n => n.Text == node);
+            item.EnsureVisible(); var bounds = Rectangle.Intersect(item.Bounds, tree.ClientRectangle);
+            return User(tree, taken, "mousemove --window WINDOW " + (bounds.X + bounds.Width / 2) + " " + (bounds.Y + bounds.Height / 2) + " click --window WINDOW 1");
+        }
+
         [Fact]
-        public void SettingsReachTheRigsWithTheirReceiptAndAnOutOfRangeValueIsRefused() {
-            using (var side = new Side()) {
+        public void SettingsReachTheRigsWithTheirReceiptAndAnOutOfRangeValueIsRefused() => Programs.OnUiThread(() => {
+            using (var side = new Side())
+            using (var form = new MainForm(side.Settings, side.Fleet, side.Logs, side.Catalog, side.Network, false, new AccessControl(side.Settings))) {
+                form.Show();
                 var one = side.Start(side.Rig(1)); var two = side.Start(side.Rig(2));
                 Assert.Throws<ArgumentException>(() => side.Network.Dispatch(new[] { one.Id }, Cmd("set", "wait", 5000)));
-                side.Send(Cmd("set", "wait", 30), one, two);
+                Programs.WaitFor(() => { Application.DoEvents(); return form.Grid.Rows.Count == 2; }, "the grid never showed both rigs");
+                form.Grid.CheckedIds.Add(one.Id); form.Grid.CheckedIds.Add(two.Id);
+                string refusal = null; Exception fault = null;
+                // 一键设置: the parameter tree opened with F4, 其他设置 → 等待时间 clicked, then the value typed.
+                try { Programs.Modal(() => typeof(MainForm).GetMethod("Run", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(form, new object[] { "actBatchSet" }), async batch => {
+                    try {
+                        var view = ((ResourceDialog)batch).View; var combo = view.Get<OriginalParameterTree>("cbbParams"); var value = view.Get<ComboBox>("parameterChoice");
+                        var tree = (TreeView)typeof(OriginalParameterTree).GetField("tree", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(combo);
+                        combo.Focus();
+                        await Press(batch, () => tree.Visible, "F4");
+                        await Click(tree, "其他设置", () => tree.Nodes.Cast<TreeNode>().Any(n => n.IsExpanded));
+                        await Click(tree, "等待时间", () => (combo.SelectedItem as ParameterChoice)?.Key == "wait");
+                        value.Focus();
+                        await Press(batch, () => value.Text == "5000", "5 0 0 0");
+                        view.Get<Button>("Button1").PerformClick();
+                        Assert.NotNull(refusal);
+                        value.Focus();
+                        await Press(batch, () => value.Text == "30", "End BackSpace BackSpace BackSpace BackSpace 3 0");
+                        view.Get<Button>("Button1").PerformClick();
+                    } catch (Exception x) { fault = x; batch.DialogResult = DialogResult.Cancel; }
+                }, message => { refusal = message.Text; message.DialogResult = DialogResult.OK; }); } catch when (fault != null) { }
+                if (fault != null) throw fault;
                 side.Logged("rig1：修改设置成功"); side.Logged("rig2：修改设置成功");
                 side.Wait("rig2", w => FleetGrid.Value(w, 1) == "rig2" && J.S(w.Data, "set_wait") == "30", "rig2 never reported the new wait");
                 side.Send(Cmd("set", "worker", "rig1x"), one);
                 side.Logged("矿工名已同步为“rig1x”");
                 side.Wait("rig1x", w => FleetGrid.Value(w, 1) == "rig1x", "the grid never showed the new name");
+                form.Close();
             }
-        }
+        });
 
         [Fact]
         public async System.Threading.Tasks.Task OverclockOfOneCardAndOfAllCardsReachesTheStandInGpus() {

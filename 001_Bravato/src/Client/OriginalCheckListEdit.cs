@@ -123,6 +123,7 @@ namespace Bravato.Client {
                 // Every close commits, including Escape and clicking away. The menu entries commit
                 // too, so one session can raise several commits.
                 drop.Closed += (s, e) => Commit();
+                LightStyle.ReleaseKeyboardOnClose(drop);
             }
             RefreshChoices();
             // The widest label plus 40, capped at 520 and never narrower than the control. Height

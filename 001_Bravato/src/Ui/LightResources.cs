@@ -552,6 +552,26 @@ namespace Bravato.Ui
                 if (submenu != null && submenu.HasDropDownItems) Menu(submenu.DropDown);
             } // foreach
         } // Menu()
+
+        /// <summary>
+        /// Mono hands the keyboard to a drop-down when it shows and takes it back only when a click
+        /// or a key dismisses it, not when code closes it, and leaves the focus in the hidden
+        /// drop-down: keys then go to it and, once it is disposed, end the program. Closing gives
+        /// the keyboard and the focus back, as Windows does; elsewhere there is no such field and
+        /// nothing changes.
+        /// </summary>
+        public static void ReleaseKeyboardOnClose(ToolStripDropDown drop)
+        {
+            FieldInfo capture = typeof(Application).GetField("keyboard_capture", BindingFlags.NonPublic | BindingFlags.Static);
+            if (capture == null) return;
+            Control before = null;
+            drop.Opening += delegate { before = Form.ActiveForm == null ? null : Form.ActiveForm.ActiveControl; };
+            drop.Closed += delegate
+            {
+                if (capture.GetValue(null) == drop) capture.SetValue(null, null);
+                if (drop.ContainsFocus && before != null && !before.IsDisposed) before.Focus();
+            };
+        } // ReleaseKeyboardOnClose()
     } // class LightStyle
 
 

@@ -57,7 +57,7 @@ namespace Bravato.Controller {
       AllowUserToAddRows = AllowUserToDeleteRows = AllowUserToResizeRows = false; AllowUserToOrderColumns = true; ReadOnly = true;
       MultiSelect = true; SelectionMode = DataGridViewSelectionMode.CellSelect; EnableHeadersVisualStyles = false;
       ColumnHeadersHeight = 50; ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing; RowTemplate.Height = 25;
-      GridColor = LightStyle.Border;
+      GridColor = LightStyle.Border; LightStyle.ReleaseKeyboardOnClose(filterPopup);
       ColumnHeadersDefaultCellStyle.BackColor = LightStyle.Surface;
       ColumnHeadersDefaultCellStyle.Font = new Font("微软雅黑", 12F, FontStyle.Regular, GraphicsUnit.Pixel);
       ColumnHeadersDefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;

@@ -31,6 +31,7 @@ public sealed class OriginalParameterTree : LightComboBox {
             if (e.KeyCode == Keys.Escape) { popup.Close(); Focus(); e.Handled = true; }
         };
         popup.Closed += delegate { open = false; Invalidate(); };
+        LightStyle.ReleaseKeyboardOnClose(popup);
     }
     private void Choose(TreeNode node) {
         if (node == null) return;

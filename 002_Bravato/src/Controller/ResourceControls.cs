@@ -85,6 +85,7 @@ public sealed class CheckListEdit : UserControl {
             // ItemCheck fires before the state changes: a newly ticked item goes to the end.
             list.ItemCheck += (s, e) => { if (filling) return; order.Remove(e.Index); if (e.NewValue == CheckState.Checked) order.Add(e.Index); Display(); };
             drop = new ToolStripDropDown { Padding = new Padding(1), AutoClose = true, BackColor = Color.White };
+            LightStyle.ReleaseKeyboardOnClose(drop);
             drop.Items.Add(new ToolStripControlHost(list) { Padding = Padding.Empty, Margin = Padding.Empty, AutoSize = false });
         }
         filling = true;
