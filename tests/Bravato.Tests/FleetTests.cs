@@ -263,6 +263,15 @@ namespace Bravato.Tests {
         }
 
         [Fact]
+        public void TestSigningRunsBcdeditOnTheRig() {
+            using (var side = new Side()) {
+                side.Send(Cmd("testsigning"), side.Start(side.Rig(1)));
+                side.Logged("rig1：已开启驱动测试模式，重启后生效");
+                Assert.Contains("bcdedit.exe /set testsigning on", side.Calls);
+            }
+        }
+
+        [Fact]
         public void WakeOnLanSendsTheMagicPacketToTheStoppedRig() {
             using (var side = new Side()) {
                 string root = side.Rig(1, lan: true);

@@ -15,7 +15,7 @@ namespace Bravato.Client
     /// </summary>
     public sealed class Engine:IDisposable
     {
-        static readonly HashSet<string> commands=new HashSet<string>{"set","set_worker","set_params","set_autorun","set_autostart","set_vmem","dyn2static","install_app","exec","start","start_batch","stop","stop_batch","restart","start_update","overclock_v2","receive_file","cancel_file","set_fan","reset_overclock","reboot","shutdown","reboot_batch","shutdown_batch","reboot_app","clean"};
+        static readonly HashSet<string> commands=new HashSet<string>{"set","set_worker","set_params","set_autorun","set_autostart","set_vmem","dyn2static","install_app","exec","start","start_batch","stop","stop_batch","restart","start_update","overclock_v2","receive_file","cancel_file","set_fan","reset_overclock","reboot","shutdown","reboot_batch","shutdown_batch","reboot_app","clean","testsigning"};
         readonly Settings settings;readonly Catalog catalog;readonly object gate=new object();readonly SemaphoreSlim work=new SemaphoreSlim(1);readonly CancellationTokenSource life=new CancellationTokenSource();
         readonly RuntimeState state=new RuntimeState();readonly RecoveryPolicy recovery=new RecoveryPolicy();readonly PoolLatency latency=new PoolLatency();readonly CorePoolStatus corePool=new CorePoolStatus();
         CancellationTokenSource mining=new CancellationTokenSource();Process host;PoolLogHealth poolLog;string session="",command="";string[] endpoints=new string[0];
@@ -89,6 +89,7 @@ namespace Bravato.Client
                 case "dyn2static":{string ip=SystemActions.Static();SettingsReceipt.Complete(settings,cmd,true,"已改为静态地址 "+ip);Log("已改为静态地址 "+ip,2);break;}
                 case "exec":using(Process.Start(new ProcessStartInfo(Path.Combine(Environment.SystemDirectory,"cmd.exe"),"/c "+J.S(cmd,"str","")){UseShellExecute=false,CreateNoWindow=true})){}Log("已执行系统命令："+J.S(cmd,"str",""),2);break;
                 case "reboot":case "reboot_batch":case "shutdown":case "shutdown_batch":Log(name.StartsWith("reboot")?"正在重启矿机":"正在关闭矿机",1);SystemActions.Power(name.StartsWith("reboot"));break;
+                case "testsigning":SystemActions.TestSigning();Log("已开启驱动测试模式，重启后生效",2);break;
                 case "reboot_app":RestartApplication();break;
                 case "clean":Clean(cmd);break;
                 default:Configure(cmd);break;
