@@ -3,12 +3,17 @@
 // controller_session handshake, serves the agent API behind POST /api/controller
 // (DALNEZO-Controller <token>) and the rig's own web API and page (DALNEZO base64(password)), and
 // keeps its mining, flight sheet, overclock and HiveOS hand-off state in memory between requests.
-// It mines nothing: "running" is a flag its reports carry.
+// Its driver tool (api/system-tools) reads the driver catalogue that the Controller's request names
+// and installs a version of it: downloads and checks the package, runs it (the installer stand-in
+// records its arguments) and reports the new version. It mines nothing: "running" is a flag its
+// reports carry.
 // Options: --pcid, --worker, --version (1.7.10 and later use the controller session), --controller
 // host:port (9169), --udp (own UDP port), --api (controller session HTTP port), --web (9999),
 // --password, --gpus (2), --interval (seconds between reports, 2).
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -20,8 +25,8 @@ sealed class OsRig {
  readonly object gate=new object();readonly Dictionary<string,string> o;readonly string pcid,password;string version;
  readonly UdpClient udp;readonly IPEndPoint controller;readonly HashSet<string> tokens=new HashSet<string>();
  int running,taskActive;bool bridge=true,cloudPaused,gone,customTask;DateTime changedUntil,uninstallAt;
- string core="lolminer",bill="ETC",wallet="",coreTransfer="",lastTask="";int ocTemp;
- Dictionary<string,object> handoff,reclaim,operation,update,ocResult,flightOp=Json.Obj("id","","pending",false,"error",false,"message",""),flight=Json.Obj("phase","","session","","selected",false,"message","");
+ string core="lolminer",bill="ETC",wallet="",coreTransfer="",lastTask="",driver="535.104.05",controllerHttp="";int ocTemp;
+ Dictionary<string,object> handoff,reclaim,operation,update,ocResult,catalog,flightOp=Json.Obj("id","","pending",false,"error",false,"message",""),flight=Json.Obj("phase","","session","","selected",false,"message","");
  readonly Dictionary<string,object> settings=new Dictionary<string,object>();readonly List<Dictionary<string,object>> saved=new List<Dictionary<string,object>>(),gpus=new List<Dictionary<string,object>>();
  readonly List<string> minerLog=new List<string>(),agentLog=new List<string>();
  public OsRig(Dictionary<string,string> options){o=options;pcid=o.Opt("pcid","os-rig-1");version=o.Opt("version","1.7.20");password=o.Opt("password","");
@@ -41,13 +46,13 @@ sealed class OsRig {
   var d=Json.Obj("os",true,"pcid",pcid,"worker",o.Opt("worker",pcid),"app_ver",version,"light_client_ver",version,"ver",4,"_",6,"controller_session_schema",Version.Parse(version)>=new Version(1,7,10)?1:0,
    "custom_protocol",1,"oc_schema",2,"oc_gpus",gpus.Select(g=>new Dictionary<string,object>(g)).ToArray(),"oc_result",ocResult,"oc_temp",ocTemp,"running",running,"task_active",taskActive,
    "core_name",core,"core_ver",188,"bill",bill,"unit","MH/s","wallet",wallet,"custom_task",customTask,"custom_phase",flight.S("phase"),"custom_id",flight.S("session"),"os_name","Linux HiveOS 0.6-222",
-   "computer_name",o.Opt("worker",pcid),"ip","127.0.0.1","mac","02:00:00:00:00:01","gpu_count",gpus.Count,"gpu_n_count",gpus.Count,"http_port",o.Opt("web",9999),"core_transfer",coreTransfer,
+   "computer_name",o.Opt("worker",pcid),"drv_ver",driver,"ip","127.0.0.1","mac","02:00:00:00:00:01","gpu_count",gpus.Count,"gpu_n_count",gpus.Count,"http_port",o.Opt("web",9999),"core_transfer",coreTransfer,
    "gpu",gpus.Select(g=>(object)Json.Obj("i",g["i"],"s",running==1?Speed((int)g["i"]):0,"t",55,"f",g["fan"],"p",g["power_w"])).ToArray());
   if(running==1)d["speed"]=gpus.Sum(g=>Speed((int)g["i"]));foreach(var s in settings)d[s.Key]=s.Value;return d;}
  double Speed(int i){return 60.5+gpus[i].I("memory_offset")/100.0;}
  /// <summary>Datagrams from the Controller: the session handshake and the rig commands.</summary>
  void Command(Dictionary<string,object> d,IPEndPoint from){lock(gate){
-  string cmd=d.S("cmd");if(d.S("pcid")!=pcid||cmd=="imserver")return;Agent("收到群控命令 "+cmd);
+  string cmd=d.S("cmd");if(cmd=="imserver"){controllerHttp=from.Address+":"+d.I("httpport");return;}if(d.S("pcid")!=pcid)return;Agent("收到群控命令 "+cmd);
   if(cmd=="controller_session_request"){var token=string.Concat(Guid.NewGuid().ToString("N"),Guid.NewGuid().ToString("N"));tokens.Add(token);
    var b=Wire.Encode(Json.Obj("cmd","controller_session","pcid",pcid,"nonce",d.S("nonce"),"token",token,"port",o.Opt("api",0),"expires_seconds",120));udp.Send(b,b.Length,from);return;}
   if(cmd=="start"||cmd=="start_batch"){if(cmd=="start_batch"){core=d.S("corename",core);bill=d.S("bill",bill);wallet=d.S("wallet",wallet);}if(d.S("core_request")!="")coreTransfer=d.S("core_request")+"|ready|0|0|0";Mine(true);}
@@ -79,7 +84,10 @@ sealed class OsRig {
    if(r.Query("logs")=="1"){root["miner_log"]=string.Join("\n",minerLog);root["log"]=string.Join("\n",agentLog);}return root;}
   if(route=="api/logs"){var q=r.Query("q")??"";return string.Join("\n",(r.Query("kind")=="agent"?agentLog:minerLog).Where(l=>l.Contains(q)))+"\n";}
   if(route=="api/custom-debug")return method=="GET"?Flight():FlightAction(body,id);
-  if(route=="api/system-tools"&&method=="GET"){if(operation!=null&&DateTime.UtcNow>uninstallAt){operation["phase"]="completed";operation["message"]="客户端已卸载";}return Json.Obj("operation",operation);}
+  if(route=="api/system-tools"&&method=="GET"){if(operation!=null&&operation.S("action")=="uninstall"&&DateTime.UtcNow>uninstallAt){operation["phase"]="completed";operation["message"]="客户端已卸载";}
+   return Json.Obj("info",Json.Obj("driver_tool",true,"driver_resume_schema",1,"driver",driver),"operation",operation,"catalog",catalog);}
+  if(route=="api/system-tools"&&(body.S("action")=="driver-list"||body.S("action")=="driver-install")){if(operation!=null&&new[]{"queued","running"}.Contains(operation.S("phase")))throw new InvalidOperationException("正在执行其他系统任务");
+   var job=operation=Json.Obj("id",id,"action",body.S("action"),"phase","queued","message","");new Thread(()=>Driver(job,body)){IsBackground=true}.Start();return job;}
   if(route=="api/system-tools"&&body.S("action")=="uninstall"){if(bridge||Changing)throw new InvalidOperationException("请先交还 HiveOS");
    uninstallAt=DateTime.UtcNow.AddSeconds(1);operation=Json.Obj("id",id,"action","uninstall","phase","queued","message","正在卸载客户端");Agent("开始卸载客户端");return operation;}
   if(route=="api/action"&&body.S("action")=="deactivate"){if(customTask)throw new InvalidOperationException("请先停止飞行表");Mine(false);lastTask=core;bridge=false;cloudPaused=false;changedUntil=DateTime.UtcNow.AddSeconds(1);
@@ -90,6 +98,30 @@ sealed class OsRig {
   if(route=="api/updates")return Json.Obj("installed",version,"releases",new object[0]);
   if(route=="api/overclock"&&method=="POST"){body["request_id"]=id;Overclock(body);return Json.Obj("id",id,"message","超频已提交");}
   throw new InvalidOperationException("不支持的接口："+method+" "+path);}
+ /// <summary>
+ /// The driver tool's job: reads the catalogue that the source names; to install, stops mining,
+ /// downloads the version's package, checks its SHA-256, runs it, and resumes mining when asked.
+ /// </summary>
+ void Driver(Dictionary<string,object> job,Dictionary<string,object> b){
+  Action<string,string> step=(phase,message)=>{lock(gate){job["phase"]=phase;job["message"]=message;}Agent(message);};
+  try{step("running","正在读取驱动列表");var releases=Releases(b.S("source"));
+   lock(gate)catalog=Json.Obj("versions",releases.Select(r=>r.S("ver")).ToArray(),"labels",releases.ToDictionary(r=>r.S("ver"),r=>(object)r.S("name")));
+   if(b.S("action")=="driver-list"){step("completed","驱动列表已读取："+releases.Length+" 个版本");return;}
+   var release=releases.FirstOrDefault(r=>r.S("ver")==b.S("version"));if(release==null)throw new InvalidOperationException("驱动列表中没有 "+b.S("version"));
+   bool was;lock(gate){was=running==1;if(was)Mine(false);}step("running","正在下载驱动 "+release.S("name"));
+   byte[] package;using(var web=new WebClient{Proxy=null})package=web.DownloadData(release.S("url"));
+   using(var h=System.Security.Cryptography.SHA256.Create())if(BitConverter.ToString(h.ComputeHash(package)).Replace("-","")!=release.S("sha256").ToUpperInvariant())throw new InvalidDataException("驱动包校验失败，未安装");
+   step("running","正在安装驱动 "+release.S("ver"));var file=Path.Combine(Path.GetTempPath(),pcid+"-"+release.S("ver")+".run");File.WriteAllBytes(file,package);
+   try{using(var p=Process.Start(new ProcessStartInfo("sh","\""+file+"\" --silent"){UseShellExecute=false})){p.WaitForExit();if(p.ExitCode!=0)throw new InvalidOperationException("驱动安装程序退出码 "+p.ExitCode);}}finally{File.Delete(file);}
+   bool resume=was&&b.B("resume_mining");lock(gate){driver=release.S("ver");if(resume)Mine(true);}
+   step("completed","驱动 "+driver+" 已安装"+(resume?"，已恢复挖矿":""));}
+  catch(Exception x){step("failed",x.Message);}}
+ /// <summary>The Linux releases of the catalogue that the source names: "nvidia" is the Controller's shared feed of the cloud's os/drivers.json, at the HTTP port of its hello.</summary>
+ Dictionary<string,object>[] Releases(string source){
+  if(source!="nvidia")throw new InvalidOperationException("不支持的驱动来源："+source);
+  string at;lock(gate)at=controllerHttp;if(at=="")throw new InvalidOperationException("尚未收到群控的下载端口");
+  string envelope;using(var web=new WebClient{Proxy=null,Encoding=Encoding.UTF8})envelope=web.DownloadString("http://"+at+"/shared-feed?name=drivers-linux");
+  return Json.Read(Encoding.UTF8.GetString(Convert.FromBase64String(Json.Read(envelope).S("payload")))).L("releases").Where(r=>r.I("os")==1&&r.S("ext")=="run").ToArray();}
  Dictionary<string,object> Flight(){return Json.Obj("schema",1,"saved",saved.ToArray(),"state",flight,"operation",flightOp,"stats",running==1&&customTask?Json.Obj("total",Status()["speed"]):Json.Obj(),
   "system_auto_start",settings.B("set_autostart"),"execution_modes",new object[]{"sandbox","hive_native"});}
  /// <summary>Flight-sheet actions finish at once; the operation record tells the outcome.</summary>

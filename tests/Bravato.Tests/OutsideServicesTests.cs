@@ -165,7 +165,8 @@ namespace Bravato.Tests {
                 Assert.Equal("5.0.35", K.J.S(client, "ver", ""));
                 Assert.Equal(K.J.S(client, "hash", ""), K.Packages.Digest(packages.Stage("client", client, CancellationToken.None)));
                 Assert.Equal("552.22", K.J.S(packages.List("driver").Single(), "ver", ""));
-                Assert.StartsWith("https://download.nvidia.com/", K.J.S(packages.List("driver", true).Single(), "url", ""));
+                // Linux drivers only from NVIDIA's own address; the stand-in's, which its rigs download from, is not listed.
+                Assert.Empty(packages.List("driver", true));
             }
         }
 

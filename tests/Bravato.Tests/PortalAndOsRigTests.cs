@@ -114,6 +114,21 @@ namespace Bravato.Tests {
         }
 
         [Fact]
+        public void LinuxDriverInstallStopsMiningRunsTheInstallerAndResumes() {
+            var cloud = run.Service("cloud"); started.Add(cloud.Process);
+            Controller(d => d["cloud_url"] = cloud.Url); Rig("os-a", 19501, 19511);
+            Assert.True(J.B(network.DispatchAsync(new[] { "os-a" }, new Dictionary<string, object> { { "cmd", "start" } }, CancellationToken.None).Result.Single(), "sent"));
+            Programs.WaitFor(() => J.I(fleet.Find("os-a").Data, "running") == 1, "the rig never started");
+            var session = new OsSession(settings, fleet.Find("os-a")); var progress = new List<string>();
+            Assert.Equal(new object[] { "550.78" }, J.List(J.Get(LinuxDrivers.Catalog(session, "nvidia", CancellationToken.None, null), "versions")));
+            Assert.StartsWith("该矿机的兼容驱动列表中没有 999.1", Assert.Throws<IOException>(() => LinuxDrivers.Install(session, "999.1", "nvidia", CancellationToken.None, null)).Message);
+            LinuxDrivers.Install(session, "550.78", "nvidia", CancellationToken.None, progress.Add);
+            Assert.Equal("驱动 550.78 已安装，已恢复挖矿", progress.Last());
+            Assert.Contains("nvidia-installer --silent", File.ReadAllText(run.Calls));
+            Programs.WaitFor(() => FleetGrid.Value(fleet.Find("os-a"), 27) == "550.78" && J.I(fleet.Find("os-a").Data, "running") == 1, "the rig never reported the new driver, mining");
+        }
+
+        [Fact]
         public void ReturnToHiveOsThenTakeItBack() {
             Controller(); Rig("os-a", 19501, 19511);
             var back = new HiveHandoffService(settings, fleet, logs, "tester", null, 300, 60000).RunAsync(new[] { "os-a" }, CancellationToken.None).Result.Single();
