@@ -26,6 +26,7 @@ namespace Bravato.Tests {
                 var run = p.Run(Programs.Client, "--data", p.Dir, suite, p.Path_("report.txt"));
                 var report = File.ReadAllText(p.Path_("report.txt"));
                 Assert.True(run.Code == 0, report + run.Output);
+                Assert.Contains("PASS ", report);
                 Assert.DoesNotContain("FAIL", report);
             }
         }

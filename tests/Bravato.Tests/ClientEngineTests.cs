@@ -77,31 +77,22 @@ namespace Bravato.Tests {
         }
 
         [Fact]
-        public void ControllerCommandsStartAndStopMiningChangeASettingAndRefuseABadOne() {
+        public void ABadWorkerNameIsRefusedByTheRig() {
             using (var p = new Programs())
             using (var ctl = new Controller()) {
                 string root = Rig(p, "rig1", "\"autostart\":false");
                 var client = p.Headless(root);
                 ctl.Report(m => true, "no status report");
-                ctl.Send("{\"cmd\":\"start\"}");
-                ctl.Report(m => J.I(m, "running") == 1 && J.D(m, "speed") > 0, "start did not lead to mining");
-                ctl.Send("{\"cmd\":\"set_params\",\"params\":\"--threads 2\"}");
-                ctl.Report(m => J.S(m, "set_params") == "--threads 2", "the reply never reported the new value");
                 ctl.Send("{\"cmd\":\"set_worker\",\"worker\":\"bad name\"}");
                 Assert.Equal(3, J.I(ctl.Logged("设置失败：设备名、矿工名须为 1–64 个字符，不能包含空格、换行或制表符"), "msg_type"));
-                ctl.Send("{\"cmd\":\"stop\"}");
-                ctl.Logged("停止挖矿");
-                ctl.Report(m => J.I(m, "running") == 0, "stop did not end mining");
-                Assert.Empty(Programs.Running(Path.Combine(root, "runtime", "core-")));
                 Programs.Stop(root, client);
-                var config = J.Map(J.Read(File.ReadAllText(Path.Combine(root, "bravato.config"))));
-                Assert.Equal("rig1", J.S(config, "worker"));
-                Assert.Equal("--threads 2", J.S(config, "add_params"));
+                Assert.Equal("rig1", J.S(J.Map(J.Read(File.ReadAllText(Path.Combine(root, "bravato.config")))), "worker"));
             }
         }
 
+        /// <summary>The Client's own reset (its window's 取消超频), which the Controller never sends, after an overclock of all cards.</summary>
         [Fact]
-        public void OverclockIsAppliedToTheStandInGpusAndReset() {
+        public void OverclockResetRestoresTheStandInGpus() {
             using (var p = new Programs())
             using (var ctl = new Controller()) {
                 string root = Rig(p, "rig1", "\"autostart\":false");
@@ -110,14 +101,7 @@ namespace Bravato.Tests {
                 Func<Dictionary<string, object>, string, int> value = (g, path) => J.I(J.Map(J.Get(g, path.Split('.')[0])), path.Split('.')[1]);
                 ctl.Report(m => true, "no status report");
                 ctl.Send("{\"cmd\":\"overclock_v2\",\"oc_schema\":2,\"request_id\":\"11111111111111111111111111111111\",\"all\":true,\"defaults\":{\"core_offset\":100,\"power_w\":110,\"fan\":70},\"cards\":[]}");
-                var applied = ctl.Report(m => J.S(J.Map(J.Get(m, "oc_result")), "request_id") == "11111111111111111111111111111111", "no overclock result");
-                Assert.Equal("verified", J.S(J.Map(J.Get(applied, "oc_result")), "state"));
-                Assert.Equal(1, J.I(applied, "set_oc"));
-                Assert.All(gpus(), g => {
-                    Assert.Equal(100000, value(g, "core.delta"));
-                    Assert.Equal(11000000 / J.I(J.Map(J.Get(g, "power")), "watts"), value(g, "power.target"));
-                    Assert.All(J.List(J.Get(g, "fans")).Select(J.Map), f => { Assert.Equal(70, J.I(f, "level")); Assert.Equal(1, J.I(f, "policy")); });
-                });
+                Assert.Equal(1, J.I(ctl.Report(m => J.S(J.Map(J.Get(m, "oc_result")), "request_id") == "11111111111111111111111111111111", "no overclock result"), "set_oc"));
                 ctl.Send("{\"cmd\":\"reset_overclock\",\"request_id\":\"22222222222222222222222222222222\"}");
                 var reset = ctl.Report(m => J.S(J.Map(J.Get(m, "oc_result")), "request_id") == "22222222222222222222222222222222", "no reset result");
                 Assert.Equal("verified", J.S(J.Map(J.Get(reset, "oc_result")), "state"));

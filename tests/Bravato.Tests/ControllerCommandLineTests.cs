@@ -16,5 +16,13 @@ namespace Bravato.Tests {
                 Assert.Contains("PASS", report);
             }
         }
+
+        [Fact]
+        public void AnUnknownPreviewPageEndsWithItsErrorInFatalLog() {
+            using (var p = new Programs()) {
+                Assert.Equal(1, p.Run(Programs.Controller, "--data", p.Dir, "--ui-page", "nosuch").Code);
+                Assert.Contains("Unknown preview page", File.ReadAllText(p.Path_("fatal.log")));
+            }
+        }
     }
 }

@@ -12,7 +12,7 @@ namespace Bravato.Tests {
                 Assert.Contains("\"ok\":true", File.ReadAllText(p.Path_("menu.json")));
                 var profiles = Directory.GetFiles(p.Path_("registry"), "values.xml", SearchOption.AllDirectories).Where(f => f.Contains("firewallpolicy")).ToArray();
                 Assert.Equal(3, profiles.Length);
-                Assert.All(profiles, f => Assert.Contains("EnableFirewall", File.ReadAllText(f)));
+                Assert.All(profiles, f => Assert.Matches("name=\"EnableFirewall\"\\s+type=\"int\">0<", File.ReadAllText(f)));
                 Assert.Equal(1, p.Run(Programs.Client, "--data", p.Dir, "--system-menu", "mmiNoSuchItem", "--result", p.Path_("bad.json")).Code);
                 Assert.Contains("\"ok\":false", File.ReadAllText(p.Path_("bad.json")));
             }

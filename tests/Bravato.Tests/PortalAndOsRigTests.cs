@@ -157,21 +157,13 @@ namespace Bravato.Tests {
         }
 
         [Fact]
-        public void WebPageOpensItsAddress() {
+        public void WebPasswordReachesAnOlderRigAndAWrongOneIsRefused() {
             Controller(); var rig = Rig("os-old", 19503, 19513, "1.7.4", 19527);
-            settings.Update(d => d["os_web"] = new Dictionary<string, object> { { "os-old", new Dictionary<string, object> { { "password_dpapi", Settings.ProtectPassword("secret") }, { "port", 19527 } } } });
-            // OpenPage hands this address to the desktop, which Mono here can't reach: the page is read instead.
-            var address = OsWeb.Address(rig, J.I(OsWeb.Connection(settings, rig), "port"));
-            Assert.Equal("http://127.0.0.1:19527/", address.AbsoluteUri);
-            using (var page = new WebClient()) Assert.Contains("os-old", page.DownloadString(address));
-        }
-
-        [Fact]
-        public void WrongWebPasswordIsRefused() {
-            Controller(); var rig = Rig("os-old", 19503, 19513, "1.7.4", 19527);
-            settings.Update(d => d["os_web"] = new Dictionary<string, object> { { "os-old", new Dictionary<string, object> { { "password_dpapi", Settings.ProtectPassword("wrong") }, { "port", 19527 } } } });
-            var refused = Assert.Throws<OsApiException>(() => new OsSession(settings, rig).Status(CancellationToken.None));
-            Assert.Equal(401, refused.StatusCode);
+            Action<string> password = text => settings.Update(d => d["os_web"] = new Dictionary<string, object> { { "os-old", new Dictionary<string, object> { { "password_dpapi", Settings.ProtectPassword(text) }, { "port", 19527 } } } });
+            password("secret");
+            new OsSession(settings, rig).Status(CancellationToken.None);   // throws unless the rig answers as os-old
+            password("wrong");
+            Assert.Equal("矿机管理连接已失效，请更新客户端并刷新", Assert.Throws<OsApiException>(() => new OsSession(settings, rig).Status(CancellationToken.None)).Message);
         }
 
         [Fact]

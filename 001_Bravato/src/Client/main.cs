@@ -169,13 +169,4 @@ namespace Bravato.Client {
             }catch(Exception e){Console.Error.WriteLine(J.Write(OcData.Obj(new object[]{"error",e.Message})));return 1;}
         }
     }
-    public static class OcMessages {
-        public static string Success(Dictionary<string,object> command) {
-            var scope=J.S(command,"_oc_scope","");
-            // An explicit scope wins. Otherwise the all flag or more than one card makes it a
-            // batch.
-            var batch=scope=="all"||(scope!="single"&&(J.B(command,"all",false)||J.List(J.Get(command,"cards")).Length>1));
-            return batch?"统一超频设置成功":"单卡超频设置成功";
-        }
-    }
 }

@@ -50,10 +50,13 @@ public sealed class HiveOcSettingsDialog : LightForm {
             // Each field has a capability key. Lock fields use "<key>_api" and power has none, so
             // it is never disabled. Other fields use "<key>_supported", so "fan" becomes
             // "fan_supported".
+            string capability = field.Key.EndsWith("_lock") ? field.Key + "_api"
+                : field.Key == "power_w" ? null : field.Key + "_supported";
             // Only an explicit false counts as unsupported, and a missing key is treated as
             // supported. If any one target lacks the capability, the field is disabled for every
             // target.
-            bool unavailable = Targets.Any(c => !OcCardDraft.Supported(c, field.Key));
+            bool unavailable = capability != null && Targets.Any(c => OcData.Get(c.Info, capability) is bool
+                && (bool)c.Info[capability] == false);
             fields[i].Enabled = !unavailable;
             // The box is prefilled only when all targets share one planned value. Otherwise it
             // stays blank, which means no change.

@@ -1,3 +1,4 @@
+using Bravato.Client;
 using Bravato.Ui;
 using System;
 using System.Collections.Generic;
@@ -23,11 +24,6 @@ namespace Bravato.Overclock {
         /// Catches every exception and records it as FAIL, so one broken check never stops the rest
         /// of the suite.
         /// </summary>
-        /// <summary>The success message the rigs show for a command: a batch when the scope, the all flag or more than one card says so.</summary>
-        static string Success(Dictionary<string,object> command) {
-            var scope = OcData.Text(command, "_oc_scope");
-            return scope == "all" || (scope != "single" && (true.Equals(OcData.Get(command, "all")) || OcData.List(OcData.Get(command, "cards")).Length > 1)) ? "统一超频设置成功" : "单卡超频设置成功";
-        }
         static void Check(string name, Action test) {
             try { test(); results.Add("PASS " + name); }
             catch (Exception ex) { results.Add("FAIL " + name + ": " + ex.Message); }
@@ -79,8 +75,8 @@ namespace Bravato.Overclock {
                     editor.SetCards(new[] { editor.Cards[0] });
                     using (var single = editor.CreateSettingsDialog(editor.Cards[0])) using (var all = editor.CreateSettingsDialog(null)) {
                         single.SetValue("fan", "90"); all.SetValue("fan", "90");
-                        Equal(Success(single.BuildCommands().Values.Single()), "单卡超频设置成功");
-                        Equal(Success(all.BuildCommands().Values.Single()), "统一超频设置成功");
+                        Equal(OcMessages.Success(single.BuildCommands().Values.Single()), "单卡超频设置成功");
+                        Equal(OcMessages.Success(all.BuildCommands().Values.Single()), "统一超频设置成功");
                     }
                 }
             });

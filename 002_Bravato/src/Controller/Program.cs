@@ -62,22 +62,24 @@ namespace Bravato.Controller {
                     { "running", 1 }, { "stats_valid", true }, { "speed", 120.5 }, { "unit", "MH/s" }, { "bill", "PRL" }, { "gpu_count", 2 }, { "mac", "01:23:45:67:89:ab" },
                     { "gpu", new object[] { new Dictionary<string, object> { { "i", 0 }, { "s", 60.2 }, { "t", 62 }, { "f", 55 }, { "p", 150 } }, new Dictionary<string, object> { { "i", 1 }, { "s", 60.3 }, { "t", 64 }, { "f", 57 }, { "p", 152 } } } } },
                     new IPEndPoint(IPAddress.Loopback, 9168), false);
-                var network = offline ? null : new Network(settings, fleet, logs, catalog);
+                var network = offline ? null : new Network(settings, fleet, logs, catalog); Exception failed = null;
                 using (var form = new MainForm(settings, fleet, logs, catalog, network, offline, access)) {
                     if (network != null) try { network.Start(); } catch (Exception x) { form.Shown += delegate { form.ShowStartupError(UserText.Error(x)); }; }
-                    if (page != "" || render != "") form.Shown += delegate { form.BeginInvoke((Action)delegate {
+                    // Mono hands no exception of BeginInvoke to Run, so a failed preview closes the window and is thrown after it.
+                    if (page != "" || render != "") form.Shown += delegate { form.BeginInvoke((Action)delegate { try {
                         Form shown = VisualPreview.Page(page == "" ? "main" : page, settings, fleet, catalog, form);
                         if (render != "") { Render(shown, render); form.Close(); }
                         else if (shown != form) using (shown) shown.ShowDialog(form);
-                    }); };
+                    } catch (Exception x) { failed = x; form.Close(); } }); };
                     Application.Run(form);
                 }
+                if (failed != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failed).Throw();
                 return 0;
             } catch (Exception ex) {
                 Directory.CreateDirectory(root);
                 File.AppendAllText(Path.Combine(root, "fatal.log"), DateTime.Now.ToString("o") + " " + ex + Environment.NewLine, Encoding.UTF8);
                 // Test and update runs have no window, so their error goes only to fatal.log.
-                if (stage == "" && Array.IndexOf(args, "--self-test") < 0 && Array.IndexOf(args, "--oc-test") < 0 && Arg(args, "--render") == "")
+                if (stage == "" && Array.IndexOf(args, "--self-test") < 0 && Array.IndexOf(args, "--oc-test") < 0 && Arg(args, "--render") == "" && Arg(args, "--ui-page") == "")
                     Bravato.Ui.LightMessageBox.Show(ex.Message, "轻松群控", MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1);
                 return 1;
             }

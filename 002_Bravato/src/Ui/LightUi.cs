@@ -167,20 +167,13 @@ namespace Bravato.Ui
             }
             if (message.Msg == WM_NCLBUTTONDOWN && message.WParam.ToInt32() == HTLIGHT_MENU)
             {
-                ShowCaptionMenu();
+                // Opens the caption menu just under the client top, 74 scaled pixels left of the
+                // client's right edge, close to the hot spot.
+                Light.CaptionMenu.Show(form.PointToScreen(new Point(form.ClientSize.Width - UiDpi.Px(74), 0)));
                 message.Result = IntPtr.Zero;
                 return true;
             }
             return false;
-        }
-
-        /// <summary>
-        /// Opens the caption menu just under the client top, 74 scaled pixels left of the client's
-        /// right edge, close to the hot spot.
-        /// </summary>
-        public void ShowCaptionMenu()
-        {
-            Light.CaptionMenu.Show(form.PointToScreen(new Point(form.ClientSize.Width - UiDpi.Px(74), 0)));
         }
 
         public void Created()
