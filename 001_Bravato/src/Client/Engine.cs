@@ -89,7 +89,7 @@ namespace Bravato.Client
                 case "dyn2static":{string ip=SystemActions.Static();SettingsReceipt.Complete(settings,cmd,true,"已改为静态地址 "+ip);Log("已改为静态地址 "+ip,2);break;}
                 case "exec":using(Process.Start(new ProcessStartInfo(Path.Combine(Environment.SystemDirectory,"cmd.exe"),"/c "+J.S(cmd,"str","")){UseShellExecute=false,CreateNoWindow=true})){}Log("已执行系统命令："+J.S(cmd,"str",""),2);break;
                 case "reboot":case "reboot_batch":case "shutdown":case "shutdown_batch":Log(name.StartsWith("reboot")?"正在重启矿机":"正在关闭矿机",1);SystemActions.Power(name.StartsWith("reboot"));break;
-                case "testsigning":SystemActions.TestSigning();Log("已开启驱动测试模式，重启后生效",2);break;
+                case "testsigning":SystemActions.Run("bcdedit.exe","/set testsigning on","Windows 未接受驱动测试模式设置，请检查权限");Log("已开启驱动测试模式，重启后生效",2);break;
                 case "reboot_app":RestartApplication();break;
                 case "clean":Clean(cmd);break;
                 default:Configure(cmd);break;

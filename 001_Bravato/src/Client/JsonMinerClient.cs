@@ -62,20 +62,16 @@ namespace Bravato.Client
             for(int i=0;i<dns.Length;i++)Netsh("interface ipv4 "+(i==0?"set dnsservers name="+J.Quote(nic.Name)+" static "+dns[i]+" primary":"add dnsservers name="+J.Quote(nic.Name)+" "+dns[i]+" index="+(i+1)));
             return a.Address.ToString();
         }
+        static void Netsh(string arguments){Run("netsh.exe",arguments,"Windows 未接受静态地址设置，请检查权限");}
         /// <summary>
-        /// Turns on driver test mode (test-signed drivers load after the next restart) through bcdedit.
+        /// Runs a Windows program of the system folder; failure is thrown when it does not end within
+        /// 30 s or ends with another exit code than 0.
         /// </summary>
-        public static void TestSigning()
+        public static void Run(string program,string arguments,string failure)
         {
-            using(Process process=Process.Start(new ProcessStartInfo(Path.Combine(Environment.SystemDirectory,"bcdedit.exe"),"/set testsigning on"){UseShellExecute=false,CreateNoWindow=true}))
+            using(Process process=Process.Start(new ProcessStartInfo(Path.Combine(Environment.SystemDirectory,program),arguments){UseShellExecute=false,CreateNoWindow=true}))
                 if(!process.WaitForExit(30000)||process.ExitCode != 0)
-                    throw new IOException("Windows 未接受驱动测试模式设置，请检查权限");
-        }
-        static void Netsh(string arguments)
-        {
-            using(Process process=Process.Start(new ProcessStartInfo(Path.Combine(Environment.SystemDirectory,"netsh.exe"),arguments){UseShellExecute=false,CreateNoWindow=true}))
-                if(!process.WaitForExit(30000)||process.ExitCode != 0)
-                    throw new IOException("Windows 未接受静态地址设置，请检查权限");
+                    throw new IOException(failure);
         }
     }
     // One background queue bounds concurrent network transfers.
