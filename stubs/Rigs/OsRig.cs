@@ -85,7 +85,7 @@ sealed class OsRig {
   if(route=="api/logs"){var q=r.Query("q")??"";return string.Join("\n",(r.Query("kind")=="agent"?agentLog:minerLog).Where(l=>l.Contains(q)))+"\n";}
   if(route=="api/custom-debug")return method=="GET"?Flight():FlightAction(body,id);
   if(route=="api/system-tools"&&method=="GET"){if(operation!=null&&operation.S("action")=="uninstall"&&DateTime.UtcNow>uninstallAt){operation["phase"]="completed";operation["message"]="客户端已卸载";}
-   return Json.Obj("info",Json.Obj("driver_tool",true,"driver_resume_schema",1,"driver",driver),"operation",operation,"catalog",catalog);}
+   return Json.Obj("info",Json.Obj("driver_tool",true,"driver_resume_schema",1),"operation",operation,"catalog",catalog);}
   if(route=="api/system-tools"&&(body.S("action")=="driver-list"||body.S("action")=="driver-install")){if(operation!=null&&new[]{"queued","running"}.Contains(operation.S("phase")))throw new InvalidOperationException("正在执行其他系统任务");
    var job=operation=Json.Obj("id",id,"action",body.S("action"),"phase","queued","message","");new Thread(()=>Driver(job,body)){IsBackground=true}.Start();return job;}
   if(route=="api/system-tools"&&body.S("action")=="uninstall"){if(bridge||Changing)throw new InvalidOperationException("请先交还 HiveOS");
