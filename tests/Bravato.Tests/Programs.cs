@@ -15,6 +15,9 @@ namespace Bravato.Tests {
     /// </summary>
     public sealed class Programs : IDisposable {
         public static readonly string Root = Up(AppDomain.CurrentDomain.BaseDirectory);
+        // The Controllers, windows and stand-ins that the tests run in this one process share its thread pool,
+        // whose slow growth would hold their work for seconds behind each other's waits.
+        static Programs() { ThreadPool.SetMinThreads(64, 64); }
         public static string Client => Path.Combine(Root, "001_Bravato/bin/Debug/bravato.exe");
         public static string NvTool => Path.Combine(Root, "001_Bravato/bin/Debug/tools/nvtool.exe");
         public static string Controller => Path.Combine(Root, "002_Bravato/bin/Debug/bravato-controller.exe");
