@@ -103,7 +103,8 @@ namespace Bravato.Tests {
                 ctl.Send("{\"cmd\":\"overclock_v2\",\"oc_schema\":2,\"request_id\":\"11111111111111111111111111111111\",\"all\":true,\"defaults\":{\"core_offset\":100,\"power_w\":110,\"fan\":70},\"cards\":[]}");
                 Assert.Equal(1, J.I(ctl.Report(m => J.S(J.Map(J.Get(m, "oc_result")), "request_id") == "11111111111111111111111111111111", "no overclock result"), "set_oc"));
                 ctl.Send("{\"cmd\":\"reset_overclock\",\"request_id\":\"22222222222222222222222222222222\"}");
-                var reset = ctl.Report(m => J.S(J.Map(J.Get(m, "oc_result")), "request_id") == "22222222222222222222222222222222", "no reset result");
+                // The reset is reported running first, then with its outcome.
+                var reset = ctl.Report(m => J.S(J.Map(J.Get(m, "oc_result")), "request_id") == "22222222222222222222222222222222" && J.S(J.Map(J.Get(m, "oc_result")), "state") != "running", "no reset result");
                 Assert.Equal("verified", J.S(J.Map(J.Get(reset, "oc_result")), "state"));
                 Assert.Equal(0, J.I(reset, "set_oc"));
                 Assert.All(gpus(), g => {

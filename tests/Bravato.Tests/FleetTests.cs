@@ -189,9 +189,10 @@ namespace Bravato.Tests {
         }
         static System.Threading.Tasks.Task Press(Form form, Func<bool> taken, string keys) => User(form, taken, "windowfocus --sync WINDOW key --delay 20 " + keys);
         static System.Threading.Tasks.Task Click(TreeView tree, string node, Func<bool> taken) {
-            // Scrolled into sight first, as the user does.
+            // Scrolled into sight first, as the user does, where the drop-down shows it on the screen.
             var item = tree.Nodes.Cast<TreeNode>().SelectMany(n => new[] { n }.Concat(n.Nodes.Cast<TreeNode>())).Single(n => n.Text == node);
             item.EnsureVisible(); var bounds = Rectangle.Intersect(item.Bounds, tree.ClientRectangle);
+            Assert.True(tree.Parent.RectangleToScreen(tree.Parent.ClientRectangle).Contains(tree.RectangleToScreen(bounds)), node + " is out of the drop-down's sight");
             return User(tree, taken, "mousemove --window WINDOW " + (bounds.X + bounds.Width / 2) + " " + (bounds.Y + bounds.Height / 2) + " click --window WINDOW 1");
         }
 
@@ -200,32 +201,35 @@ namespace Bravato.Tests {
             using (var side = new Side())
             using (var form = new MainForm(side.Settings, side.Fleet, side.Logs, side.Catalog, side.Network, false, new AccessControl(side.Settings))) {
                 form.Show();
-                var one = side.Start(side.Rig(1)); var two = side.Start(side.Rig(2));
+                string first = side.Rig(1), second = side.Rig(2); var one = side.Start(first); var two = side.Start(second);
                 Assert.Throws<ArgumentException>(() => side.Network.Dispatch(new[] { one.Id }, Cmd("set", "wait", 5000)));
                 Programs.WaitFor(() => { Application.DoEvents(); return form.Grid.Rows.Count == 2; }, "the grid never showed both rigs");
                 form.Grid.CheckedIds.Add(one.Id); form.Grid.CheckedIds.Add(two.Id);
                 string refusal = null; Exception fault = null;
-                // 一键设置: the parameter tree opened with F4, 其他设置 → 等待时间 clicked, then the value typed.
+                // 一键设置: the parameter tree opened with F4, its first group 自动重启 → 定时重启电脑 clicked, then the value typed.
                 try { Programs.Modal(() => typeof(MainForm).GetMethod("Run", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(form, new object[] { "actBatchSet" }), async batch => {
                     try {
                         var view = ((ResourceDialog)batch).View; var combo = view.Get<OriginalParameterTree>("cbbParams"); var value = view.Get<ComboBox>("parameterChoice");
                         var tree = (TreeView)typeof(OriginalParameterTree).GetField("tree", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(combo);
                         combo.Focus();
-                        await Press(batch, () => tree.Visible, "F4");
-                        await Click(tree, "其他设置", () => tree.Nodes.Cast<TreeNode>().Any(n => n.IsExpanded));
-                        await Click(tree, "等待时间", () => (combo.SelectedItem as ParameterChoice)?.Key == "wait");
+                        await Press(batch, () => tree.Parent?.Visible == true, "F4");
+                        await Click(tree, "自动重启", () => tree.Nodes.Cast<TreeNode>().Any(n => n.IsExpanded));
+                        await Click(tree, "定时重启电脑", () => (combo.SelectedItem as ParameterChoice)?.Key == "reboot_interval2");
                         value.Focus();
-                        await Press(batch, () => value.Text == "5000", "5 0 0 0");
+                        await Press(batch, () => value.Text == "9000", "9 0 0 0");
                         view.Get<Button>("Button1").PerformClick();
                         Assert.NotNull(refusal);
                         value.Focus();
-                        await Press(batch, () => value.Text == "30", "End BackSpace BackSpace BackSpace BackSpace 3 0");
+                        await Press(batch, () => value.Text == "12", "End BackSpace BackSpace BackSpace BackSpace 1 2");
                         view.Get<Button>("Button1").PerformClick();
                     } catch (Exception x) { fault = x; batch.DialogResult = DialogResult.Cancel; }
                 }, message => { refusal = message.Text; message.DialogResult = DialogResult.OK; }); } catch when (fault != null) { }
                 if (fault != null) throw fault;
                 side.Logged("rig1：修改设置成功"); side.Logged("rig2：修改设置成功");
-                side.Wait("rig2", w => FleetGrid.Value(w, 1) == "rig2" && J.S(w.Data, "set_wait") == "30", "rig2 never reported the new wait");
+                foreach (var rig in new[] { first, second }) {
+                    side.Wait(Path.GetFileName(rig), w => J.S(w.Data, "set_reboot") == "12", rig + " never reported the new reboot interval");
+                    Assert.Equal(12, J.D(J.Map(J.Read(File.ReadAllText(Path.Combine(rig, "bravato.config")))), "RebootInterval2"));
+                }
                 side.Send(Cmd("set", "worker", "rig1x"), one);
                 side.Logged("矿工名已同步为“rig1x”");
                 side.Wait("rig1x", w => FleetGrid.Value(w, 1) == "rig1x", "the grid never showed the new name");

@@ -16,7 +16,7 @@ public sealed class OriginalParameterTree : LightComboBox {
     private bool open;
     public OriginalParameterTree() {
         DropDownStyle = ComboBoxStyle.DropDownList;
-        host = new ToolStripControlHost(tree) { AutoSize = false, Margin = Padding.Empty, Padding = Padding.Empty };
+        host = new ToolStripControlHost(tree) { AutoSize = false, Margin = Padding.Empty, Padding = Padding.Empty, ControlAlign = ContentAlignment.TopLeft };
         popup.Items.Add(host);
         tree.NodeMouseClick += delegate(object s, TreeNodeMouseClickEventArgs e) {
             // A click on the plus/minus glyph already toggles the node natively; toggling again
