@@ -177,7 +177,8 @@ namespace Bravato.Client {
                 // and to every card.
                 int position = 0;
                 if (devices.Length > 0) {
-                    string id; if (!locations.TryGetValue(J.S(g, "pci"), out id)) continue;
+                    string id, pci; try { pci = OcData.Pci(J.S(g, "pci")); } catch (ArgumentException) { continue; }
+                    if (!locations.TryGetValue(pci, out id)) continue;
                     if ((position = Array.IndexOf(devices, id)) < 0) continue;
                 }
                 var parsed = new Dictionary<string, int>();
