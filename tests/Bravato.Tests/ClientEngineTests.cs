@@ -190,5 +190,15 @@ namespace Bravato.Tests {
                 Gone(root);
             }
         }
+
+        [Fact]
+        public void AStatusFileWithoutTheRunningFieldKeepsTheLastGoodReport() {
+            using (var p = new Programs()) {
+                var state = new RuntimeState(); string path = p.Path_("core.json");
+                File.WriteAllText(path, "{\"running\":true,\"speed\":5}"); state.Read(path, true, null, DateTime.UtcNow);
+                File.WriteAllText(path, "{}");
+                Assert.Equal(5, J.I(state.Read(path, true, null, DateTime.UtcNow), "speed"));
+            }
+        }
     }
 }

@@ -210,6 +210,7 @@ namespace Bravato.Client {
                 catch (UnauthorizedAccessException) { }
                 catch (ArgumentException) { }
                 catch (InvalidOperationException) { }
+                catch (InvalidDataException) { }
                 // Unreadable state falls back to a copy of the last good snapshot. Callers then
                 // change that copy, never the stored one.
                 if (!readable) runtime = last == null ? new Dictionary<string, object>() : J.Clone(last);
