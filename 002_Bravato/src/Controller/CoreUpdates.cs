@@ -16,7 +16,7 @@ namespace Bravato.Controller {
  var root = Path.Combine(settings.Root, "packages");
  // Descriptors of 1 MiB or more are skipped, and unreadable or malformed ones are ignored rather
  // than ending the pass.
- if (Directory.Exists(root)) foreach (var path in Directory.GetFiles(root, "*.core.json")) { try { if (new FileInfo(path).Length >= (1L << 20)) continue; names.Add(J.S(J.Map(J.Read(File.ReadAllText(path))), "corename", "")); } catch (IOException) { } catch (ArgumentException) { } catch (InvalidOperationException) { } }
+ if (Directory.Exists(root)) foreach (var path in Directory.GetFiles(root, "*.core.json")) { try { if (new FileInfo(path).Length >= (1L << 20)) continue; names.Add(J.S(J.Map(J.Read(File.ReadAllText(path))), "corename", "")); } catch (IOException) { } catch (UnauthorizedAccessException) { } catch (ArgumentException) { } catch (InvalidOperationException) { } }
  bool cleared = true;
  foreach (var linux in new[] { false, true }) {
  // Each system gets its own copy, so cores asked for by workers of one system are not looked up in
