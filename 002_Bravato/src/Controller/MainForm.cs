@@ -424,6 +424,7 @@ namespace Bravato.Controller
             catch (OperationCanceledException) { }
             catch (Exception x) when (!IsDisposed && !Disposing && !commandCancellation.IsCancellationRequested)
             { LightMessageBox.Show(this, UserText.Error(x), "操作失败"); }
+            catch (Exception) { }
         }
 
         async Task SendAsync(string[] ids, Dictionary<string, object> command)
