@@ -111,6 +111,14 @@ namespace Bravato.Tests {
                 Assert.Equal(2, sent.Count(r => J.B(r, "sent")));
                 Programs.WaitFor(() => ids.All(id => J.I(fleet.Find(id).Data, "running") == (cmd == "start" ? 1 : 0)), cmd + " never reported by both rigs");
             }
+            // A Windows rig ticked beside a Linux one gets its command too.
+            using (var windowsRig = new System.Net.Sockets.UdpClient(new IPEndPoint(IPAddress.Loopback, 19598))) {
+                fleet.Receive(new Dictionary<string, object> { { "cmd", "broadcast" }, { "pcid", "win-a" } }, new IPEndPoint(IPAddress.Loopback, 19598));
+                var sent = network.DispatchAsync(new[] { "os-a", "win-a" }, new Dictionary<string, object> { { "cmd", "stop" } }, CancellationToken.None).Result;
+                Assert.True(J.B(sent.Single(r => J.S(r, "id") == "win-a"), "sent"));
+                windowsRig.Client.ReceiveTimeout = 5000; var from = new IPEndPoint(IPAddress.Any, 0);
+                Assert.Equal("stop", J.S(Wire.Decode(windowsRig.Receive(ref from)), "cmd"));
+            }
         }
 
         [Fact]

@@ -101,7 +101,7 @@ namespace Bravato.Controller
         /// <summary>
         /// Sends a control command to Linux rigs. Rigs that share a route, address, HTTP port and
         /// client version form one group, and each group is dispatched under the shared concurrency
-        /// semaphore.
+        /// semaphore. The other ids go through the plain synchronous path together.
         /// </summary>
         public async Task<List<Dictionary<string, object>>> DispatchAsync(string[] ids, Dictionary<string, object> input, CancellationToken token)
         {
@@ -171,6 +171,8 @@ namespace Bravato.Controller
                     }
                 }
             }
+            string[] rest = ids.Where(delegate(string id) { return !selected.Any(delegate(Worker w) { return w.Id == id; }); }).ToArray();
+            if (rest.Length > 0) output[rest[0]] = await Task.Run(delegate { return Dispatch(rest, input, token); });
             List<Dictionary<string, object>> result = new List<Dictionary<string, object>>();
             // Results follow the caller's id order. Ids without an output entry add nothing.
             foreach (string id in ids) if (output.ContainsKey(id)) result.AddRange(output[id]);
