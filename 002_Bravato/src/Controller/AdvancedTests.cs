@@ -314,6 +314,9 @@ namespace Bravato.Controller {
                 // {worker} takes the worker name from Data, and task_options is removed once
                 // expanded.
                 Check("dual and backup templates use each target worker", J.S(templated, "params") == "--base -pool2 backup:123 -user wallet.测试矿机 -o2 dual:456 -u2 dual-wallet.测试矿机" && !templated.ContainsKey("task_options"));
+                Dictionary<string, object> dualMain = Command("start_batch", "pool_server", "main:789", "task_options", new Dictionary<string, object> {{"dual_template", "-o {server} -o2 {dserver}"}, {"dual_server", "dual:456"}});
+                Catalog.ExpandTask(dualMain, worker);
+                Check("dual template's {server} is the main pool", J.S(dualMain, "params") == "-o main:789 -o2 dual:456");
 
                 Fleet fleet = new Fleet(settings);
                 LogBook logs = new LogBook(root);

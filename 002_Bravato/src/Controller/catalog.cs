@@ -116,7 +116,7 @@ public sealed class Catalog {
         {
             string s = J.S(options, name, "");
             if (s == "") continue;
-            s = s.Replace("{server}", J.S(options, "backup_server", ""))
+            s = s.Replace("{server}", J.S(task, "pool_server", J.S(worker.Data, "pool1_server", "")))
                 .Replace("{wallet}", J.S(task, "wallet", J.S(worker.Data, "wallet", "")))
                 .Replace("{worker}", worker.Name)
                 .Replace("{dserver}", J.S(options, "dual_server", ""))
