@@ -74,7 +74,7 @@ namespace Bravato.Ui {
       if (e.RowIndex >= 0 && e.ColumnIndex >= 0 && Columns[e.ColumnIndex] is DataGridViewCheckBoxColumn) {
         e.PaintBackground(e.CellBounds, true);
         e.Paint(e.CellBounds, DataGridViewPaintParts.Border);
-        bool Checked = e.Value is bool && (bool)e.Value;
+        bool Checked = (e.Value is bool && (bool)e.Value) || (e.Value is CheckState && (CheckState)e.Value == CheckState.Checked);
         string state = e.Value is CheckState && (CheckState)e.Value == CheckState.Indeterminate ? "mixed" : (Checked ? "checked" : "unchecked");
         // Key is state and enablement joined with no separator, e.g. "check-checkednormal"; a
         // missing asset leaves only background and border.
