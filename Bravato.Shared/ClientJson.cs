@@ -1,4 +1,4 @@
-// The Client's J (from 001_Bravato/src/Client/Program.cs) and OcMessages (from main.cs), moved
+// The Client's J (from Bravato.Client/src/Client/Settings.cs) and OcMessages (from main.cs), moved
 // unchanged into Bravato.Shared so that HiveOcTests, built here, checks the Client's own rule.
 using System;
 using System.Collections;

@@ -18,9 +18,9 @@ namespace Bravato.Tests {
         // The Controllers, windows and stand-ins that the tests run in this one process share its thread pool,
         // whose slow growth would hold their work for seconds behind each other's waits.
         static Programs() { ThreadPool.SetMinThreads(64, 64); }
-        public static string Client => Path.Combine(Root, "001_Bravato/bin/Debug/bravato.exe");
-        public static string NvTool => Path.Combine(Root, "001_Bravato/bin/Debug/tools/nvtool.exe");
-        public static string Controller => Path.Combine(Root, "002_Bravato/bin/Debug/bravato-controller.exe");
+        public static string Client => Path.Combine(Root, "Bravato.Client/bin/Debug/bravato.exe");
+        public static string NvTool => Path.Combine(Root, "Bravato.Client/bin/Debug/tools/nvtool.exe");
+        public static string Controller => Path.Combine(Root, "Bravato.Controller/bin/Debug/bravato-controller.exe");
         public static string Rigs => Path.Combine(Root, "stubs/Rigs/bin/Debug/rigs.exe");
         public static string Services => Path.Combine(Root, "stubs/Services/bin/Debug/Services.exe");
         /// <summary>Variables of the test's own for the programs it starts.</summary>
