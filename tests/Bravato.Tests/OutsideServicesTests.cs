@@ -139,6 +139,10 @@ namespace Bravato.Tests {
                         network.Dispatch(new[] { id }, new Dictionary<string, object> { { "cmd", "set_worker" }, { "worker", "rig-renamed" } });
                         Programs.WaitFor(() => C.J.S(new C.Settings(root).Snapshot(), "worker", "") == "rig-renamed", "the command did not reach the rig through the relay", 30);
                         Programs.WaitFor(() => fleet.Find(id).Name == "rig-renamed", "the rig's report after the command did not come back", 30);
+                        // A rig that names its relay host needs no cloud address to be reached through it.
+                        var bare = Rig(p, "rig-bare", "", "\"qk_user\":\"234567\",\"relay_host\":\"127.0.0.1\",\"relay_port\":" + relay.Port); var second = p.Headless(bare);
+                        try { Programs.WaitFor(() => fleet.Snapshot().Any(w => w.Route == "relay" && w.Name == "rig-bare"), "a rig without a cloud address did not show through the relay", 60); }
+                        finally { Programs.Stop(bare, second); }
                     }
                 } finally { Programs.Stop(root, rig); }
             }

@@ -28,7 +28,7 @@ namespace Bravato.Client
             udp=new UdpClient(AddressFamily.InterNetwork);udp.Client.ExclusiveAddressUse=true;udp.Client.Bind(new IPEndPoint(IPAddress.Parse(J.S(d,"listen_address","0.0.0.0")),J.I(d,"listen_port",9168)));udp.EnableBroadcast=true;udp.Client.ReceiveTimeout=1000;PreventInheritance(udp.Client);
             if(J.B(d,"portal_enabled",false)){portal=new ClientPortalAgent(settings,engine,state=>{Connection=state;Changed();},(text,kind)=>Log(text,kind));Connection="正在连接网页群控";portal.Start();}
             if(!J.B(d,"portal_enabled",false)&&J.S(d,"DefaultSvrIp","")!="")lan=Resolve(J.S(d,"DefaultSvrIp",""),J.I(d,"controller_port",9169));
-            if(!J.B(d,"portal_enabled",false)&&J.I(d,"qk_user",0)>0)relay=Resolve(J.S(d,"relay_host",new Uri(J.S(d,"cloud_url","")).Host),J.I(d,"relay_port",3620));
+            if(!J.B(d,"portal_enabled",false)&&J.I(d,"qk_user",0)>0)relay=Resolve(J.Get(d,"relay_host")!=null?J.S(d,"relay_host"):new Uri(J.S(d,"cloud_url","")).Host,J.I(d,"relay_port",3620));
             Connection=portal!=null?"正在连接网页群控":lan!=null?"等待群控 "+lan:relay!=null?"等待跨网群控":"正在查找群控";
             var token=source.Token;reader=Task.Factory.StartNew(()=>Receive(token),CancellationToken.None,TaskCreationOptions.LongRunning,TaskScheduler.Default);
             reporter=Task.Factory.StartNew(()=>{while(!token.IsCancellationRequested){try{Register();Report();}catch(Exception x){Log("群控通信："+x.Message,1);}if(token.WaitHandle.WaitOne(5000))return;}},CancellationToken.None,TaskCreationOptions.LongRunning,TaskScheduler.Default);
