@@ -1,5 +1,8 @@
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Xunit;
+using K = Bravato.Controller;
 
 namespace Bravato.Tests {
     /// <summary>The Controller's in-program suites, run through Program.Main as users run them.</summary>
@@ -14,6 +17,22 @@ namespace Bravato.Tests {
                 Assert.True(run.Code == 0, report + run.Output);
                 Assert.DoesNotContain("FAIL", report);
                 Assert.Contains("PASS", report);
+            }
+        }
+
+        [Fact]
+        public void AnOldInstallationInTheControllersFolderIsImportedWithItsAccounts() {
+            using (var p = new Programs()) {
+                // A copy of the Controller whose folder holds the old settings and qskgs.db, where an
+                // account's id is the table's INTEGER PRIMARY KEY.
+                string bin = p.Path_("bin"), from = Path.GetDirectoryName(Programs.Controller);
+                foreach (var f in Directory.GetFiles(from, "*", SearchOption.AllDirectories)) { var to = bin + f.Substring(from.Length); Directory.CreateDirectory(Path.GetDirectoryName(to)); File.Copy(f, to); }
+                File.WriteAllText(Path.Combine(bin, "bravato_server.cfg"), "{\"auto_detect_server\":false}");
+                using (var made = Process.Start(new ProcessStartInfo("sqlite3", "qskgs.db \"CREATE TABLE users(user_id INTEGER PRIMARY KEY, user_name TEXT, user_pwd TEXT, rights TEXT); " +
+                    "INSERT INTO users VALUES(7, 'ops', '0123456789abcdef0123456789abcdef', '1');\"") { UseShellExecute = false, WorkingDirectory = bin })) { made.WaitForExit(); Assert.Equal(0, made.ExitCode); }
+                Assert.Equal(0, p.Run(Path.Combine(bin, "bravato-controller.exe"), "--data", p.Path_("data"), "--render", p.Path_("main.png")).Code);
+                var user = K.J.List(K.J.Get(K.J.Map(K.J.Read(File.ReadAllText(p.Path_("data/bravato_server.cfg")))), "users")).Select(K.J.Map).Single();
+                Assert.Equal("7 ops", K.J.S(user, "id") + " " + K.J.S(user, "name"));
             }
         }
 
