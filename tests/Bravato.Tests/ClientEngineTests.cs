@@ -178,7 +178,7 @@ namespace Bravato.Tests {
             using (var cloud = p.Service("cloud"))
             using (var ctl = new Controller()) {
                 string install = p.Path_("install"), root = Rig(p, "rig1", "\"autostart\":false", cloud.Url);
-                foreach (var f in Directory.GetFiles(Bin, "*", SearchOption.AllDirectories)) { var to = install + f.Substring(Bin.Length); Directory.CreateDirectory(Path.GetDirectoryName(to)); File.Copy(f, to); }
+                OutsideServicesTests.Copy(Bin, install);
                 Dictionary<string, object> release;
                 using (var web = new WebClient { Proxy = null }) release = J.List(J.Read(web.DownloadString(cloud.Url + "/clientver.php?os=0"))).Select(J.Map).Single(r => J.S(r, "ver") == "5.0.35");
                 Relaunch(ctl, p.Start(Path.Combine(install, "bravato.exe"), "--headless", "--data", root, "--seconds", "120"), root,

@@ -25,8 +25,7 @@ namespace Bravato.Tests {
             using (var p = new Programs()) {
                 // A copy of the Controller whose folder holds the old settings and qskgs.db, where an
                 // account's id is the table's INTEGER PRIMARY KEY.
-                string bin = p.Path_("bin"), from = Path.GetDirectoryName(Programs.Controller);
-                foreach (var f in Directory.GetFiles(from, "*", SearchOption.AllDirectories)) { var to = bin + f.Substring(from.Length); Directory.CreateDirectory(Path.GetDirectoryName(to)); File.Copy(f, to); }
+                string bin = p.Path_("bin"); OutsideServicesTests.Copy(Path.GetDirectoryName(Programs.Controller), bin);
                 File.WriteAllText(Path.Combine(bin, "bravato_server.cfg"), "{\"auto_detect_server\":false}");
                 using (var made = Process.Start(new ProcessStartInfo("sqlite3", "qskgs.db \"CREATE TABLE users(user_id INTEGER PRIMARY KEY, user_name TEXT, user_pwd TEXT, rights TEXT); " +
                     "INSERT INTO users VALUES(7, 'ops', '0123456789abcdef0123456789abcdef', '1');\"") { UseShellExecute = false, WorkingDirectory = bin })) { made.WaitForExit(); Assert.Equal(0, made.ExitCode); }

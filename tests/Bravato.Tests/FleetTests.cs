@@ -371,8 +371,7 @@ namespace Bravato.Tests {
         [Fact]
         public void ClientUpgradeFromTheControllerSwapsTheClientAndTheNewVersionReports() {
             using (var side = new Side(cloud: true)) {
-                string bin = side.Files.Path_("bin"), from = Path.GetDirectoryName(Programs.Client);
-                foreach (var f in Directory.GetFiles(from, "*", SearchOption.AllDirectories)) { var to = bin + f.Substring(from.Length); Directory.CreateDirectory(Path.GetDirectoryName(to)); File.Copy(f, to); }
+                string bin = side.Files.Path_("bin"); OutsideServicesTests.Copy(Path.GetDirectoryName(Programs.Client), bin);
                 var rig = side.Start(side.Rig(1), null, Path.Combine(bin, "bravato.exe"));
                 var packages = new Packages(side.Settings); var release = packages.List("client").First(d => J.S(d, "ver") == "5.0.35");
                 packages.Stage("client", release, CancellationToken.None);

@@ -268,7 +268,7 @@ namespace Bravato.Tests {
                 try { var line = File.ReadAllText("/proc/" + d + "/cmdline").Split('\0'); if (line.Any(a => a.EndsWith("bravato-controller.exe")) && line.Contains(root) && !line.Contains("--apply-update")) return Process.GetProcessById(int.Parse(d)); } catch { }
             return null;
         }
-        static void Copy(string from, string to) {
+        internal static void Copy(string from, string to) {
             foreach (var d in Directory.GetDirectories(from, "*", SearchOption.AllDirectories)) Directory.CreateDirectory(d.Replace(from, to));
             Directory.CreateDirectory(to);
             foreach (var f in Directory.GetFiles(from, "*", SearchOption.AllDirectories)) File.Copy(f, f.Replace(from, to));
